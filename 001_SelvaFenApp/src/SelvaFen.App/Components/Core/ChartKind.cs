@@ -1,0 +1,14 @@
+namespace SelvaFen.App;
+
+internal enum ChartKind
+{
+    Bars,
+
+    GroupedBars,
+
+    StackedBars,
+
+    Line,
+
+    Area,
+}
