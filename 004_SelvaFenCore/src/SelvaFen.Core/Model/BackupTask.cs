@@ -225,14 +225,14 @@ public sealed class BackupTask
     public int KeepVersionsCount { get; set; }
 
     /// <summary>What to do with cloud-only files, whose bytes aren't on disk.</summary>
-    public CloudFilePolicy CloudFiles { get; set; } = CloudFilePolicy.PinForBackup;
+    public CloudFilePolicy CloudFiles { get; set; } = CloudFilePolicy.Include;
 
     /// <summary>Copy from a VSS snapshot so locked files (Outlook .ost, SQLite…) back up.</summary>
     public bool UseShadowCopy { get; set; }
 
     /// <summary>When an email summary is sent after a run (Setup.md §17.6). Needs the
     /// global notifications to be on.</summary>
-    public EmailWhen EmailWhen { get; set; } = EmailWhen.OnErrors;
+    public EmailWhen EmailWhen { get; set; } = EmailWhen.Problems;
 
     /// <summary>Alert when the backup hasn't run for N days.</summary>
     public bool OverdueAlert { get; set; }

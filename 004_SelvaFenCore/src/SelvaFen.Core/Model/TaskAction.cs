@@ -34,7 +34,7 @@ public sealed class TaskAction
     public bool IsPower => IsPowerKind(Kind);
 
     public static bool IsPowerKind(TaskActionKind kind) => kind is TaskActionKind.Sleep or TaskActionKind.Shutdown
-        or TaskActionKind.Restart or TaskActionKind.Logoff;
+        or TaskActionKind.Restart or TaskActionKind.Hibernate;
 
     public static int DefaultMinutes(TaskActionKind kind) => kind switch
     {

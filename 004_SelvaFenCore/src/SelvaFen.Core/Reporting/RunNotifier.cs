@@ -13,7 +13,7 @@ public static class RunNotifier
         => when switch
         {
             EmailWhen.Always => true,
-            EmailWhen.Problems => status is RunStatus.Warnings or RunStatus.PartialFailure
+            EmailWhen.Problems => status is RunStatus.Warning
                 or RunStatus.Failed,
             EmailWhen.Failures => status == RunStatus.Failed,
             _ => false,

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 
 using SelvaFen.Core.Engine;
-using SelvaFen.Core.Logging;
 using SelvaFen.Core.Model;
 
 namespace SelvaFen.Core.Restore;

@@ -7,7 +7,7 @@ namespace SelvaFen.Core.Running
     /// <summary>
     /// What a task action returned: whether it succeeded, and a detail for the log.
     /// </summary>
-    public sealed record ActionOutcome(bool Succeeded, string Detail);
+    public sealed record ActionOutcome(bool Succeeded, string? Detail);
 
     /// <summary>
     /// The dependent services that were stopped along with a service, so that restoring the

@@ -1,5 +1,4 @@
 using SelvaFen.Core.Engine;
-using SelvaFen.Core.Internal;
 using SelvaFen.Core.Model;
 using SelvaFen.Core.Storage;
 

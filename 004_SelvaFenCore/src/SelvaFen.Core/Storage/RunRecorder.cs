@@ -193,7 +193,7 @@ public sealed class RunRecorder : IDisposable
                 command.ExecuteNonQuery();
                 if (!_simulated && !_verification) RecordStatistics(connection, transaction, finishedUtc, targets);
                 if (!_simulated && !_verification && status is
-                    (RunStatus.Success or RunStatus.CompletedWithErrors))
+                    (RunStatus.Success or RunStatus.Warning))
                 {
                     // A run that failed completely must not shift the next differential
                     // window, but partial work still counts.
@@ -215,7 +215,7 @@ public sealed class RunRecorder : IDisposable
                         INSERT INTO destination_successes(task_id, destination, finished_utc) VALUES ($task, $destination, $finished)
                         ON CONFLICT(task_id, destination) DO UPDATE SET finished_utc = MAX(finished_utc, excluded.finished_utc)
                         """;
-                    foreach (var target in targets.Where(t => t.Status is RunStatus.Success or RunStatus.CompletedWithErrors))
+                    foreach (var target in targets.Where(t => t.Status is RunStatus.Success or RunStatus.Warning))
                     {
                         var aliases = target.Disk is { } disk
                             ? new[] { target.Destination, RotationDisks.RecordKey(target.Destination, disk.Id) }

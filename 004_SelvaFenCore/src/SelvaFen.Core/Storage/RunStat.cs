@@ -83,5 +83,5 @@ public sealed record RunStat(
         }
     }
 
-    public bool Completed => Status is RunStatus.Succeeded or RunStatus.SucceededWithWarnings;
+    public bool Completed => Status is RunStatus.Success or RunStatus.Warning;
 }

@@ -80,7 +80,7 @@ public sealed class StatisticsReader
                     reader.GetString(2),
                     SelvaFenDatabase.ParseUtc(reader.GetString(3)),
                     reader.IsDBNull(4) ? null : SelvaFenDatabase.ParseUtc(reader.GetString(4)),
-                    Enum.TryParse<RunStatus>(reader.GetString(5), out var status) ? status : RunStatus.Failure,
+                    Enum.TryParse<RunStatus>(reader.GetString(5), out var status) ? status : RunStatus.Failed,
                     reader.GetInt64(6),
                     reader.GetInt64(7),
                     reader.GetInt64(8),

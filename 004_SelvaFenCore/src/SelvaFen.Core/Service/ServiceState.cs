@@ -1,0 +1,3 @@
+namespace SelvaFen.Core.Service;
+
+public enum ServiceState { NotInstalled, Stopped, Starting, Stopping, Running }
