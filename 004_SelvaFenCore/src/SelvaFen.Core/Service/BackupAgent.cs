@@ -13,13 +13,13 @@ namespace SelvaFen.Core.Service;
 /// </summary>
 public sealed class AgentStatus
 {
-    public string RunningTask { get; set; }
+    public string? RunningTask { get; set; }
     public int? RunningPercent { get; set; }
     public AgentOverall Overall { get; set; }
     public long LastRunId { get; set; }
-    public string LastRunTask { get; set; }
+    public string? LastRunTask { get; set; }
     public RunStatus? LastRunStatus { get; set; }
-    public string NextTask { get; set; }
+    public string? NextTask { get; set; }
     public DateTime? NextRunUtc { get; set; }
     public List<AgentOverdue> Overdue { get; set; } = new();
 
