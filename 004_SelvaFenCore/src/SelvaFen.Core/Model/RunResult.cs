@@ -11,7 +11,7 @@ public sealed record TargetResult(
     string Destination,
     RunStatus Status,
     RunCounters Counters,
-    string VersionFolder,
+    string? VersionFolder,
     (long Free, long Total)? Space = null,
     RotationDisk? Disk = null)
 {
@@ -30,5 +30,5 @@ public sealed record RunResult(
     DateTime StartedUtc,
     DateTime FinishedUtc,
     RunCounters Counters,
-    string VersionFolder,
+    string? VersionFolder,
     IReadOnlyList<TargetResult> Targets);

@@ -60,7 +60,7 @@ public static partial class EmailSubject
     public static string Token(string variable) => "{" + variable + "}";
 
     /// <param name="template">The configured subject; blank falls back to <see cref="Automatic"/>.</param>
-    public static string Build(string template, SubjectValues values)
+    public static string Build(string? template, SubjectValues values)
     {
         if (string.IsNullOrWhiteSpace(template)) return Automatic(values);
         var built = TokenPattern().Replace(template, match => Value(match.Groups[1].Value, values) ?? match.Value);

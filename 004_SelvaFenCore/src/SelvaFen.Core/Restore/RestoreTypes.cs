@@ -38,19 +38,19 @@ public readonly record struct RestoreProgress(
     long BytesTotal,
     string CurrentFile);
 
-public sealed record RestoreFailure(string Path, string Code, string Detail);
+public sealed record RestoreFailure(string Path, string Code, string? Detail = null);
 
 /// <summary>What restoring from a backup would do, read out before it is done.</summary>
 public sealed class RestorePlan
 {
-    internal RestorePlan(RestoreRequest request, List<(BackupEntry, string)> items)
+    internal RestorePlan(RestoreRequest request, List<(BackupEntry, string?)> items)
     {
         Request = request;
         Items = items;
     }
 
     public RestoreRequest Request { get; }
-    internal List<(BackupEntry, string)> Items { get; }
+    internal List<(BackupEntry, string?)> Items { get; }
     public long Files { get; internal set; }
     public long Bytes { get; internal set; }
 

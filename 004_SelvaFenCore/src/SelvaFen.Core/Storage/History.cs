@@ -9,7 +9,7 @@ namespace SelvaFen.Core.Storage;
 /// <see cref="Shown"/> is the name under which the destination appears. Within a rotation that
 /// is the label of its disk; otherwise it is the destination itself.
 /// </summary>
-public sealed record RunTarget(int Index, string Destination, MS Status, string VersionFolder,
+public sealed record RunTarget(int Index, string Destination, MS Status, string? VersionFolder,
     long FilesScanned, long FilesCopied, long FilesUnchanged, long FilesSkipped, long FilesFailed,
     long FilesDeleted, long FilesVerified, long FilesRecopied, long FilesMismatch, long BytesCopied,
     long RotationChecked = 0, long RotationBytes = 0, double? CopySeconds = null,

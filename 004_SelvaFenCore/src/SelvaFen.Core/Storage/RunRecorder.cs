@@ -402,7 +402,7 @@ public sealed class RunRecorder : IDisposable
             {
                 Run(paths, taskKey, item.Path);
                 Run(command, taskKey, item.Path, item.Target, item.Size,
-                    SelvaFenDatabase.Ticks(item.MtimeUtc), SelvaFenDatabase.HashValue(item.Hash),
+                    SelvaFenDatabase.Ticks(item.MtimeUtc), SelvaFenDatabase.HashValue(item.Hash ?? ""),
                     RunId, item.VerifiedUtc is { } v ? SelvaFenDatabase.Ticks(v) : null);
             }
             _catalogUpserts.Clear();

@@ -22,7 +22,7 @@ public sealed record RunSummary(
     DateTime StartedUtc,
     DateTime? FinishedUtc,
     RunStatus Status,
-    string VersionFolder,
+    string? VersionFolder,
     long FilesScanned,
     long FilesCopied,
     long FilesUnchanged,

@@ -25,7 +25,7 @@ public sealed record BackupEntry(
 
 /// <summary>Una versión previa de un archivo reemplazado en cierto momento.</summary>
 public sealed record FileVersion(
-    RestorePoint ReplacedAt,
+    RestorePoint? ReplacedAt,
     string PhysicalPath,
     long Length,
     DateTime LastWriteUtc,

@@ -49,7 +49,7 @@ public static class ConfigTransfer
         IReadOnlyList<BackupTask> tasks,
         AppSettings settings,
         SelvaFenDatabase? history,
-        string password,
+        string? password,
         string appVersion)
     {
         // All of this is a copy. The running app's tasks and settings are the objects handed in,
@@ -74,7 +74,7 @@ public static class ConfigTransfer
     }
 
     /// <summary>One task on its own, without settings or history.</summary>
-    public static void ExportTask(string file, BackupTask task, string password, string appVersion)
+    public static void ExportTask(string file, BackupTask task, string? password, string appVersion)
     {
         var secrets = new Secrets();
         var cleanTasks = CleanTasks([task], secrets);
@@ -111,7 +111,7 @@ public static class ConfigTransfer
         return cleanTasks;
     }
 
-    private static ConfigManifest NewManifest(string format, int tasks, string password, string appVersion) => new()
+    private static ConfigManifest NewManifest(string format, int tasks, string? password, string appVersion) => new()
     {
         Format = format,
         Version = FormatVersion,
@@ -124,7 +124,7 @@ public static class ConfigTransfer
 
     private static void Write(string file, ConfigManifest manifest,
         List<BackupTask> cleanTasks, AppSettings? settings, Secrets secrets,
-        SelvaFenDatabase? history, string password)
+        SelvaFenDatabase? history, string? password)
     {
         var withSecrets = manifest.Secrets;
         string? copy = null;
@@ -152,7 +152,7 @@ public static class ConfigTransfer
                     if (withSecrets)
                     {
                         using var entry = zip.CreateEntry(SecretsEntry, CompressionLevel.NoCompression).Open();
-                        entry.Write(Encrypt(JsonSerializer.SerializeToUtf8Bytes(secrets, Options), password));
+                        entry.Write(Encrypt(JsonSerializer.SerializeToUtf8Bytes(secrets, Options), password!));
                     }
                     if (copy is not null)
                     {
@@ -187,7 +187,7 @@ public static class ConfigTransfer
         return ReadManifest(zip, TaskFormatName);
     }
 
-    public static ImportedTask ReadTask(string file, string password, DateTime nowUtc,
+    public static ImportedTask ReadTask(string file, string? password, DateTime nowUtc,
         IReadOnlyCollection<BackupTask> existing)
     {
         using var zip = OpenZip(file);
@@ -269,7 +269,7 @@ public static class ConfigTransfer
 
     private static List<BackupTask> ReadTasks(ZipArchive zip) => ReadJson<TasksDocument>(zip, TasksEntry).Tasks?.Where(t => t is not null).ToList() ?? [];
 
-    private static Secrets? ReadSecrets(ZipArchive zip, ConfigManifest manifest, string password)
+    private static Secrets? ReadSecrets(ZipArchive zip, ConfigManifest manifest, string? password)
     {
         if (!manifest.Secrets || string.IsNullOrEmpty(password))
         {

@@ -20,7 +20,7 @@ public sealed record ReportData(
     public static ReportData Load(HistoryReader history, RunSummary run, BackupTask? task) => new(
         run,
         task,
-        history.GetEvents(run.Id, problemsOnly: false),
+        history.GetEvents(run.Id, includeInfo: false),
         history.GetFiles(run.Id, limit: FileLimit),
         history.CountFiles(run.Id),
         history.GetTargets(run.Id));

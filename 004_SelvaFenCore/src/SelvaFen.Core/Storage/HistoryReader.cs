@@ -1,0 +1,290 @@
+using Microsoft.Data.Sqlite;
+using SelvaFen.Core.Model;
+
+namespace SelvaFen.Core.Storage;
+
+/// <summary>
+/// Reads back the history <see cref="RunRecorder"/> writes: the runs, their destinations, events
+/// and files, and the marks kept apart from the log (last successes, source sizes).
+/// </summary>
+public sealed class HistoryReader
+{
+    /// <summary>The columns of a <see cref="RunSummary"/>, in its order, over the runs table.</summary>
+    private const string RunColumns = """
+        SELECT id, task_id, task_name, backup_type, started_utc, finished_utc, status, version_folder,
+            files_scanned, files_copied, files_unchanged, files_skipped, files_failed, files_deleted,
+            files_verified, files_recopied, files_mismatch, bytes_copied, source_bytes,
+            (SELECT COUNT(*) FROM run_targets t WHERE t.run_id = runs.id),
+            simulated, verification, rotation_checked, rotation_bytes, copy_seconds,
+            (SELECT SUM(t.files_copied) FROM run_targets t WHERE t.run_id = runs.id),
+            (SELECT SUM(t.bytes_copied) FROM run_targets t WHERE t.run_id = runs.id),
+            (SELECT SUM(t.files_failed + t.files_mismatch) FROM run_targets t WHERE t.run_id = runs.id)
+        FROM runs
+        """;
+
+    private const string TargetColumns = """
+        SELECT run_id, target, destination, status, version_folder,
+            files_scanned, files_copied, files_unchanged, files_skipped, files_failed, files_deleted,
+            files_verified, files_recopied, files_mismatch, bytes_copied,
+            rotation_checked, rotation_bytes, copy_seconds, disk_name
+        FROM run_targets
+        """;
+
+    private readonly SelvaFenDatabase _database;
+
+    public HistoryReader(SelvaFenDatabase database) => _database = database;
+
+    /// <summary>
+    /// The WHERE clause, over the runs table's own columns, that picks the runs of one task (or of
+    /// all), the problem runs alone (neither successful nor still running), and those started since a
+    /// time. Adds its parameters to <paramref name="command"/>; "" when nothing is filtered.
+    /// </summary>
+    internal static string RunFilter(SqliteCommand command, Guid? taskId, bool onlyProblems, DateTime? sinceUtc)
+    {
+        var conditions = new List<string>();
+        if (taskId is { } task)
+        {
+            conditions.Add("task_id = $task");
+            command.Parameters.AddWithValue("$task", task.ToString());
+        }
+        if (onlyProblems)
+        {
+            conditions.Add("status NOT IN ($success, $running)");
+            command.Parameters.AddWithValue("$success", nameof(RunStatus.Success));
+            command.Parameters.AddWithValue("$running", nameof(RunStatus.Running));
+        }
+        if (sinceUtc is { } since)
+        {
+            conditions.Add("started_utc >= $since");
+            command.Parameters.AddWithValue("$since", SelvaFenDatabase.Iso(since));
+        }
+        return conditions.Count == 0 ? "" : " WHERE " + string.Join(" AND ", conditions);
+    }
+
+    /// <summary>One run, or null when there is no such run.</summary>
+    public RunSummary? GetRun(long runId)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = RunColumns + " WHERE id = $id";
+        command.Parameters.AddWithValue("$id", runId);
+        return ReadRuns(command).FirstOrDefault();
+    }
+
+    /// <summary>The runs the filter picks, newest first, at most <paramref name="limit"/>.</summary>
+    public List<RunSummary> GetRuns(Guid? taskId, bool onlyProblems, DateTime? sinceUtc, int limit)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = RunColumns + RunFilter(command, taskId, onlyProblems, sinceUtc)
+            + " ORDER BY started_utc DESC, id DESC LIMIT $limit";
+        command.Parameters.AddWithValue("$limit", limit);
+        return ReadRuns(command);
+    }
+
+    /// <summary>How many runs one task (or all) has, or how many of them are problem runs.</summary>
+    public long CountRuns(Guid? taskId, bool onlyProblems = false)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM runs" + RunFilter(command, taskId, onlyProblems, null);
+        return (long)command.ExecuteScalar()!;
+    }
+
+    /// <summary>The newest backup of each task, by task id; simulations and verifications left out.</summary>
+    public Dictionary<Guid, RunSummary> GetLastRuns()
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = RunColumns + """
+             WHERE id IN (SELECT id FROM (
+                SELECT id, ROW_NUMBER() OVER (PARTITION BY task_id ORDER BY started_utc DESC, id DESC) AS n
+                FROM runs WHERE simulated = 0 AND verification = 0) WHERE n = 1)
+            """;
+        return ReadRuns(command).ToDictionary(r => r.TaskId);
+    }
+
+    /// <summary>The destinations of one run, in their order.</summary>
+    public List<RunTarget> GetTargets(long runId)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = TargetColumns + " WHERE run_id = $run ORDER BY target";
+        command.Parameters.AddWithValue("$run", runId);
+        return ReadTargets(command).Select(t => t.Target).ToList();
+    }
+
+    /// <summary>The destinations of several runs, by run; a run without any is left out.</summary>
+    public Dictionary<long, List<RunTarget>> GetTargets(IReadOnlyCollection<long> runIds)
+    {
+        var targets = new Dictionary<long, List<RunTarget>>();
+        if (runIds.Count == 0) return targets;
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = TargetColumns + " WHERE run_id IN (SELECT value FROM json_each($runs)) ORDER BY run_id, target";
+        command.Parameters.AddWithValue("$runs", "[" + string.Join(",", runIds) + "]");
+        foreach (var (runId, target) in ReadTargets(command))
+        {
+            if (!targets.TryGetValue(runId, out var list)) targets[runId] = list = [];
+            list.Add(target);
+        }
+        return targets;
+    }
+
+    /// <summary>
+    /// A run's events in the order they happened: its problems, and with
+    /// <paramref name="includeInfo"/> the informative ones too. With a target, that destination's
+    /// events and those about the whole run.
+    /// </summary>
+    public List<RunEvent> GetEvents(long runId, bool includeInfo = false, int? target = null)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT id, time_utc, level, code, path, detail, target FROM run_events WHERE run_id = $run"
+            + (includeInfo ? "" : " AND level <> $info")
+            + (target is null ? "" : " AND (target = $target OR target IS NULL)")
+            + " ORDER BY time_utc, id";
+        command.Parameters.AddWithValue("$run", runId);
+        if (!includeInfo) command.Parameters.AddWithValue("$info", nameof(EventLevel.Info));
+        if (target is { } t) command.Parameters.AddWithValue("$target", t);
+        using var reader = command.ExecuteReader();
+        var events = new List<RunEvent>();
+        while (reader.Read())
+            events.Add(new RunEvent(reader.GetInt64(0), SelvaFenDatabase.ParseUtc(reader.GetString(1)),
+                Parse(reader.GetString(2), EventLevel.Info), reader.GetString(3), Text(reader, 4), Text(reader, 5),
+                reader.IsDBNull(6) ? null : reader.GetInt32(6)));
+        return events;
+    }
+
+    /// <summary>
+    /// A run's files in the order they were recorded, at most <paramref name="limit"/>: all of them,
+    /// or one destination's, or those whose path holds <paramref name="search"/> (any case).
+    /// </summary>
+    public List<RunFileEntry> GetFiles(long runId, string? search = null, int limit = 1000, int? target = null)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT action, rel_path, size, hash, verified, target FROM run_files"
+            + FileFilter(command, runId, target, search) + " ORDER BY id LIMIT $limit";
+        command.Parameters.AddWithValue("$limit", limit);
+        using var reader = command.ExecuteReader();
+        var files = new List<RunFileEntry>();
+        while (reader.Read())
+            files.Add(new RunFileEntry(Parse(reader.GetString(0), FileAction.Updated), reader.GetString(1),
+                reader.GetInt64(2), Text(reader, 3) ?? "", reader.GetInt64(4) != 0, reader.GetInt32(5)));
+        return files;
+    }
+
+    /// <summary>How many files <see cref="GetFiles"/> would give without its limit.</summary>
+    public long CountFiles(long runId, int? target = null, string? search = null)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM run_files" + FileFilter(command, runId, target, search);
+        return (long)command.ExecuteScalar()!;
+    }
+
+    /// <summary>When each task last finished a backup that succeeded (with or without warnings).</summary>
+    public Dictionary<Guid, DateTime> GetLastSuccesses()
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT task_id, finished_utc FROM last_successes";
+        using var reader = command.ExecuteReader();
+        var successes = new Dictionary<Guid, DateTime>();
+        while (reader.Read())
+            successes[Guid.Parse(reader.GetString(0))] = SelvaFenDatabase.ParseUtc(reader.GetString(1));
+        return successes;
+    }
+
+    /// <summary>When a task last backed up to one destination (a path, or a rotation disk's record key); null if never.</summary>
+    public DateTime? GetLastDestinationSuccess(Guid taskId, string destination)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT finished_utc FROM destination_successes WHERE task_id = $task AND destination = $destination";
+        command.Parameters.AddWithValue("$task", taskId.ToString());
+        command.Parameters.AddWithValue("$destination", destination);
+        return command.ExecuteScalar() is string finished ? SelvaFenDatabase.ParseUtc(finished) : null;
+    }
+
+    /// <summary>The last measured size of each task's sources.</summary>
+    public Dictionary<Guid, SourceSize> GetSourceSizes()
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT task_id, measured_utc, files, bytes FROM source_sizes";
+        using var reader = command.ExecuteReader();
+        var sizes = new Dictionary<Guid, SourceSize>();
+        while (reader.Read())
+            sizes[Guid.Parse(reader.GetString(0))] = new SourceSize(
+                SelvaFenDatabase.ParseUtc(reader.GetString(1)), reader.GetInt64(2), reader.GetInt64(3));
+        return sizes;
+    }
+
+    /// <summary>The WHERE clause of a run's files: one destination's, and those whose path holds the search text.</summary>
+    private static string FileFilter(SqliteCommand command, long runId, int? target, string? search)
+    {
+        command.Parameters.AddWithValue("$run", runId);
+        var filter = " WHERE run_id = $run";
+        if (target is { } t)
+        {
+            filter += " AND target = $target";
+            command.Parameters.AddWithValue("$target", t);
+        }
+        if (!string.IsNullOrWhiteSpace(search))
+        {
+            filter += " AND rel_path LIKE $search ESCAPE '^'";
+            var escaped = search.Trim().Replace("^", "^^").Replace("%", "^%").Replace("_", "^_");
+            command.Parameters.AddWithValue("$search", "%" + escaped + "%");
+        }
+        return filter;
+    }
+
+    private static List<RunSummary> ReadRuns(SqliteCommand command)
+    {
+        using var reader = command.ExecuteReader();
+        var runs = new List<RunSummary>();
+        while (reader.Read())
+            runs.Add(new RunSummary(
+                reader.GetInt64(0), Guid.Parse(reader.GetString(1)), reader.GetString(2), reader.GetString(3),
+                SelvaFenDatabase.ParseUtc(reader.GetString(4)),
+                reader.IsDBNull(5) ? null : SelvaFenDatabase.ParseUtc(reader.GetString(5)),
+                Parse(reader.GetString(6), RunStatus.Failed), Text(reader, 7),
+                reader.GetInt64(8), reader.GetInt64(9), reader.GetInt64(10), reader.GetInt64(11), reader.GetInt64(12),
+                reader.GetInt64(13), reader.GetInt64(14), reader.GetInt64(15), reader.GetInt64(16), reader.GetInt64(17),
+                SourceBytes: Number(reader, 18),
+                TargetCount: reader.GetInt32(19),
+                Simulated: reader.GetInt64(20) != 0,
+                Verification: reader.GetInt64(21) != 0,
+                RotationChecked: reader.GetInt64(22),
+                RotationBytes: reader.GetInt64(23),
+                CopySeconds: reader.IsDBNull(24) ? null : reader.GetDouble(24),
+                TargetsFilesCopied: Number(reader, 25),
+                TargetsBytesCopied: Number(reader, 26),
+                TargetsErrors: Number(reader, 27)));
+        return runs;
+    }
+
+    private static List<(long RunId, RunTarget Target)> ReadTargets(SqliteCommand command)
+    {
+        using var reader = command.ExecuteReader();
+        var targets = new List<(long, RunTarget)>();
+        while (reader.Read())
+            targets.Add((reader.GetInt64(0), new RunTarget(
+                reader.GetInt32(1), reader.GetString(2), Parse(reader.GetString(3), RunStatus.Failed), Text(reader, 4),
+                reader.GetInt64(5), reader.GetInt64(6), reader.GetInt64(7), reader.GetInt64(8), reader.GetInt64(9),
+                reader.GetInt64(10), reader.GetInt64(11), reader.GetInt64(12), reader.GetInt64(13), reader.GetInt64(14),
+                reader.GetInt64(15), reader.GetInt64(16), reader.IsDBNull(17) ? null : reader.GetDouble(17),
+                Text(reader, 18))));
+        return targets;
+    }
+
+    /// <summary>A stored name read back as its enum member, or the fallback for a name it does not know.</summary>
+    private static T Parse<T>(string value, T fallback) where T : struct, Enum =>
+        Enum.TryParse<T>(value, out var parsed) ? parsed : fallback;
+
+    private static string? Text(SqliteDataReader reader, int ordinal) => reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
+
+    private static long? Number(SqliteDataReader reader, int ordinal) => reader.IsDBNull(ordinal) ? null : reader.GetInt64(ordinal);
+}
