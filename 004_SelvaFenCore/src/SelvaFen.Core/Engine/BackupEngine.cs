@@ -1,0 +1,1119 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using SelvaFen.Core.Model;
+using SelvaFen.Core.Running;
+using SelvaFen.Core.Storage;
+
+namespace SelvaFen.Core.Engine;
+
+/// <summary>
+/// Runs one backup of a task: it opens each destination, reads the sources, compares them with
+/// what each destination holds, and copies what changed into D\SelvaFen-Current, moving the
+/// copies it replaces or deletes into D\SelvaFen-Versions\&lt;run&gt; when the task keeps versions.
+/// Everything it does goes into the history through a <see cref="RunRecorder"/>, and the run is
+/// always closed there with a final status, whatever happens.
+/// </summary>
+public sealed class BackupEngine
+{
+    internal const string CurrentFolder = "SelvaFen-Current";
+    internal const string VersionsFolder = "SelvaFen-Versions";
+
+    /// <summary>Where new copies are written before they are moved into place, beside Current
+    /// so the move stays on one volume and a half-written copy never shows in the backup.</summary>
+    internal const string TempFolder = "SelvaFen-Temp";
+
+    /// <summary>The copy of the program's configuration on each destination.</summary>
+    internal const string ConfigCopyName = "SelvaFen-Configuration.selvafen";
+
+    /// <summary>How long a destination that is not there yet is waited for.</summary>
+    private static readonly TimeSpan DestinationWait = TimeSpan.FromMinutes(1);
+
+    /// <summary>Write times this close count as the same (FAT keeps only every other second).</summary>
+    private static readonly TimeSpan TimeTolerance = TimeSpan.FromSeconds(2);
+
+    /// <summary>Below this share of the volume free after the copy, the destination is running low.</summary>
+    private const int LowSpacePercent = 5;
+
+    /// <summary>Paths from this length on are beyond what many Windows programs open.</summary>
+    private const int LongPath = 260;
+
+    private const int BufferSize = 1 << 20;
+
+    /// <summary>A cloud file whose bytes are fetched on first read (FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS,
+    /// RECALL_ON_OPEN), or one marked offline.</summary>
+    private const FileAttributes OnlineOnly = (FileAttributes)0x400000 | (FileAttributes)0x40000 | FileAttributes.Offline;
+
+    private readonly SelvaFenDatabase _database;
+
+    public BackupEngine(SelvaFenDatabase database) => _database = database;
+
+    /// <summary>The destinations of the other tasks; the scan does not enter them.</summary>
+    public List<string> OtherTaskDestinations { get; init; } = [];
+
+    /// <summary>Plan and check the sources and every destination, write nothing.</summary>
+    public bool Simulate { get; init; }
+
+    /// <summary>Check the existing backups instead of copying.</summary>
+    public bool VerifyBackup { get; init; }
+
+    /// <summary>Writes the configuration export to a temporary file and returns its path; the
+    /// engine copies it to the destinations and deletes it. Null when no copy is wanted.</summary>
+    public Func<string>? PrepareConfigCopy { get; init; }
+
+    /// <summary>The configuration export holds the history, so it is made once this run is
+    /// recorded in full.</summary>
+    public bool ConfigCopyWithHistory { get; init; }
+
+    public Task<RunResult> RunAsync(BackupTask task, IProgress<BackupProgress> progress, CancellationToken ct,
+        RunTrigger? trigger) =>
+        Task.Run(() => new Run(this, task, progress, ct, trigger).Execute(), CancellationToken.None);
+
+    /// <summary>The path on disk of a relative path of the backup, whose steps are separated by \.</summary>
+    internal static string OnDisk(string root, string relative) =>
+        Path.Join(root, Path.DirectorySeparatorChar == '\\' ? relative : relative.Replace('\\', Path.DirectorySeparatorChar));
+
+    /// <summary>A path on disk below <paramref name="root"/> as a relative path of the backup.</summary>
+    internal static string Relative(string root, string path)
+    {
+        var relative = Path.GetRelativePath(root, path);
+        return Path.DirectorySeparatorChar == '\\' ? relative : relative.Replace(Path.DirectorySeparatorChar, '\\');
+    }
+
+    /// <summary>A folder as a key: trimmed, without trailing separators, compared without case.</summary>
+    private static string FolderKey(string path) => path.Trim().TrimEnd('\\', '/');
+
+    /// <summary>One file of the sources that the backup takes.</summary>
+    private sealed record SourceFile(string Relative, string ReadPath, string SourcePath, long Size, DateTime WriteUtc);
+
+    /// <summary>A file the destination holds, by its catalog or by the disk.</summary>
+    private sealed record Held(long Size, DateTime WriteUtc, string? Hash);
+
+    /// <summary>What the scan found: the files to back up, the folders they sit in, and what the
+    /// backup must keep although nothing is copied for it.</summary>
+    private sealed class ScanResult
+    {
+        public List<SourceFile> Files { get; } = [];
+        public HashSet<string> Folders { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Files left out by the size limit (true) or as online-only (false): a copy
+        /// already in the backup stays there.</summary>
+        public Dictionary<string, (string SourcePath, bool Large)> Kept { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Folders of the backup that could not be read in the sources (or whose source
+        /// is missing, then true): nothing under them is deleted.</summary>
+        public Dictionary<string, bool> Untouchable { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+        public long Bytes { get; set; }
+
+        /// <summary>The untouchable folder holding a relative path, if any.</summary>
+        public bool? UntouchableAt(string relative)
+        {
+            foreach (var (folder, missing) in Untouchable)
+                if (relative.Equals(folder, StringComparison.OrdinalIgnoreCase)
+                    || relative.StartsWith(folder + "\\", StringComparison.OrdinalIgnoreCase))
+                    return missing;
+            return null;
+        }
+    }
+
+    /// <summary>One active destination of the run.</summary>
+    private sealed class Target(int index, BackupDestination destination)
+    {
+        public int Index { get; } = index;
+        public BackupDestination Destination { get; } = destination;
+        public string Path { get; } = destination.Path.Trim();
+        public string CurrentRoot => System.IO.Path.Combine(Path, CurrentFolder);
+        public string VersionsRoot => System.IO.Path.Combine(Path, VersionsFolder);
+        public RunCounters Counters { get; } = new();
+        public NetworkLogon? Logon { get; set; }
+        public RotationDisk? Disk { get; set; }
+        public string? VersionFolder { get; set; }
+        public (long Free, long Total)? Space { get; set; }
+
+        /// <summary>Failed or Skipped once decided; null while the destination is usable.</summary>
+        public RunStatus? Outcome { get; set; }
+
+        /// <summary>Whether its backup went through to the end (successfully or not).</summary>
+        public bool Finished { get; set; }
+
+        /// <summary>The most serious event written for this destination.</summary>
+        public EventLevel? Worst { get; set; }
+
+        /// <summary>The catalog position key: the folder, or the attached rotation disk's key.</summary>
+        public string Key => Disk is { } disk ? RotationDisks.RecordKey(Path, disk.Id) : Path;
+
+        public bool Usable => Outcome is null;
+
+        /// <summary>Disk work for this destination, under its network logon if it has one.</summary>
+        public T Io<T>(Func<T> work) => Logon is { } logon ? logon.Run(work) : work();
+
+        public void Io(Action work) => Io(() => { work(); return 0; });
+    }
+
+    /// <summary>What the comparison decided for one destination.</summary>
+    private sealed class Plan
+    {
+        public List<(SourceFile File, FileAction Action)> Copies { get; } = [];
+        public List<(string Relative, Held Held)> Deletions { get; } = [];
+
+        /// <summary>Unchanged files the catalog does not know yet: their copies are read to
+        /// catalog them.</summary>
+        public List<SourceFile> Adopt { get; } = [];
+
+        /// <summary>Catalog rows for copies that are gone from the destination and the sources.</summary>
+        public List<string> Forget { get; } = [];
+
+        public long CopyBytes => Copies.Sum(c => c.File.Size);
+    }
+
+    /// <summary>The work of one run.</summary>
+    private sealed class Run(BackupEngine engine, BackupTask task, IProgress<BackupProgress> progress,
+        CancellationToken ct, RunTrigger? trigger)
+    {
+        private readonly DateTime _startedUtc = DateTime.UtcNow;
+        private readonly List<Target> _targets = task.ActiveDestinations().Select((d, i) => new Target(i, d)).ToList();
+        private readonly BitLockerDrives _bitLocker = new();
+        private readonly Lock _gate = new();
+        private readonly Stopwatch _sinceReport = Stopwatch.StartNew();
+        private RunRecorder _recorder = null!;
+        private EventLevel? _worst;
+
+        private bool Simulate => engine.Simulate;
+
+        public RunResult Execute()
+        {
+            using var recorder = new RunRecorder(engine._database, task, _startedUtc,
+                simulated: engine.Simulate, verification: engine.VerifyBackup);
+            _recorder = recorder;
+            Log(EventLevel.Info, engine.Simulate ? "SimulatedRun"
+                : engine.VerifyBackup ? "VerificationRun"
+                : trigger is { CatchUp: true } ? "MissedRun"
+                : trigger is not null ? "ScheduledRun"
+                : "RunStarted");
+
+            RunStatus? ended = null;
+            ShadowCopies? shadows = null;
+            try
+            {
+                OpenDestinations();
+                if (!Simulate) AlignCatalogs();
+                if (task.UseShadowCopy && !Simulate)
+                    shadows = new ShadowCopies(Path.Combine(
+                        Path.GetDirectoryName(Path.GetFullPath(engine._database.Path))!, "shadow-copies.txt"));
+                var scan = ScanSources(shadows);
+                foreach (var target in _targets.Where(t => t.Usable))
+                    BackUp(target, scan);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                Log(EventLevel.Info, "Cancelled");
+                ended = RunStatus.Cancelled;
+            }
+            catch (Exception e)
+            {
+                Log(EventLevel.Error, "UnexpectedError", null, e.Message);
+                ended = RunStatus.Failed;
+            }
+            finally
+            {
+                shadows?.Dispose();
+                CloseDestinations();
+            }
+
+            // A destination the run did not get through ends as the run did.
+            var targets = _targets.Select(t => new TargetResult(t.Index, t.Destination.Path,
+                t.Outcome ?? (t.Finished || ended is null ? StatusOf(t.Worst, t.Counters) : ended.Value),
+                t.Counters, t.VersionFolder, t.Space, t.Disk)).ToList();
+            var status = ended ?? Overall(targets);
+
+            Log(EventLevel.Info, "RunFinished");
+            var main = _targets[0];
+            var finishedUtc = DateTime.UtcNow;
+            recorder.Finish(status, main.Counters, finishedUtc, main.VersionFolder, targets);
+
+            if (engine.PrepareConfigCopy is { } prepare && ended is null)
+                SaveConfiguration(prepare);
+
+            Report(BackupPhase.Completed, 0, 0, 0, 0, "", main, force: true);
+            return new RunResult(recorder.RunId, status, _startedUtc, finishedUtc, main.Counters, main.VersionFolder, targets);
+        }
+
+        // ── events and progress ──
+
+        private void Log(EventLevel level, string code, string? path = null, string? detail = null, Target? target = null)
+        {
+            _recorder.Event(level, code, path, detail, target?.Index);
+            lock (_gate)
+            {
+                if (target is null) _worst = Max(_worst, level);
+                else target.Worst = Max(target.Worst, level);
+            }
+        }
+
+        private static EventLevel Max(EventLevel? a, EventLevel b) => a is { } known && known > b ? known : b;
+
+        private static RunStatus StatusOf(EventLevel? worst, RunCounters counters) =>
+            worst >= EventLevel.Warning || counters.FilesFailed > 0 ? RunStatus.Warning : RunStatus.Success;
+
+        /// <summary>Failed when no destination was backed up; Warning when something went wrong
+        /// on the way; Success otherwise.</summary>
+        private RunStatus Overall(List<TargetResult> targets)
+        {
+            var tried = targets.Where(t => t.Status != RunStatus.Skipped).ToList();
+            if (tried.All(t => t.Status == RunStatus.Failed)) return RunStatus.Failed;
+            return tried.Any(t => t.Status != RunStatus.Success) || _worst >= EventLevel.Warning
+                ? RunStatus.Warning : RunStatus.Success;
+        }
+
+        /// <summary>Reports progress; while files stream by, at most a few times a second.</summary>
+        private void Report(BackupPhase phase, long filesDone, long filesTotal, long bytesDone, long bytesTotal,
+            string current, Target? target, string? destination = null, bool force = true)
+        {
+            lock (_gate)
+            {
+                if (!force && _sinceReport.ElapsedMilliseconds < 200) return;
+                _sinceReport.Restart();
+            }
+            progress.Report(new BackupProgress(phase, filesDone, filesTotal, bytesDone, bytesTotal, current,
+                target?.Index ?? 0, _targets.Count, destination));
+        }
+
+        // ── destinations ──
+
+        /// <summary>Makes every destination usable or decides it is not: network logon,
+        /// BitLocker, waiting for it, and which rotation disk is attached.</summary>
+        private void OpenDestinations()
+        {
+            foreach (var target in _targets)
+            {
+                ct.ThrowIfCancellationRequested();
+                if (target.Path.Length == 0)
+                {
+                    Fail(target, "DestinationUnavailable");
+                    continue;
+                }
+
+                try
+                {
+                    target.Logon = NetworkLogon.For(task, target.Destination);
+                }
+                catch (System.ComponentModel.Win32Exception e)
+                {
+                    var code = ErrorClassifier.Classify(e);
+                    Fail(target, code is "NetworkCredentialsRejected" or "NetworkPathNotFound" ? code : "NetworkError", e.Message);
+                    continue;
+                }
+
+                var unlock = task.BitLockerFor(target.Destination.Path);
+                if (unlock.Enabled && _bitLocker.Open(target.Path, unlock) is { } opening)
+                {
+                    var level = !opening.Usable ? EventLevel.Error
+                        : opening.Code == "BitLockerUnsupported" ? EventLevel.Warning : EventLevel.Info;
+                    Log(level, opening.Code, target.Path, opening.Detail, target);
+                    if (!opening.Usable)
+                    {
+                        target.Outcome = RunStatus.Failed;
+                        continue;
+                    }
+                }
+
+                if (!IsReady(target))
+                {
+                    if (target.Index > 0 && target.Destination.Optional)
+                    {
+                        SkipOptional(target);
+                        continue;
+                    }
+                    if (!WaitFor(target)) continue;
+                }
+
+                if (target.Destination.Rotation) IdentifyDisk(target);
+            }
+        }
+
+        private void Fail(Target target, string code, string? detail = null)
+        {
+            Log(EventLevel.Error, code, target.Path, detail, target);
+            target.Outcome = RunStatus.Failed;
+        }
+
+        /// <summary>The destination folder is there, or can be made in a folder that is.</summary>
+        private static bool IsReady(Target target) => target.Io(() =>
+        {
+            try
+            {
+                return Directory.Exists(target.Path)
+                    || Path.GetDirectoryName(Path.GetFullPath(target.Path)) is { } parent && Directory.Exists(parent);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException
+                                          or NotSupportedException)
+            {
+                return false;
+            }
+        });
+
+        private void SkipOptional(Target target)
+        {
+            Log(EventLevel.Info, "OptionalDestinationSkipped", target.Path, null, target);
+            target.Outcome = RunStatus.Skipped;
+            var last = new HistoryReader(engine._database).GetLastDestinationSuccess(task.Id, target.Destination.Path);
+            var elapsed = OptionalDestinations.Elapsed(target.Destination, last, DateTime.UtcNow);
+            if (OptionalDestinations.IsLate(target.Destination, elapsed))
+                Log(EventLevel.Warning, "OptionalDestinationStale", target.Path,
+                    ((int)elapsed!.Value.TotalDays).ToString(), target);
+        }
+
+        /// <summary>Waits a while for a destination that is not there (a disk spinning up, a
+        /// share waking); false when it never came.</summary>
+        private bool WaitFor(Target target)
+        {
+            Log(EventLevel.Warning, "DestinationNotReady", target.Path, null, target);
+            Report(BackupPhase.WaitingDestination, 0, 0, 0, 0, target.Path, target);
+            var waited = Stopwatch.StartNew();
+            while (waited.Elapsed < DestinationWait)
+            {
+                ct.WaitHandle.WaitOne(TimeSpan.FromSeconds(2));
+                ct.ThrowIfCancellationRequested();
+                if (IsReady(target))
+                {
+                    Log(EventLevel.Info, "DestinationReady", target.Path, null, target);
+                    return true;
+                }
+            }
+            Fail(target, "DestinationUnavailable");
+            return false;
+        }
+
+        /// <summary>Which disk of the rotation is attached; a disk that is not one of the task's
+        /// own is not written to.</summary>
+        private void IdentifyDisk(Target target)
+        {
+            DiskFile? file;
+            bool damaged;
+            try
+            {
+                (file, damaged) = target.Io(() => RotationDisks.Read(target.Path));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException
+                                          or NotSupportedException)
+            {
+                Fail(target, "RotationDiskDamaged", e.Message);
+                return;
+            }
+
+            if (damaged) { Fail(target, "RotationDiskDamaged"); return; }
+            if (file is null) { Fail(target, "RotationDiskNotRegistered"); return; }
+            if (file.TaskId != task.Id) { Fail(target, "RotationDiskOtherTask", file.Name); return; }
+            if (target.Destination.DiskWithId(file.DiskId) is not { } disk) { Fail(target, "RotationDiskUnknown", file.Name); return; }
+
+            target.Disk = disk;
+            Log(EventLevel.Info, "RotationDiskFound", target.Path, disk.Name, target);
+            var serial = target.Io(() => RotationDisks.VolumeSerialOf(target.Path));
+            if (serial.Length > 0 && disk.VolumeSerial.Length > 0
+                && !serial.Equals(disk.VolumeSerial, StringComparison.OrdinalIgnoreCase))
+                Log(EventLevel.Warning, "RotationDiskSerialChanged", target.Path, disk.Name, target);
+
+            var history = new HistoryReader(engine._database);
+            var days = TimeSpan.FromDays(BackupDestination.ClampRotationDays(target.Destination.RotationDays));
+            foreach (var other in target.Destination.Disks.Where(d => d.Id != disk.Id))
+            {
+                var last = history.GetLastDestinationSuccess(task.Id, RotationDisks.RecordKey(target.Destination.Path, other.Id));
+                if (RotationDiskStates.Away(target.Destination, other, last, DateTime.UtcNow) >= days)
+                    Log(EventLevel.Warning, "RotationDiskStale", target.Path, other.Name, target);
+            }
+        }
+
+        /// <summary>Gives each destination position its own catalog: the folder's, or the
+        /// attached rotation disk's.</summary>
+        private void AlignCatalogs()
+        {
+            engine._database.AlignCatalog(task.Id, _targets.Select(t => t.Key).ToList());
+            engine._database.TidyRotationCatalogs(task.Id, _targets.Where(t => t.Destination.Rotation)
+                .Select(t => (t.Destination.Path, (IReadOnlyCollection<Guid>)t.Destination.Disks.Select(d => d.Id).ToList(), true))
+                .ToList());
+        }
+
+        /// <summary>Locks the BitLocker drives the run opened and lets go of the network logons.</summary>
+        private void CloseDestinations()
+        {
+            foreach (var (drive, error) in _bitLocker.LockAll())
+            {
+                if (error is null) Log(EventLevel.Info, "BitLockerRelocked", drive);
+                else Log(EventLevel.Warning, "BitLockerRelockFailed", drive, error);
+            }
+            foreach (var target in _targets) target.Logon?.Dispose();
+        }
+
+        // ── scan ──
+
+        /// <summary>Reads every source, each into its mirror folder, and decides what the backup takes.</summary>
+        private ScanResult ScanSources(ShadowCopies? shadows)
+        {
+            var scan = new ScanResult();
+            var rules = new ExclusionRules(task.ExcludeMasks);
+            var maxBytes = task.MaxFileBytes();
+            var backups = engine.OtherTaskDestinations.Concat(_targets.Select(t => t.Path))
+                .Where(p => !string.IsNullOrWhiteSpace(p)).Select(FolderKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            Report(BackupPhase.Scanning, 0, 0, 0, 0, "", null);
+
+            foreach (var (source, folder) in task.Sources.Zip(MirrorFolders.NamesFor(task)))
+            {
+                var root = Path.GetFullPath(source.Trim());
+                var readRoot = root;
+                if (shadows is not null)
+                {
+                    try
+                    {
+                        (readRoot, var created) = shadows.Map(root);
+                        if (created) Log(EventLevel.Info, "ShadowCopyCreated", Path.GetPathRoot(root));
+                        Log(EventLevel.Info, "ShadowCopyUsed", root);
+                    }
+                    catch (Exception e) when (e is not OperationCanceledException)
+                    {
+                        Log(EventLevel.Warning, "ShadowCopyFailed", root, e.Message);
+                        readRoot = root;
+                    }
+                }
+
+                if (!Directory.Exists(readRoot))
+                {
+                    Log(EventLevel.Error, "SourceMissing", source);
+                    scan.Untouchable[folder] = true;
+                    continue;
+                }
+
+                scan.Folders.Add(folder);
+                var pending = new Stack<(string Read, string Original, string Relative)>();
+                pending.Push((readRoot, root, folder));
+                while (pending.Count > 0)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var (readDir, originalDir, relativeDir) = pending.Pop();
+                    List<FileSystemInfo> entries;
+                    try
+                    {
+                        entries = new DirectoryInfo(readDir).EnumerateFileSystemInfos("*", ListOptions).ToList();
+                    }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                    {
+                        var code = ErrorClassifier.Classify(e);
+                        Log(EventLevel.Warning, code is "AccessDenied" or "PathTooLong" ? code : "ReadError", originalDir, e.Message);
+                        scan.Untouchable[relativeDir] = false;
+                        continue;
+                    }
+
+                    foreach (var entry in entries)
+                    {
+                        var original = Path.Join(originalDir, entry.Name);
+                        var relative = relativeDir + "\\" + entry.Name;
+                        var onlineOnly = (entry.Attributes & OnlineOnly) != 0;
+                        var link = !onlineOnly && (entry.Attributes & FileAttributes.ReparsePoint) != 0 && entry.LinkTarget is not null;
+                        if (entry is DirectoryInfo)
+                        {
+                            if (backups.Contains(FolderKey(original)))
+                                Log(EventLevel.Note, "OtherBackupSkipped", original);
+                            else if (link)
+                                Log(EventLevel.Note, "LinkSkipped", original);
+                            else if (!rules.ExcludesFolder(root, original))
+                            {
+                                scan.Folders.Add(relative);
+                                pending.Push((entry.FullName, original, relative));
+                            }
+                            continue;
+                        }
+
+                        var file = (FileInfo)entry;
+                        if (rules.ExcludesFile(root, original)) continue;
+                        if (link)
+                        {
+                            Log(EventLevel.Note, "LinkSkipped", original);
+                            SkippedEverywhere();
+                        }
+                        else if (onlineOnly && task.CloudFiles == CloudFilePolicy.Skip)
+                        {
+                            Log(EventLevel.Note, "CloudFileSkipped", original);
+                            scan.Kept[relative] = (original, false);
+                            SkippedEverywhere();
+                        }
+                        else if (file.Length > maxBytes)
+                        {
+                            Log(EventLevel.Note, "LargeFileSkipped", original);
+                            scan.Kept[relative] = (original, true);
+                            SkippedEverywhere();
+                        }
+                        else
+                        {
+                            scan.Files.Add(new SourceFile(relative, file.FullName, original, file.Length, file.LastWriteTimeUtc));
+                            scan.Bytes += file.Length;
+                            foreach (var target in _targets) target.Counters.AddScanned();
+                            Report(BackupPhase.Scanning, scan.Files.Count, 0, scan.Bytes, 0, original, null, force: false);
+                        }
+                    }
+                }
+            }
+
+            foreach (var target in _targets) target.Counters.SourceBytes = scan.Bytes;
+            _recorder.SourceMeasured(scan.Files.Count, scan.Bytes);
+            Report(BackupPhase.Scanned, 0, scan.Files.Count, 0, scan.Bytes, "", null);
+            return scan;
+        }
+
+        private void SkippedEverywhere()
+        {
+            foreach (var target in _targets) target.Counters.AddSkipped();
+        }
+
+        private static readonly EnumerationOptions ListOptions = new()
+        {
+            RecurseSubdirectories = false,
+            IgnoreInaccessible = false,
+            AttributesToSkip = FileAttributes.None,
+            ReturnSpecialDirectories = false,
+        };
+
+        // ── one destination ──
+
+        private void BackUp(Target target, ScanResult scan)
+        {
+            Report(BackupPhase.Comparing, 0, 0, 0, 0, "", target, target.Path);
+            Report(BackupPhase.Awaiting, 0, 0, 0, 0, "", target, target.Path);
+            Plan plan;
+            try
+            {
+                plan = target.Io(() => Compare(target, scan));
+                target.Io(() => CheckSpace(target, plan));
+                if (!target.Usable) return;
+                if (!Simulate) target.Io(() => Directory.CreateDirectory(target.CurrentRoot));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Fail(target, ErrorClassifier.Classify(e), e.Message);
+                return;
+            }
+
+            var clock = Stopwatch.StartNew();
+            if (Simulate) Count(target, plan);
+            else Copy(target, scan, plan);
+            target.Counters.CopySeconds = clock.Elapsed.TotalSeconds;
+            target.Finished = true;
+
+            if (!Simulate)
+            {
+                try
+                {
+                    target.Space = target.Io(() => SpaceOf(target.Path));
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    target.Space = null;
+                }
+                if (target.Space is { } space && space.Total > 0 && space.Free * 100 < space.Total * LowSpacePercent)
+                    Log(EventLevel.Warning, "LowDiskSpace", target.Path, null, target);
+            }
+        }
+
+        /// <summary>What to copy and delete: an incremental run trusts the catalog; a full run,
+        /// or a destination with no catalog yet, looks at the copies themselves.</summary>
+        private Plan Compare(Target target, ScanResult scan)
+        {
+            var plan = new Plan();
+            var catalog = engine._database.GetCatalog(task.Id, target.Index);
+            var byDisk = task.Type == BackupType.Full || catalog.Count == 0;
+            var held = byDisk
+                ? OnDestination(target)
+                : catalog.ToDictionary(c => c.Key, c => new Held(c.Value.Size, c.Value.LastWriteUtc, c.Value.Hash),
+                    StringComparer.OrdinalIgnoreCase);
+
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var file in scan.Files)
+            {
+                seen.Add(file.Relative);
+                if (held.TryGetValue(file.Relative, out var copy) && Same(copy, file.Size, file.WriteUtc))
+                {
+                    target.Counters.AddUnchanged();
+                    if (byDisk && (!catalog.TryGetValue(file.Relative, out var known) || known.Hash is null
+                                   || !Same(new Held(known.Size, known.LastWriteUtc, null), file.Size, file.WriteUtc)))
+                        plan.Adopt.Add(file);
+                    continue;
+                }
+                plan.Copies.Add((file, copy is null ? FileAction.New : FileAction.Updated));
+            }
+
+            var deletions = new List<(string, Held)>();
+            var blockedBySource = false;
+            foreach (var (relative, copy) in held)
+            {
+                if (seen.Contains(relative)) continue;
+                if (scan.Kept.TryGetValue(relative, out var kept))
+                {
+                    if (kept.Large) Log(EventLevel.Note, "LargeFileLeftBackup", kept.SourcePath, null, target);
+                    continue;
+                }
+                if (scan.UntouchableAt(relative) is { } missingSource)
+                {
+                    blockedBySource |= missingSource;
+                    continue;
+                }
+                deletions.Add((relative, copy));
+            }
+            if (byDisk)
+                plan.Forget.AddRange(catalog.Keys.Where(k => !held.ContainsKey(k) && !seen.Contains(k)));
+
+            if (blockedBySource && task.AppliesDeletions())
+                Log(EventLevel.Warning, "DeletionsSkipped", target.Path, null, target);
+            if (!task.AppliesDeletions() || deletions.Count == 0) return plan;
+
+            // A run that would empty much of the backup at once is more likely a source gone
+            // wrong than a wish: it waits for the user's word.
+            if (task.MassDeletionGuard && !task.AllowMassDeletionOnce
+                && deletions.Count * 100L >= Math.Clamp(task.MassDeletionPercent, 1, 100) * (long)held.Count)
+            {
+                Log(EventLevel.Warning, "MassDeletionBlocked", target.Path, $"{deletions.Count}/{held.Count}", target);
+                return plan;
+            }
+            plan.Deletions.AddRange(deletions);
+            return plan;
+        }
+
+        private static bool Same(Held copy, long size, DateTime writeUtc) =>
+            copy.Size == size && (copy.WriteUtc - writeUtc).Duration() <= TimeTolerance;
+
+        /// <summary>The copies in the destination's Current folder.</summary>
+        private static Dictionary<string, Held> OnDestination(Target target)
+        {
+            var found = new Dictionary<string, Held>(StringComparer.OrdinalIgnoreCase);
+            var root = new DirectoryInfo(target.CurrentRoot);
+            if (!root.Exists) return found;
+            foreach (var file in root.EnumerateFiles("*", new EnumerationOptions
+                     { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None }))
+                found[Relative(target.CurrentRoot, file.FullName)] = new Held(file.Length, file.LastWriteTimeUtc, null);
+            return found;
+        }
+
+        /// <summary>Stops a destination that cannot take the copy; the free space after it is
+        /// what the next run starts from.</summary>
+        private void CheckSpace(Target target, Plan plan)
+        {
+            (long Free, long Total)? space;
+            try
+            {
+                space = SpaceOf(target.Path);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                return;
+            }
+            if (space is not { } known) return;
+            target.Space = known;
+
+            // Without versions a replaced or deleted copy gives its room back.
+            var freed = task.KeepVersions ? 0
+                : plan.Deletions.Sum(d => d.Held.Size)
+                  + plan.Copies.Where(c => c.Action == FileAction.Updated).Sum(c => c.File.Size);
+            if (plan.CopyBytes - freed > known.Free)
+            {
+                Log(EventLevel.Error, "InsufficientSpace", target.Path,
+                    $"{plan.CopyBytes - freed}/{known.Free}", target);
+                if (!Simulate) target.Outcome = RunStatus.Failed;
+            }
+        }
+
+        /// <summary>Free and total bytes of the volume holding the path; null when it cannot be told.</summary>
+        private static (long Free, long Total)? SpaceOf(string path)
+        {
+            var full = Path.GetFullPath(path);
+            if (full.StartsWith(@"\\")) return null;
+            var existing = full;
+            while (!Directory.Exists(existing))
+                existing = Path.GetDirectoryName(existing) ?? "";
+            if (existing.Length == 0) return null;
+            var drive = new DriveInfo(existing);
+            return drive.IsReady ? (drive.AvailableFreeSpace, drive.TotalSize) : null;
+        }
+
+        /// <summary>A simulation counts what the run would do and records it, touching nothing.</summary>
+        private void Count(Target target, Plan plan)
+        {
+            foreach (var (file, action) in plan.Copies)
+            {
+                _recorder.File(action, file.Relative, file.Size, null, false, target.Index);
+                target.Counters.AddCopied(file.Size);
+            }
+            foreach (var (relative, held) in plan.Deletions)
+            {
+                _recorder.File(FileAction.Deleted, relative, held.Size, held.Hash, false, target.Index);
+                target.Counters.AddDeleted();
+            }
+        }
+
+        // ── copy ──
+
+        private void Copy(Target target, ScanResult scan, Plan plan)
+        {
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            string? fatal = null;
+            var longPaths = false;
+            var failures = new List<(SourceFile File, FileAction Action, string Code, string Detail)>();
+            long filesDone = 0, bytesDone = 0;
+            var filesTotal = plan.Copies.Count;
+            var bytesTotal = plan.CopyBytes;
+
+            target.Io(() =>
+            {
+                foreach (var folder in scan.Folders)
+                    Directory.CreateDirectory(OnDisk(target.CurrentRoot, folder));
+            });
+
+            void Stop(string code, string path, string detail)
+            {
+                lock (_gate)
+                {
+                    if (fatal is not null) return;
+                    fatal = code;
+                }
+                Log(EventLevel.Error, code, path, detail, target);
+                stop.Cancel();
+            }
+
+            Report(BackupPhase.Copying, 0, filesTotal, 0, bytesTotal, "", target, target.Path);
+            try
+            {
+                Parallel.ForEach(plan.Copies, new ParallelOptions
+                {
+                    MaxDegreeOfParallelism = Math.Clamp(task.ParallelFiles, 1, 16),
+                    CancellationToken = stop.Token,
+                }, item =>
+                {
+                    var (file, action) = item;
+                    try
+                    {
+                        var outcome = target.Io(() => CopyFile(target, file, action, stop.Token));
+                        if (outcome == CopyOutcome.Changed)
+                        {
+                            target.Counters.AddFailed();
+                            lock (failures) failures.Add((file, action, "ChangedDuringCopy", ""));
+                        }
+                        else if (outcome == CopyOutcome.Vanished)
+                            Log(EventLevel.Note, "SourceFileVanished", file.SourcePath, null, target);
+                        if (OnDisk(target.CurrentRoot, file.Relative).Length >= LongPath) longPaths = true;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        return; // stopped: the loop ends with the cancellation
+                    }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                    {
+                        var code = ErrorClassifier.Classify(e);
+                        if (ErrorClassifier.IsFatal(code)) Stop(code, target.Path, e.Message);
+                        else
+                        {
+                            target.Counters.AddFailed();
+                            lock (failures) failures.Add((file, action, code, e.Message));
+                        }
+                    }
+                    var files = Interlocked.Increment(ref filesDone);
+                    var bytes = Interlocked.Add(ref bytesDone, file.Size);
+                    Report(BackupPhase.Copying, files, filesTotal, bytes, bytesTotal, file.SourcePath, target, target.Path, force: false);
+                });
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                // A fatal error stopped this destination.
+            }
+            ct.ThrowIfCancellationRequested();
+
+            if (fatal is null && failures.Count > 0) Retry(target, failures, Stop);
+
+            if (fatal is null)
+            {
+                foreach (var file in plan.Adopt)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    try
+                    {
+                        target.Io(() => Adopt(target, file));
+                    }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                    {
+                        Log(EventLevel.Warning, ErrorClassifier.Classify(e), OnDisk(target.CurrentRoot, file.Relative), e.Message, target);
+                    }
+                }
+                foreach (var relative in plan.Forget) _recorder.CatalogRemove(relative, target.Index);
+                Delete(target, plan, Stop);
+            }
+            if (fatal is null && plan.Deletions.Count > 0) target.Io(() => RemoveEmptyFolders(target, scan));
+            target.Io(() => RemoveTempFolder(target));
+
+            if (longPaths) Log(EventLevel.Warning, "LongPathsInBackup", target.Path, null, target);
+            if (fatal is not null) target.Outcome = RunStatus.Failed;
+        }
+
+        /// <summary>One more try for the copies that failed, once the rest is done: a file in use
+        /// may be free by now.</summary>
+        private void Retry(Target target, List<(SourceFile File, FileAction Action, string Code, string Detail)> failures,
+            Action<string, string, string> stop)
+        {
+            Report(BackupPhase.Retrying, 0, failures.Count, 0, failures.Sum(f => f.File.Size), "", target, target.Path);
+            ct.WaitHandle.WaitOne(TimeSpan.FromSeconds(1));
+            foreach (var (file, action, firstCode, firstDetail) in failures)
+            {
+                ct.ThrowIfCancellationRequested();
+                string code = firstCode, detail = firstDetail;
+                try
+                {
+                    switch (target.Io(() => CopyFile(target, file, action, ct)))
+                    {
+                        case CopyOutcome.Copied:
+                            target.Counters.RemoveFailed();
+                            continue;
+                        case CopyOutcome.Vanished:
+                            target.Counters.RemoveFailed();
+                            Log(EventLevel.Note, "SourceFileVanished", file.SourcePath, null, target);
+                            continue;
+                        default:
+                            code = "ChangedDuringCopy";
+                            detail = "";
+                            break;
+                    }
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    code = ErrorClassifier.Classify(e);
+                    detail = e.Message;
+                    if (ErrorClassifier.IsFatal(code))
+                    {
+                        stop(code, target.Path, detail);
+                        return;
+                    }
+                }
+                Log(code == "ChangedDuringCopy" ? EventLevel.Warning : EventLevel.Error, code, file.SourcePath,
+                    detail.Length > 0 ? detail : null, target);
+            }
+        }
+
+        private enum CopyOutcome { Copied, Changed, Vanished }
+
+        /// <summary>
+        /// Copies one file: into a temporary file, hashed on the way, then moved into Current; the
+        /// copy it replaces goes to this run's version folder when the task keeps versions. The new
+        /// copy takes the source's write time and keeps its own creation time (when it was copied).
+        /// </summary>
+        private CopyOutcome CopyFile(Target target, SourceFile file, FileAction action, CancellationToken token)
+        {
+            var source = new FileInfo(file.ReadPath);
+            if (!source.Exists) return CopyOutcome.Vanished;
+            var size = source.Length;
+            var writeUtc = source.LastWriteTimeUtc;
+
+            var tempFolder = Path.Combine(target.Path, TempFolder);
+            Directory.CreateDirectory(tempFolder);
+            var temp = Path.Combine(tempFolder, Guid.NewGuid().ToString("N") + ".tmp");
+            var placed = false;
+            try
+            {
+                string hash;
+                try
+                {
+                    using var input = new FileStream(file.ReadPath, FileMode.Open, FileAccess.Read,
+                        FileShare.ReadWrite | FileShare.Delete, BufferSize, FileOptions.SequentialScan);
+                    using var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, BufferSize);
+                    hash = CopyHashed(input, output, token);
+                }
+                catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException && !File.Exists(file.ReadPath))
+                {
+                    return CopyOutcome.Vanished;
+                }
+
+                source.Refresh();
+                if (!source.Exists) return CopyOutcome.Vanished;
+                if (source.Length != size || source.LastWriteTimeUtc != writeUtc) return CopyOutcome.Changed;
+                File.SetLastWriteTimeUtc(temp, writeUtc);
+
+                var destination = OnDisk(target.CurrentRoot, file.Relative);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                if (File.Exists(destination))
+                {
+                    ClearReadOnly(destination);
+                    if (task.KeepVersions) MoveToVersions(target, file.Relative, destination);
+                }
+                File.Move(temp, destination, overwrite: true);
+                placed = true;
+
+                _recorder.File(action, file.Relative, size, hash, false, target.Index);
+                _recorder.CatalogSet(file.Relative, size, writeUtc, hash, target.Index);
+                target.Counters.AddCopied(size);
+                return CopyOutcome.Copied;
+            }
+            finally
+            {
+                if (!placed) TryDelete(temp);
+            }
+        }
+
+        private static string CopyHashed(Stream input, Stream output, CancellationToken token)
+        {
+            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            var buffer = new byte[BufferSize];
+            int read;
+            while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                token.ThrowIfCancellationRequested();
+                hash.AppendData(buffer, 0, read);
+                output.Write(buffer, 0, read);
+            }
+            return Convert.ToHexStringLower(hash.GetHashAndReset());
+        }
+
+        /// <summary>Catalogs a copy that is already right in the destination, with the hash of its content.</summary>
+        private void Adopt(Target target, SourceFile file)
+        {
+            var path = OnDisk(target.CurrentRoot, file.Relative);
+            using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize,
+                FileOptions.SequentialScan);
+            var hash = Convert.ToHexStringLower(SHA256.HashData(input));
+            _recorder.CatalogSet(file.Relative, file.Size, File.GetLastWriteTimeUtc(path), hash, target.Index);
+        }
+
+        /// <summary>Moves a copy out of Current into this run's version folder, times and all.</summary>
+        private void MoveToVersions(Target target, string relative, string current)
+        {
+            lock (target)
+            {
+                target.VersionFolder ??= VersionStore.NewFolderName(target.VersionsRoot, _startedUtc.ToLocalTime());
+                Directory.CreateDirectory(Path.Combine(target.VersionsRoot, target.VersionFolder));
+            }
+            var aside = OnDisk(Path.Combine(target.VersionsRoot, target.VersionFolder), relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(aside)!);
+            File.Move(current, aside, overwrite: true);
+        }
+
+        /// <summary>Takes out of the backup what left the sources: into the version folder with
+        /// versions, for good without.</summary>
+        private void Delete(Target target, Plan plan, Action<string, string, string> stop)
+        {
+            foreach (var (relative, held) in plan.Deletions)
+            {
+                ct.ThrowIfCancellationRequested();
+                var path = OnDisk(target.CurrentRoot, relative);
+                try
+                {
+                    target.Io(() =>
+                    {
+                        if (!File.Exists(path)) return;
+                        ClearReadOnly(path);
+                        if (task.KeepVersions) MoveToVersions(target, relative, path);
+                        else File.Delete(path);
+                    });
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    var code = ErrorClassifier.Classify(e);
+                    if (ErrorClassifier.IsFatal(code))
+                    {
+                        stop(code, target.Path, e.Message);
+                        return;
+                    }
+                    Log(EventLevel.Error, code, path, e.Message, target);
+                    target.Counters.AddFailed();
+                    continue;
+                }
+                _recorder.File(FileAction.Deleted, relative, held.Size, held.Hash, false, target.Index);
+                _recorder.CatalogRemove(relative, target.Index);
+                target.Counters.AddDeleted();
+            }
+        }
+
+        /// <summary>Removes the folders of Current that are empty and no longer in the sources.</summary>
+        private static void RemoveEmptyFolders(Target target, ScanResult scan)
+        {
+            if (!Directory.Exists(target.CurrentRoot)) return;
+            var folders = Directory.EnumerateDirectories(target.CurrentRoot, "*", new EnumerationOptions
+                    { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None })
+                .OrderByDescending(f => f.Length);
+            foreach (var folder in folders)
+            {
+                var relative = Relative(target.CurrentRoot, folder);
+                if (scan.Folders.Contains(relative) || scan.UntouchableAt(relative) is not null) continue;
+                try
+                {
+                    if (!Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    // An empty folder left behind is harmless; the next run tries again.
+                }
+            }
+        }
+
+        private static void RemoveTempFolder(Target target)
+        {
+            var folder = Path.Combine(target.Path, TempFolder);
+            try
+            {
+                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // Left for the next run.
+            }
+        }
+
+        private static void ClearReadOnly(string path)
+        {
+            var attributes = File.GetAttributes(path);
+            if ((attributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(path, attributes & ~FileAttributes.ReadOnly);
+        }
+
+        private static void TryDelete(string path)
+        {
+            try { File.Delete(path); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+
+        // ── configuration copy ──
+
+        /// <summary>Puts the configuration export beside SelvaFen-Current on every destination the
+        /// run reached, then deletes the export.</summary>
+        private void SaveConfiguration(Func<string> prepare)
+        {
+            if (engine.ConfigCopyWithHistory) _recorder.FlushNow();
+            string export;
+            try
+            {
+                export = prepare();
+            }
+            catch (Exception e)
+            {
+                Log(EventLevel.Warning, "ConfigCopyFailed", null, e.Message);
+                return;
+            }
+
+            try
+            {
+                foreach (var target in _targets.Where(t => t.Usable))
+                {
+                    Report(BackupPhase.SavingConfig, 0, 0, 0, 0, "", target, target.Path);
+                    var copy = Path.Combine(target.Path, ConfigCopyName);
+                    try
+                    {
+                        target.Io(() =>
+                        {
+                            File.Copy(export, copy + ".tmp", overwrite: true);
+                            File.Move(copy + ".tmp", copy, overwrite: true);
+                        });
+                        Log(EventLevel.Info, "ConfigCopySaved", copy, null, target);
+                    }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                    {
+                        target.Io(() => TryDelete(copy + ".tmp"));
+                        Log(EventLevel.Warning, "ConfigCopyFailed", copy, e.Message, target);
+                    }
+                }
+            }
+            finally
+            {
+                TryDelete(export);
+            }
+        }
+    }
+}
