@@ -201,8 +201,10 @@ public sealed class BackupEngine
                     shadows = new ShadowCopies(Path.Combine(
                         Path.GetDirectoryName(Path.GetFullPath(engine._database.Path))!, "shadow-copies.txt"));
                 var scan = ScanSources(shadows);
-                foreach (var target in _targets.Where(t => t.Usable))
-                    BackUp(target, scan);
+                // A verification run checks the copies instead (issue 6); it never copies or deletes.
+                if (!engine.VerifyBackup)
+                    foreach (var target in _targets.Where(t => t.Usable))
+                        BackUp(target, scan);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
