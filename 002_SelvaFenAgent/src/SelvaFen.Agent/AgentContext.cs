@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using SelvaFen.Core.Model;
+using SelvaFen.Core.Reporting;
 using SelvaFen.Core.Resources;
 using SelvaFen.Core.Service;
 using SelvaFen.Core.Storage;
@@ -156,9 +157,9 @@ internal sealed class AgentContext : ApplicationContext
                 },
         };
         if (status.LastRunTask is { } last && status.LastRunStatus is { } result)
-            lines.Add(string.Format(Texts.Agent_Last, last, StatusText(result)));
+            lines.Add(string.Format(Texts.Agent_Last, last, TextFormat.Status(result)));
         if (status.NextTask is { } next && status.NextRunUtc is { } nextUtc)
-            lines.Add(string.Format(Texts.Agent_Next, next, nextUtc.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)));
+            lines.Add(string.Format(Texts.Agent_Next, next, TextFormat.LocalTime(nextUtc)));
         lines.AddRange(OverdueLines(status.Overdue));
 
         // Whole lines while they fit; the first one is cut if it alone is too long.
@@ -179,17 +180,6 @@ internal sealed class AgentContext : ApplicationContext
         if (overdue.Count > OverdueShown)
             yield return string.Format(Texts.Agent_OverdueMore, overdue.Count - OverdueShown);
     }
-
-    private static string StatusText(RunStatus status) => status switch
-    {
-        RunStatus.Running => Texts.Status_Running,
-        RunStatus.Success => Texts.Status_Success,
-        RunStatus.Warning => Texts.Status_Warning,
-        RunStatus.Failed => Texts.Status_Failed,
-        RunStatus.Cancelled => Texts.Status_Cancelled,
-        RunStatus.Skipped => Texts.Status_Skipped,
-        _ => status.ToString(),
-    };
 
     /// <summary>
     /// Tells once about a run that failed or ended with warnings since the last one seen. The first start only records the
