@@ -82,6 +82,19 @@ public sealed class HistoryReader
         return ReadRuns(command);
     }
 
+    /// <summary>The runs started from <paramref name="fromUtc"/> up to (not including) <paramref name="toUtc"/>,
+    /// oldest first; simulations left out.</summary>
+    public List<RunSummary> GetRunsBetween(DateTime fromUtc, DateTime toUtc)
+    {
+        using var connection = _database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = RunColumns
+            + " WHERE started_utc >= $from AND started_utc < $to AND simulated = 0 ORDER BY started_utc, id";
+        command.Parameters.AddWithValue("$from", SelvaFenDatabase.Iso(fromUtc));
+        command.Parameters.AddWithValue("$to", SelvaFenDatabase.Iso(toUtc));
+        return ReadRuns(command);
+    }
+
     /// <summary>How many runs one task (or all) has, or how many of them are problem runs.</summary>
     public long CountRuns(Guid? taskId, bool onlyProblems = false)
     {
