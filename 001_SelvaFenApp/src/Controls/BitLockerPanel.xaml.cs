@@ -125,7 +125,7 @@ public partial class BitLockerPanel : UserControl
         var saved = _saved.ProtectedPassword;
         var version = ++_checkVersion;
         CheckButton.IsEnabled = false;
-        ShowResult(Strings.BitLocker_Checking, RunStatus.Idle);
+        ShowResult(Strings.BitLocker_Checking, RunStatus.None);
         var (text, status) = await Task.Run(() => Check(drive, typed, saved));
         if (version != _checkVersion)
             return; // another check started; its result is the one that counts
@@ -166,7 +166,7 @@ public partial class BitLockerPanel : UserControl
         var (_, leftOpen) = check.LockAll().FirstOrDefault();
         return leftOpen is not null
             ? (string.Format(Strings.BitLocker_OkStillOpen, drive), RunStatus.Warning)
-            : (string.Format(Strings.BitLocker_Ok, drive), RunStatus.Finished);
+            : (string.Format(Strings.BitLocker_Ok, drive), RunStatus.Success);
     }
 
     void ShowResult(string text, RunStatus status)

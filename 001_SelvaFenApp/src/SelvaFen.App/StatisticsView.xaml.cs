@@ -625,8 +625,8 @@ public partial class StatisticsView : UserControl
     /// </summary>
     private ChartData OutcomesChart() => Make(ChartKind.StackedBars,
         [
-            new ChartSeries(TextFormat.Status(RunStatus.Completed), Outcome(RunStatus.Completed), ChartColor.Success),
-            new ChartSeries(TextFormat.Status(RunStatus.CompletedWithWarnings), Outcome(RunStatus.CompletedWithWarnings), ChartColor.Caution),
+            new ChartSeries(TextFormat.Status(RunStatus.Success), Outcome(RunStatus.Success), ChartColor.Success),
+            new ChartSeries(TextFormat.Status(RunStatus.Warning), Outcome(RunStatus.Warning), ChartColor.Caution),
             new ChartSeries(TextFormat.Status(RunStatus.Failed), Outcome(RunStatus.Failed), ChartColor.Critical),
             new ChartSeries(TextFormat.Status(RunStatus.Cancelled), Outcome(RunStatus.Cancelled), ChartColor.Cancelled),
         ],

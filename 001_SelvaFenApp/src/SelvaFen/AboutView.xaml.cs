@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -111,7 +112,7 @@ public partial class AboutView : UserControl
         }
         catch (UpdateException ex)
         {
-            ShowUpdateStatus(string.Format(Strings.About_UpdateCheckFailed, ProblemText(ex)), RunStatus.Error);
+            ShowUpdateStatus(string.Format(Strings.About_UpdateCheckFailed, ProblemText(ex)), RunStatus.Failed);
         }
         finally
         {
@@ -210,11 +211,11 @@ public partial class AboutView : UserControl
         }
         catch (UpdateException ex)
         {
-            EndInstall(string.Format(Strings.About_UpdateFailed, ProblemText(ex)), RunStatus.Error);
+            EndInstall(string.Format(Strings.About_UpdateFailed, ProblemText(ex)), RunStatus.Failed);
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException or UnauthorizedAccessException)
         {
-            EndInstall(string.Format(Strings.About_UpdateFailed, ex.Message), RunStatus.Error);
+            EndInstall(string.Format(Strings.About_UpdateFailed, ex.Message), RunStatus.Failed);
         }
     }
 

@@ -429,7 +429,7 @@ public partial class MainWindow : Window
     private void ShowVerificationEnded(Guid taskId)
     {
         var summary = _history.GetRuns(taskId, false, null, 5).FirstOrDefault(r => r.Verification);
-        if (summary is null || summary.Status == RunStatus.InProgress) return;
+        if (summary is null || summary.Status == RunStatus.Running) return;
 
         if (summary.Status == RunStatus.Cancelled)
         {
@@ -479,12 +479,12 @@ public partial class MainWindow : Window
     // The task whose simulation or verification this window asked for, and
     // which of the two it was.
     private Guid? _simulationAsked;
-    private RunKind _askedKind = RunKind.Simulated;
+    private RunKind _askedKind = RunKind.Simulation;
 
     private void ShowSimulationEnded(Guid taskId)
     {
         var summary = _history.GetRuns(taskId, false, null, 5).FirstOrDefault(r => r.Simulated);
-        if (summary is null || summary.Status == RunStatus.InProgress) return;
+        if (summary is null || summary.Status == RunStatus.Running) return;
 
         if (summary.Status == RunStatus.Cancelled)
         {
@@ -1097,7 +1097,7 @@ public partial class MainWindow : Window
         if (runs > 0 && MessageDialog.Show(this, string.Format(Strings.Tasks_DeleteHistoryConfirm, runs.ToString("N0"), row.Name),
                 "SelvaFen", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes)
         {
-            _database.DeleteRuns(id, failedOnly: false);
+            _database.DeleteRuns(id, onlyProblems: false);
             if (LogTab.IsSelected) RefreshLog(selectNewest: false);
         }
     }
@@ -1139,7 +1139,7 @@ public partial class MainWindow : Window
         // Remembered first: the reply may already carry the run's status
         // (ApplyStatus below).
         _simulationAsked = simulate || verify ? task.Id : null;
-        _askedKind = verify ? RunKind.Verification : RunKind.Simulated;
+        _askedKind = verify ? RunKind.Verification : RunKind.Simulation;
 
         // Through the service when it is there; without it the backup runs
         // right here (BackupRunner.Start).
@@ -1189,8 +1189,8 @@ public partial class MainWindow : Window
         var action = p.Kind switch
         {
             RunKind.Scheduled => Strings.Tasks_RunningScheduledTitle,
-            RunKind.Full => Strings.Tasks_RunningFullTitle,
-            RunKind.Simulated => Strings.Tasks_RunningSimulatedTitle,
+            RunKind.ManualFull => Strings.Tasks_RunningFullTitle,
+            RunKind.Simulation => Strings.Tasks_RunningSimulatedTitle,
             RunKind.Verification => Strings.Tasks_RunningVerificationTitle,
             _ => Strings.Tasks_RunningTitle,
         };
@@ -1241,12 +1241,13 @@ public partial class MainWindow : Window
         switch (p.Phase)
         {
             case BackupPhase.Scanning:
+            case BackupPhase.Scanned:
                 RunPhase.Text = Strings.Phase_Scanning;
                 RunProgress.IsIndeterminate = true;
                 PathTrim.SetPath(RunFile, "");
                 break;
 
-            case BackupPhase.Planning:
+            case BackupPhase.Comparing:
                 RunPhase.Text = Strings.Phase_Comparing;
                 RunProgress.IsIndeterminate = true;
                 break;
@@ -1257,7 +1258,7 @@ public partial class MainWindow : Window
                 PathTrim.SetPath(RunFile, "");
                 break;
 
-            case BackupPhase.Executing:
+            case BackupPhase.Copying:
             case BackupPhase.Verifying:
                 // The speed is measured from when copying started, over at
                 // least half a second; no remaining time before there is one.
@@ -1282,7 +1283,7 @@ public partial class MainWindow : Window
                 PathTrim.SetPath(RunFile, p.CurrentFile);
                 break;
 
-            case BackupPhase.Rotating:
+            case BackupPhase.RotatingVerify:
                 // A rotating verification reports the seconds spent in
                 // FilesTotal and the seconds allowed in BytesTotal: the bar
                 // shows the share of the time used.
@@ -1828,6 +1829,45 @@ public partial class MainWindow : Window
         var task = _tasks.Any(t => t.Id == _shownRun?.TaskId);
         Tips.Enable(FileMenuVersions, FileMenuShow.IsEnabled && task,
             FileMenuShow.IsEnabled && !task ? Strings.Tip_TaskDeleted : null);
+    }
+
+    // The stored copies of the file chosen in the run's list. The backup is opened and searched off the
+    // dispatcher thread, as a share may stall; a file the run deleted is found in the versions it was moved to.
+    private async void FileVersions_Click(object sender, RoutedEventArgs e)
+    {
+        if (FileGrid.SelectedItem is not FileRow file || DestinationOf(file.Target) is not { } destination
+            || ShownTask() is not { } task) return;
+
+        BackupBrowser browser;
+        try { browser = await Task.Run(() => BackupBrowser.For(task, destination)); }
+        catch (Exception ex) when (ex is Win32Exception or IOException or UnauthorizedAccessException
+                                       or System.Security.Cryptography.CryptographicException)
+        {
+            ShowOpenFailed(destination, ex.Message);
+            return;
+        }
+
+        using (browser)
+        {
+            var folder = Path.GetDirectoryName(file.Path) ?? "";
+            var name = Path.GetFileName(file.Path);
+            BackupEntry? entry;
+            try
+            {
+                entry = await Task.Run(() => browser.Points()
+                    .Select(point => browser.List(folder, point)
+                        .FirstOrDefault(x => !x.IsDirectory && x.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                    .FirstOrDefault(x => x is not null));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
+            {
+                ShowOpenFailed(destination, ex.Message);
+                return;
+            }
+
+            if (entry is null) ShowOpenFailed(destination, Strings.Restore_NoVersions);
+            else new FileVersionsWindow(task, browser, entry, () => IsBusy) { Owner = this }.ShowDialog();
+        }
     }
 
     private void ShowOpenFailed(string destination, string reason) =>

@@ -109,7 +109,7 @@ public partial class NetworkUserPanel : UserControl
                                                           : SecretProtector.Unprotect(_saved.ProtectedPassword);
         int version = ++_testVersion;
         TestButton.IsEnabled = false;
-        ShowResult(Strings.Net_Testing, RunStatus.Unknown);
+        ShowResult(Strings.Net_Testing, RunStatus.None);
         var result = await DestinationCheck.RunAsync(destination, on ? UserBox.Text : null, on ? password : null);
         if (version != _testVersion) return;  // A newer test is under way: its own result wins
         TestButton.IsEnabled = true;
@@ -118,7 +118,7 @@ public partial class NetworkUserPanel : UserControl
             ? Strings.Net_TestOk
             : Format.EventMessage(result.Code ?? "UnexpectedError", null)
               + (string.IsNullOrEmpty(result.Detail) ? "" : "\n" + result.Detail),
-            result.Ok ? RunStatus.Success : RunStatus.Error);
+            result.Ok ? RunStatus.Success : RunStatus.Failed);
     }
 
     private void ShowResult(string text, RunStatus status)

@@ -133,7 +133,7 @@ public partial class TaskEditorWindow : Window
         AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler(Edited), handledEventsToo: true);
         AddHandler(Selector.SelectionChangedEvent, new RoutedEventHandler(Edited), handledEventsToo: true);
         AddHandler(PasswordBox.PasswordChangedEvent, new RoutedEventHandler(Edited), handledEventsToo: true);
-        SourceList.Items.CollectionChanged += (_, _) => RefreshError();
+        ((System.Collections.Specialized.INotifyCollectionChanged)SourceList.Items).CollectionChanged += (_, _) => RefreshError();
         Loaded += (_, _) => NameBox.Focus();
     }
 
@@ -246,6 +246,61 @@ public partial class TaskEditorWindow : Window
             TimeChips.Children.Add(chip);
         }
         TimeChips.Visibility = _times.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>Fills the schedule's controls from the saved schedule; from then on they recount the next runs
+    /// as they change.</summary>
+    private void LoadSchedule(BackupSchedule schedule)
+    {
+        var kinds = new[]
+        {
+            new Choice<ScheduleKind>(Schedule_Manual, ScheduleKind.Manual),
+            new Choice<ScheduleKind>(Schedule_Weekly, ScheduleKind.Weekly),
+            new Choice<ScheduleKind>(Schedule_Monthly, ScheduleKind.Monthly),
+            new Choice<ScheduleKind>(Schedule_Interval, ScheduleKind.Interval)
+        };
+        ScheduleKindBox.ItemsSource = kinds;
+        ScheduleKindBox.SelectedItem = kinds.First(c => c.Value == schedule.Kind);
+
+        // No day chosen means every day.
+        var names = CultureInfo.CurrentUICulture.DateTimeFormat;
+        foreach (var day in WeekOrder)
+        {
+            var box = new CheckBox
+            {
+                Content = names.GetDayName(day),
+                IsChecked = schedule.Days.Count == 0 || schedule.Days.Contains(day),
+                Margin = new Thickness(0, 0, 12, 4)
+            };
+            box.Checked += Schedule_Changed;
+            box.Unchecked += Schedule_Changed;
+            DayBoxes.Children.Add(box);
+            _dayBoxes.Add((day, box));
+        }
+
+        var weekdays = WeekOrder.Select(d => new Choice<DayOfWeek>(names.GetDayName(d), d)).ToArray();
+        MonthWeekdayBox.ItemsSource = weekdays;
+        MonthWeekdayBox.SelectedItem = weekdays.First(c => c.Value == schedule.MonthlyDay);
+        ShowMonthWeeks(Array.IndexOf(Enum.GetValues<MonthWeek>(), schedule.MonthlyWeek));
+
+        // Whole hours are shown in hours.
+        var units = new[] { new Choice<int>(Unit_Minutes, 1), new Choice<int>(Unit_Hours, 60) };
+        var inHours = schedule.IntervalMinutes % 60 == 0;
+        IntervalUnitBox.ItemsSource = units;
+        IntervalUnitBox.SelectedItem = units[inHours ? 1 : 0];
+        IntervalBox.Text = (inHours ? schedule.IntervalMinutes / 60 : schedule.IntervalMinutes).ToString(CultureInfo.CurrentCulture);
+        WindowStartPicker.Value = schedule.WindowStart;
+        WindowEndPicker.Value = schedule.WindowEnd;
+        WindowStartPicker.ValueChanged += (_, _) => Schedule_Changed(this, new());
+        WindowEndPicker.ValueChanged += (_, _) => Schedule_Changed(this, new());
+
+        _times.AddRange(schedule.Times.Distinct().Order());
+        ShowTimes();
+        RunMissedBox.IsChecked = schedule.RunMissed;
+        WakeBox.IsChecked = schedule.WakeComputer;
+
+        _scheduleReady = true;
+        UpdateSchedule();
     }
 
     /// <summary>The choice in the box is the Choice itself, not an index into them.</summary>
@@ -542,6 +597,20 @@ public partial class TaskEditorWindow : Window
         var single = SourceList.SelectedItems.Count == 1;
         SourceMenuOpen.IsEnabled = single;
         SourceMenuEdit.IsEnabled = single;
+    }
+
+    private void ExclusionList_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+    {
+        if (!IsOnItem(ExclusionList, e.OriginalSource) || ExclusionList.SelectedItems.Count == 0)
+        {
+            e.Handled = true;
+            return;
+        }
+        var single = ExclusionList.SelectedItems.Count == 1;
+        ExclusionMenuEdit.IsEnabled = single;
+        // Opening is offered for a rule that names a place; a name mask names none.
+        var place = single && ExclusionList.SelectedItem is ExclusionItem item ? PlaceOf(item) : null;
+        ExclusionMenuOpen.Visibility = ExclusionMenuOpenSeparator.Visibility = place is null ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private async void SourceOpenFolder_Click(object sender, RoutedEventArgs e)
@@ -1291,7 +1360,7 @@ public partial class TaskEditorWindow : Window
             needsAttention = true;
         }
 
-        var status = needsAttention ? RunStatus.Warning : RunStatus.Succeeded;
+        var status = needsAttention ? RunStatus.Warning : RunStatus.Success;
         // The two places show different blocks, so each gets its own.
         ShowPreview(!fromSources, string.Join(Environment.NewLine, fromSources ? blockBefore : blockAfter), status, false);
         ShowPreview(fromSources, string.Join(Environment.NewLine, fromSources ? blockAfter : blockBefore), status);
@@ -1380,12 +1449,9 @@ public partial class TaskEditorWindow : Window
     /// <summary>The icon-font glyph for each kind of action.</summary>
     public static string Glyph(TaskActionKind kind) => kind switch
     {
-        TaskActionKind.Command => "\uE756",
-        TaskActionKind.DismountDisks => "\uE71A",
-        TaskActionKind.StopService => "\uE768",
-        TaskActionKind.KillProcess => "\uE8BB",
-        TaskActionKind.RunScript => "\uE777",
-        TaskActionKind.OpenProgram or TaskActionKind.OpenFile => "\uE708",
+        TaskActionKind.RunProgram => "\uE756",
+        TaskActionKind.StopService or TaskActionKind.StartService => "\uE768",
+        TaskActionKind.CloseProgram => "\uE8BB",
         _ => "\uE7E8"
     };
 
@@ -1394,7 +1460,7 @@ public partial class TaskEditorWindow : Window
         var text = TaskActions.Describe(a);
         if (!after && a.StopOnFailure) text += " · " + Action_StopOnFailureShort;
         if (after && a.OnlyIfSucceeded) text += " · " + Action_OnlyIfSucceededShort;
-        if (a.Kind == TaskActionKind.KillProcess && a.Force) text += " · " + Action_ForceShort;
+        if (a.Kind == TaskActionKind.CloseProgram && a.Force) text += " · " + Action_ForceShort;
         // A power action always runs last, and says so.
         if (a.IsPower) text += " · " + Action_PowerLastShort;
         return new(a, Glyph(a.Kind), text);

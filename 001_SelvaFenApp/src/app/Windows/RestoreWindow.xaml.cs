@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
@@ -388,7 +389,7 @@ public partial class RestoreWindow : Window
             }
         }
 
-        var policy = KeepBothRadio.IsChecked == true ? ExistingFilePolicy.SaveAlongside
+        var policy = KeepBothRadio.IsChecked == true ? ExistingFilePolicy.KeepBoth
             : ReplaceRadio.IsChecked == true ? ExistingFilePolicy.Replace
             : ExistingFilePolicy.Keep;
         var request = new RestoreRequest
@@ -477,11 +478,11 @@ public partial class RestoreWindow : Window
             var count = Format.Count(plan.ExistingDifferent);
             lines.Add(policy switch
             {
-                ExistingFilePolicy.SaveAlongside => string.Format(Strings.Restore_ConfirmKeepBoth, count, Strings.Restore_KeepBothSuffix),
+                ExistingFilePolicy.KeepBoth => string.Format(Strings.Restore_ConfirmKeepBoth, count, Strings.Restore_KeepBothSuffix),
                 ExistingFilePolicy.Replace => string.Format(Strings.Restore_ConfirmReplace, count),
                 _ => string.Format(Strings.Restore_ConfirmKeep, count),
             });
-            if (policy == ExistingFilePolicy.SaveAlongside && plan.ExistingDifferent >= ManyDuplicates)
+            if (policy == ExistingFilePolicy.KeepBoth && plan.ExistingDifferent >= ManyDuplicates)
             {
                 asking = true;
                 lines.Add(string.Format(Strings.Restore_ConfirmManyDuplicates, count));

@@ -11,4 +11,6 @@ internal enum ChartKind
     Line,
 
     Area,
+
+    HorizontalBars,
 }
