@@ -1,7 +1,9 @@
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 
@@ -75,9 +77,12 @@ internal static class SortGlyphFix
             _header = header;
             _direction = direction;
             IsHitTestVisible = false;
-            Visibility = header.IsVisible ? Visibility.Visible : Visibility.Collapsed;
-            header.IsVisibleChanged += (_, _) =>
-                Visibility = header.IsVisible ? Visibility.Visible : Visibility.Collapsed;
+            // Hidden with its header, which a collapsed panel hides without unloading it.
+            SetBinding(VisibilityProperty, new Binding(nameof(IsVisible))
+            {
+                Source = header,
+                Converter = new BooleanToVisibilityConverter(),
+            });
         }
 
         protected override void OnRender(DrawingContext drawing)
