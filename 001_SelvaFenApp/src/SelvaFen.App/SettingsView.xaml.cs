@@ -203,8 +203,9 @@ public partial class SettingsView : UserControl
         UpdateButtons();
     }
 
-    /// <summary>The saved settings with the form's values in them; a password typed is protected for this user
-    /// only when <paramref name="protect"/> (comparing needs none). A number that cannot be read is -1.</summary>
+    /// <summary>The saved settings with the form's values in them. The passwords follow the form only when
+    /// <paramref name="protect"/>, a typed one then protected for this user; comparing leaves them as saved. A
+    /// number that cannot be read is -1.</summary>
     private AppSettings Form(bool protect)
     {
         var settings = Copy(_saved);
@@ -228,7 +229,7 @@ public partial class SettingsView : UserControl
         mail.Security = Selected<SmtpSecurity>(SecurityBox);
         mail.UserName = UserBox.Text.Trim();
         // Without a user the server is not logged on to, and a password kept would belong to nobody.
-        if (mail.UserName.Length == 0) mail.ProtectedPassword = "";
+        if (protect && mail.UserName.Length == 0) mail.ProtectedPassword = "";
         else if (protect && EmailPasswordBox.Password.Length > 0) mail.ProtectedPassword = SecretProtector.Protect(EmailPasswordBox.Password);
         mail.Subject = SubjectBox.Text.Trim();
         mail.DailyDigest = DailyDigestBox.IsChecked == true;
@@ -309,6 +310,7 @@ public partial class SettingsView : UserControl
         var settings = _store.Load();
         Load(settings);
         App.ApplyTheme(settings.Theme, settings.Accent);
+        SaveStatusText.Visibility = Visibility.Collapsed;
     }
 
     // ---- appearance --------------------------------------------------------
