@@ -1,6 +1,7 @@
 using SelvaFen.Core.Engine;
 using SelvaFen.Core.Model;
 using SelvaFen.Core.Restore;
+using SelvaFen.Core.Running;
 using SelvaFen.Core.Storage;
 
 namespace SelvaFen.Tests;
@@ -13,7 +14,7 @@ public class BackupTests
     {
         public readonly TempFolder Dir = new();
         public readonly SelvaFenPaths Paths;
-        public readonly SelvaFenDatabase Database;
+        public SelvaFenDatabase Database => new(Paths.Database);
         public readonly BackupTask Task;
         public string Source => Dir.Combine("Docs");
         public string Dest => Dir.Combine("backup");
@@ -22,7 +23,6 @@ public class BackupTests
         {
             Paths = new SelvaFenPaths(Dir.Combine("data"));
             Directory.CreateDirectory(Paths.Folder);
-            Database = new SelvaFenDatabase(Paths.Database);
             Directory.CreateDirectory(Source);
             Task = new BackupTask { Name = "Docs", Sources = [Source], Type = BackupType.Incremental };
             Task.Destination = Dest;
@@ -42,11 +42,15 @@ public class BackupTests
 
         public HistoryReader History => new(Database);
 
-        public async Task<RunSummary> RunAsync(bool simulate = false, Func<string>? config = null, CancellationToken ct = default)
+        /// <summary>Runs the task as the program starts it and returns the run's record.</summary>
+        public async Task<RunSummary> RunAsync(bool simulate = false, bool cancel = false, IPowerControl? power = null)
         {
-            var result = await new BackupEngine(Database) { Simulate = simulate, PrepareConfigCopy = config }
-                .RunAsync(Task, new Progress<BackupProgress>(), ct, null);
-            return History.GetRun(result.RunId)!;
+            var runner = new BackupRunner(Paths) { Power = power ?? new WindowsPowerControl() };
+            runner.TaskStore.Save([Task]);
+            Assert.Equal(StartResult.Started, runner.Start(Task.Id, forceFull: false, simulate));
+            if (cancel) runner.Cancel();
+            await runner.WhenIdle;
+            return History.GetRuns(Task.Id, false, null, 1).Single();
         }
 
         public List<string> Codes(RunSummary run, int? target = null) =>
@@ -158,6 +162,7 @@ public class BackupTests
         var allowed = await s.RunAsync();
         Assert.Equal((RunStatus.Success, 3L), (allowed.Status, allowed.FilesDeleted));
         Assert.Equal(["5.txt"], Directory.GetFiles(s.Copy()).Select(Path.GetFileName));
+        Assert.False(new TaskStore(s.Paths.Tasks).Load().Single().AllowMassDeletionOnce);
     }
 
     [Fact]
@@ -198,8 +203,8 @@ public class BackupTests
     public async Task ACancelledRunEndsCancelled()
     {
         using var s = new Setup();
-        s.Write("a.txt", "one");
-        var run = await s.RunAsync(ct: new CancellationToken(true));
+        for (var i = 0; i < 300; i++) s.Write(Path.Combine("many", i + ".txt"), "data " + i);
+        var run = await s.RunAsync(cancel: true);
         Assert.Equal(RunStatus.Cancelled, run.Status);
         Assert.Contains("Cancelled", s.Codes(run));
         Assert.NotNull(run.FinishedUtc);
@@ -249,15 +254,45 @@ public class BackupTests
     {
         using var s = new Setup();
         s.Write("a.txt", "one");
-        var export = s.Dir.Combine("export.selvafen");
-        var run = await s.RunAsync(config: () =>
-        {
-            File.WriteAllText(export, "settings");
-            return export;
-        });
+        new SettingsStore(s.Paths.Settings).Save(new AppSettings { SaveConfigToDestinations = true });
+        var exports = Directory.GetFiles(Path.GetTempPath(), "selvafen-config-*.selvafen").ToHashSet();
 
-        Assert.Equal("settings", File.ReadAllText(Path.Combine(s.Dest, "SelvaFen-Configuration.selvafen")));
-        Assert.False(File.Exists(export));
+        var run = await s.RunAsync();
+        Assert.True(new FileInfo(Path.Combine(s.Dest, "SelvaFen-Configuration.selvafen")).Length > 0);
         Assert.Contains("ConfigCopySaved", s.Codes(run));
+        Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "selvafen-config-*.selvafen"), f => !exports.Contains(f));
+    }
+
+    /// <summary>Answers the power prompt as told and remembers what it was asked to do.</summary>
+    private sealed class Power(PowerDecision answer) : IPowerControl
+    {
+        public List<TaskActionKind> Done { get; } = [];
+
+        public Task<PowerDecision> ConfirmAsync(TaskActionKind kind, string taskName, AppSettings settings, CancellationToken ct) =>
+            System.Threading.Tasks.Task.FromResult(answer);
+
+        public string? Execute(TaskActionKind kind)
+        {
+            Done.Add(kind);
+            return null;
+        }
+    }
+
+    [Fact]
+    public async Task APowerActionAfterTheRunIsConfirmedThenCarriedOutOrCancelled()
+    {
+        using var s = new Setup();
+        s.Write("a.txt", "one");
+        s.Task.ActionsAfter = [new TaskAction { Kind = TaskActionKind.Hibernate }];
+
+        var yes = new Power(PowerDecision.Proceed);
+        var run = await s.RunAsync(power: yes);
+        Assert.Equal([TaskActionKind.Hibernate], yes.Done);
+        Assert.Contains("PowerStarted", s.Codes(run));
+
+        var no = new Power(PowerDecision.CancelledInWindow);
+        run = await s.RunAsync(power: no);
+        Assert.Empty(no.Done);
+        Assert.Contains("PowerCancelledInWindow", s.Codes(run));
     }
 }

@@ -210,7 +210,7 @@ public sealed class BackupRunner
         };
 
         var cancel = new CancellationTokenSource();
-        var heldLock = runLock;
+        var heldLock = runLock!;
         runLock = null; // ownership passes to the background run
 
         lock (_gate)
