@@ -902,6 +902,7 @@ public sealed class BackupEngine
         /// </summary>
         private CopyOutcome CopyFile(Target target, SourceFile file, FileAction action, CancellationToken token)
         {
+            var copiedUtc = DateTime.UtcNow;
             var source = new FileInfo(file.ReadPath);
             if (!source.Exists) return CopyOutcome.Vanished;
             var size = source.Length;
@@ -940,6 +941,8 @@ public sealed class BackupEngine
                 }
                 File.Move(temp, destination, overwrite: true);
                 placed = true;
+                // NTFS would hand a name reused within seconds its old creation time ("tunnelling").
+                if (OperatingSystem.IsWindows()) File.SetCreationTimeUtc(destination, copiedUtc);
 
                 _recorder.File(action, file.Relative, size, hash, false, target.Index);
                 _recorder.CatalogSet(file.Relative, size, writeUtc, hash, target.Index);
