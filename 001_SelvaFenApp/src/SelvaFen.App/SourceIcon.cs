@@ -28,7 +28,37 @@ internal static class SourceIcon
         _ => "",
     };
 
-    private enum Kind { None, Network, Removable, Local }
+    private const string FolderGlyph = "\uE8B7";
+    private const string FileGlyph = "\uE8A5";
+
+    /// <summary>A source's glyph: a share, a removable drive, a whole drive, a file or a folder.</summary>
+    public static string SourceGlyph(string path) => SourceKind(path) switch
+    {
+        Kind.Network => NetworkGlyph,
+        Kind.Removable => RemovableGlyph,
+        Kind.Drive => LocalGlyph,
+        Kind.File => FileGlyph,
+        _ => FolderGlyph,
+    };
+
+    public static string SourceLabel(string path) => SourceKind(path) switch
+    {
+        Kind.Network => Strings.Source_Network,
+        Kind.Removable => Strings.Source_Removable,
+        Kind.Drive => Strings.Source_Drive,
+        Kind.File => Strings.Source_File,
+        _ => Strings.Source_Folder,
+    };
+
+    private enum Kind { None, Network, Removable, Local, Drive, File }
+
+    private static Kind SourceKind(string path) => KindOf(path) switch
+    {
+        Kind.Local when Path.GetPathRoot(path) is { Length: > 0 } root
+                        && root.TrimEnd('\\', '/') == path.Trim().TrimEnd('\\', '/') => Kind.Drive,
+        Kind.Local when PathProbe.FileExists(path) => Kind.File,
+        var kind => kind,
+    };
 
     private static Kind KindOf(string path)
     {
