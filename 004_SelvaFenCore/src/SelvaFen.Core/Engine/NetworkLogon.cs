@@ -34,9 +34,14 @@ public sealed class NetworkLogon : IDisposable
     {
         if (!OperatingSystem.IsWindows() || destination is null || !IsNetworkPath(destination.Path)) return null;
         if (task.CredentialsFor(destination) is not { } credentials) return null;
+        return LogOn(credentials.UserName, SecretProtector.Unprotect(credentials.ProtectedPassword));
+    }
 
-        var (user, domain) = Split(credentials.UserName.Trim());
-        var password = SecretProtector.Unprotect(credentials.ProtectedPassword);
+    /// <summary>A logon with a name and password as typed (Windows only). Throws
+    /// <see cref="Win32Exception"/> when Windows refuses it.</summary>
+    internal static NetworkLogon LogOn(string userName, string password)
+    {
+        var (user, domain) = Split(userName.Trim());
         if (!LogonUser(user, domain, password, LogonNewCredentials, ProviderWinNT50, out var token))
         {
             var error = Marshal.GetLastWin32Error();
