@@ -1,4 +1,7 @@
 using SelvaFen.Core.Engine;
+using SelvaFen.Core.Model;
+using SelvaFen.Core.Running;
+using SelvaFen.Core.Storage;
 using static SelvaFen.Core.Engine.RuleMeaning;
 
 namespace SelvaFen.Tests;
@@ -96,5 +99,69 @@ public class WindowCheckTests
         Assert.True(DestinationCheck.IsNetworkPath("//server/share"));
         Assert.False(DestinationCheck.IsNetworkPath(null));
         Assert.False(DestinationCheck.IsNetworkPath(dir.Path));
+    }
+
+    /// <summary>Docs with two files to back up, one a mask takes, a folder excluded with two files,
+    /// one over the size limit and another task's destination; and a source that is not there.</summary>
+    private static BackupTask TaskWithSources(TempFolder dir)
+    {
+        var docs = dir.Combine("Docs");
+        foreach (var (relative, size) in new[] { ("keep.txt", 4), ("sub/b.txt", 6), ("scratch.tmp", 9), ("cache/x.bin", 5),
+                     ("cache/deep/y.bin", 7), ("big.iso", 1024 * 1024 + 1), ("other/SelvaFen-Current/z.txt", 3) })
+        {
+            var path = Path.Combine(docs, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(path, new byte[size]);
+        }
+        var task = new BackupTask
+        {
+            Name = "Docs", Sources = [docs, dir.Combine("Gone")], MaxFileSizeMB = 1,
+            ExcludeMasks = ["*.tmp", "", ExclusionRules.ForFolder(Path.Combine(docs, "cache"))],
+        };
+        task.Destination = dir.Combine("backup");
+        return task;
+    }
+
+    [Fact]
+    public async Task MeasuringTheSourcesCountsWhatTheirBackupCopies()
+    {
+        using var dir = new TempFolder();
+        var task = TaskWithSources(dir);
+        List<string> others = [Path.Combine(task.Sources[0], "other")];
+        var measured = await SourceMeasurer.MeasureAsync(task, CancellationToken.None, others, null);
+        Assert.Equal((true, 2L, 10L, (string?)null), (measured.Succeeded, measured.Files, measured.Bytes, measured.ErrorCode));
+        Assert.Equal([task.Sources[1]], measured.MissingSources);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            SourceMeasurer.MeasureAsync(task, new CancellationToken(true), others, null));
+
+        // The backup, with the other task's destination where it is, takes the same.
+        var paths = new SelvaFenPaths(dir.Combine("data"));
+        Directory.CreateDirectory(paths.Folder);
+        var other = new BackupTask { Name = "Other", Sources = [dir.Combine("elsewhere")] };
+        other.Destination = others[0];
+        var runner = new BackupRunner(paths);
+        runner.TaskStore.Save([task, other]);
+        Assert.Equal(StartResult.Started, runner.Start(task.Id, forceFull: false));
+        await runner.WhenIdle;
+        var run = new HistoryReader(new SelvaFenDatabase(paths.Database)).GetRuns(task.Id, false, null, 1).Single();
+        Assert.Equal((measured.Files, measured.Files, measured.Bytes), (run.FilesScanned, run.FilesCopied, run.SourceBytes));
+    }
+
+    [Fact]
+    public async Task PreviewingCountsWhatEachRuleAndTheSizeLimitLeaveOut()
+    {
+        using var dir = new TempFolder();
+        var task = TaskWithSources(dir);
+        var result = await ExclusionPreview.RunAsync(task, [Path.Combine(task.Sources[0], "other")], CancellationToken.None, null);
+
+        Assert.True(result.Succeeded);
+        // The folder rule counts the folder and all it holds; the blank rule keeps its place.
+        Assert.Equal([new PreviewCount(0, 1, 9), default, new PreviewCount(2, 2, 12)], result.PerRule);
+        Assert.Equal(new PreviewCount(0, 1, 1024 * 1024 + 1), result.LargeFiles);
+        Assert.Equal([new PreviewCount(2, 4, 9 + 12 + 1024 * 1024 + 1), default], result.PerSource);
+        // Docs and sub, keep.txt and b.txt; the other task's backup is neither taken nor excluded.
+        Assert.Equal(new PreviewCount(2, 2, 10), result.Included);
+        Assert.Equal([task.Sources[1]], result.MissingSources);
+        Assert.Equal(0, result.UnreadableFolders);
     }
 }

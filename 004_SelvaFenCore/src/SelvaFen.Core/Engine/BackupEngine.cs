@@ -39,10 +39,6 @@ public sealed class BackupEngine
 
     private const int BufferSize = 1 << 20;
 
-    /// <summary>A cloud file whose bytes are fetched on first read (FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS,
-    /// RECALL_ON_OPEN), or one marked offline.</summary>
-    private const FileAttributes OnlineOnly = (FileAttributes)0x400000 | (FileAttributes)0x40000 | FileAttributes.Offline;
-
     private readonly SelvaFenDatabase _database;
 
     public BackupEngine(SelvaFenDatabase database) => _database = database;
@@ -78,9 +74,6 @@ public sealed class BackupEngine
         var relative = Path.GetRelativePath(root, path);
         return Path.DirectorySeparatorChar == '\\' ? relative : relative.Replace(Path.DirectorySeparatorChar, '\\');
     }
-
-    /// <summary>A folder as a key: trimmed, without trailing separators, compared without case.</summary>
-    private static string FolderKey(string path) => path.Trim().TrimEnd('\\', '/');
 
     /// <summary>One file of the sources that the backup takes.</summary>
     private sealed record SourceFile(string Relative, string ReadPath, string SourcePath, long Size, DateTime WriteUtc);
@@ -452,10 +445,7 @@ public sealed class BackupEngine
         private ScanResult ScanSources(ShadowCopies? shadows)
         {
             var scan = new ScanResult();
-            var rules = new ExclusionRules(task.ExcludeMasks);
-            var maxBytes = task.MaxFileBytes();
-            var backups = engine.OtherTaskDestinations.Concat(_targets.Select(t => t.Path))
-                .Where(p => !string.IsNullOrWhiteSpace(p)).Select(FolderKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var walk = new SourceScan(task, engine.OtherTaskDestinations);
             Report(BackupPhase.Scanning, 0, 0, 0, 0, "", null);
 
             foreach (var (source, folder) in task.Sources.Zip(MirrorFolders.NamesFor(task)))
@@ -477,79 +467,47 @@ public sealed class BackupEngine
                     }
                 }
 
-                if (!Directory.Exists(readRoot))
+                foreach (var entry in walk.Walk(root, readRoot, folder, ct))
                 {
-                    Log(EventLevel.Error, "SourceMissing", source);
-                    scan.Untouchable[folder] = true;
-                    continue;
-                }
-
-                scan.Folders.Add(folder);
-                var pending = new Stack<(string Read, string Original, string Relative)>();
-                pending.Push((readRoot, root, folder));
-                while (pending.Count > 0)
-                {
-                    ct.ThrowIfCancellationRequested();
-                    var (readDir, originalDir, relativeDir) = pending.Pop();
-                    List<FileSystemInfo> entries;
-                    try
+                    var original = entry.Original;
+                    switch (entry.Verdict)
                     {
-                        entries = new DirectoryInfo(readDir).EnumerateFileSystemInfos("*", ListOptions).ToList();
-                    }
-                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-                    {
-                        var code = ErrorClassifier.Classify(e);
-                        Log(EventLevel.Warning, code is "AccessDenied" or "PathTooLong" ? code : "ReadError", originalDir, e.Message);
-                        scan.Untouchable[relativeDir] = false;
-                        continue;
-                    }
-
-                    foreach (var entry in entries)
-                    {
-                        var original = Path.Join(originalDir, entry.Name);
-                        var relative = relativeDir + "\\" + entry.Name;
-                        var onlineOnly = (entry.Attributes & OnlineOnly) != 0;
-                        var link = !onlineOnly && (entry.Attributes & FileAttributes.ReparsePoint) != 0 && entry.LinkTarget is not null;
-                        if (entry is DirectoryInfo)
-                        {
-                            if (backups.Contains(FolderKey(original)))
-                                Log(EventLevel.Note, "OtherBackupSkipped", original);
-                            else if (link)
-                                Log(EventLevel.Note, "LinkSkipped", original);
-                            else if (!rules.ExcludesFolder(root, original))
-                            {
-                                scan.Folders.Add(relative);
-                                pending.Push((entry.FullName, original, relative));
-                            }
-                            continue;
-                        }
-
-                        var file = (FileInfo)entry;
-                        if (rules.ExcludesFile(root, original)) continue;
-                        if (link)
-                        {
+                        case ScanVerdict.Missing:
+                            Log(EventLevel.Error, "SourceMissing", source);
+                            scan.Untouchable[folder] = true;
+                            break;
+                        case ScanVerdict.Unreadable:
+                            var code = ErrorClassifier.Classify(entry.Error!);
+                            Log(EventLevel.Warning, code is "AccessDenied" or "PathTooLong" ? code : "ReadError", original, entry.Error!.Message);
+                            scan.Untouchable[entry.Relative] = false;
+                            break;
+                        case ScanVerdict.OtherBackup:
+                            Log(EventLevel.Note, "OtherBackupSkipped", original);
+                            break;
+                        case ScanVerdict.Link:
                             Log(EventLevel.Note, "LinkSkipped", original);
-                            SkippedEverywhere();
-                        }
-                        else if (onlineOnly && task.CloudFiles == CloudFilePolicy.Skip)
-                        {
+                            if (entry.Info is FileInfo) SkippedEverywhere();
+                            break;
+                        case ScanVerdict.CloudOnly:
                             Log(EventLevel.Note, "CloudFileSkipped", original);
-                            scan.Kept[relative] = (original, false);
+                            scan.Kept[entry.Relative] = (original, false);
                             SkippedEverywhere();
-                        }
-                        else if (file.Length > maxBytes)
-                        {
+                            break;
+                        case ScanVerdict.TooLarge:
                             Log(EventLevel.Note, "LargeFileSkipped", original);
-                            scan.Kept[relative] = (original, true);
+                            scan.Kept[entry.Relative] = (original, true);
                             SkippedEverywhere();
-                        }
-                        else
-                        {
-                            scan.Files.Add(new SourceFile(relative, file.FullName, original, file.Length, file.LastWriteTimeUtc));
+                            break;
+                        case ScanVerdict.Included when entry.Info is DirectoryInfo:
+                            scan.Folders.Add(entry.Relative);
+                            break;
+                        case ScanVerdict.Included:
+                            var file = (FileInfo)entry.Info;
+                            scan.Files.Add(new SourceFile(entry.Relative, file.FullName, original, file.Length, file.LastWriteTimeUtc));
                             scan.Bytes += file.Length;
                             foreach (var target in _targets) target.Counters.AddScanned();
                             Report(BackupPhase.Scanning, scan.Files.Count, 0, scan.Bytes, 0, original, null, force: false);
-                        }
+                            break;
                     }
                 }
             }
@@ -564,14 +522,6 @@ public sealed class BackupEngine
         {
             foreach (var target in _targets) target.Counters.AddSkipped();
         }
-
-        private static readonly EnumerationOptions ListOptions = new()
-        {
-            RecurseSubdirectories = false,
-            IgnoreInaccessible = false,
-            AttributesToSkip = FileAttributes.None,
-            ReturnSpecialDirectories = false,
-        };
 
         // ── one destination ──
 
