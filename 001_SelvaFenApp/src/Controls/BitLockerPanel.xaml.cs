@@ -59,7 +59,7 @@ public partial class BitLockerPanel : UserControl
     bool HasPassword => PasswordBox.Password.Length > 0 || _saved.ProtectedPassword.Length > 0;
 
     // Returns the given text when the unlock is on but no password was typed or saved.
-    public string Validate(string missingPassword)
+    public string? Validate(string missingPassword)
         => _active && IsOn && !HasPassword ? missingPassword : null;
 
     public void ApplyTo(BitLockerUnlock target)
