@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using SelvaFen.Core.Model;
+using SelvaFen.Core.Reporting;
 using SelvaFen.Core.Running;
 using SelvaFen.Core.Storage;
 
@@ -88,6 +89,12 @@ public sealed class BackupEngine
     /// <summary>A file the destination holds, by its catalog or by the disk.</summary>
     private sealed record Held(long Size, DateTime WriteUtc, string? Hash);
 
+    /// <summary>A copy this run put in place: what was read from the source, and its hash.</summary>
+    private sealed record CopiedFile(SourceFile File, FileAction Action, long Size, DateTime WriteUtc, string Hash);
+
+    /// <summary>An action before the backup failed and was set to stop the task.</summary>
+    private sealed class StoppedByAction : Exception;
+
     /// <summary>What the scan found: the files to back up, the folders they sit in, and what the
     /// backup must keep although nothing is copied for it.</summary>
     private sealed class ScanResult
@@ -124,7 +131,7 @@ public sealed class BackupEngine
         public string Path { get; } = destination.Path.Trim();
         public string CurrentRoot => System.IO.Path.Combine(Path, CurrentFolder);
         public string VersionsRoot => System.IO.Path.Combine(Path, VersionsFolder);
-        public RunCounters Counters { get; } = new();
+        public RunCounters Counters { get; set; } = new();
         public NetworkLogon? Logon { get; set; }
         public RotationDisk? Disk { get; set; }
         public string? VersionFolder { get; set; }
@@ -138,6 +145,13 @@ public sealed class BackupEngine
 
         /// <summary>The most serious event written for this destination.</summary>
         public EventLevel? Worst { get; set; }
+
+        /// <summary>The relative paths this run copied into Current.</summary>
+        public HashSet<string> Written { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>This run's copies that wait for the check after the copy before they are
+        /// recorded, by relative path.</summary>
+        public Dictionary<string, CopiedFile> Unchecked { get; } = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The catalog position key: the folder, or the attached rotation disk's key.</summary>
         public string Key => Disk is { } disk ? RotationDisks.RecordKey(Path, disk.Id) : Path;
@@ -193,18 +207,23 @@ public sealed class BackupEngine
 
             RunStatus? ended = null;
             ShadowCopies? shadows = null;
+            var stopped = new StoppedServices();
             try
             {
+                if (!Simulate) RunActionsBefore(stopped);
                 OpenDestinations();
                 if (!Simulate) AlignCatalogs();
                 if (task.UseShadowCopy && !Simulate)
                     shadows = new ShadowCopies(Path.Combine(
                         Path.GetDirectoryName(Path.GetFullPath(engine._database.Path))!, "shadow-copies.txt"));
                 var scan = ScanSources(shadows);
-                // A verification run checks the copies instead (issue 6); it never copies or deletes.
-                if (!engine.VerifyBackup)
-                    foreach (var target in _targets.Where(t => t.Usable))
-                        BackUp(target, scan);
+                foreach (var target in _targets)
+                    if (engine.VerifyBackup) CheckBackup(target, scan);
+                    else if (target.Usable) BackUp(target, scan);
+            }
+            catch (StoppedByAction)
+            {
+                ended = RunStatus.Failed;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -227,6 +246,7 @@ public sealed class BackupEngine
                 t.Outcome ?? (t.Finished || ended is null ? StatusOf(t.Worst, t.Counters) : ended.Value),
                 t.Counters, t.VersionFolder, t.Space, t.Disk)).ToList();
             var status = ended ?? Overall(targets);
+            if (!Simulate && !RunActionsAfter(status, stopped) && status == RunStatus.Success) status = RunStatus.Warning;
 
             Log(EventLevel.Info, "RunFinished");
             var main = _targets[0];
@@ -594,9 +614,22 @@ public sealed class BackupEngine
             }
 
             var clock = Stopwatch.StartNew();
-            if (Simulate) Count(target, plan);
-            else Copy(target, scan, plan);
-            target.Counters.CopySeconds = clock.Elapsed.TotalSeconds;
+            try
+            {
+                if (Simulate) Count(target, plan);
+                else Copy(target, scan, plan);
+                target.Counters.CopySeconds = clock.Elapsed.TotalSeconds;
+                if (!Simulate && target.Usable)
+                {
+                    if (task.Verify != VerifyMode.None) CheckCopies(target);
+                    if (task.RotatingVerify) CheckOlderCopies(target, scan);
+                    Cleanup(target);
+                }
+            }
+            finally
+            {
+                RecordUnchecked(target);
+            }
             target.Finished = true;
 
             if (!Simulate)
@@ -899,8 +932,10 @@ public sealed class BackupEngine
         /// Copies one file: into a temporary file, hashed on the way, then moved into Current; the
         /// copy it replaces goes to this run's version folder when the task keeps versions. The new
         /// copy takes the source's write time and keeps its own creation time (when it was copied).
+        /// <paramref name="again"/> marks a second copy of a file this run already counted.
         /// </summary>
-        private CopyOutcome CopyFile(Target target, SourceFile file, FileAction action, CancellationToken token)
+        private CopyOutcome CopyFile(Target target, SourceFile file, FileAction action, CancellationToken token,
+            bool again = false)
         {
             var copiedUtc = DateTime.UtcNow;
             var source = new FileInfo(file.ReadPath);
@@ -944,15 +979,44 @@ public sealed class BackupEngine
                 // NTFS would hand a name reused within seconds its old creation time ("tunnelling").
                 if (OperatingSystem.IsWindows()) File.SetCreationTimeUtc(destination, copiedUtc);
 
-                _recorder.File(action, file.Relative, size, hash, false, target.Index);
                 _recorder.CatalogSet(file.Relative, size, writeUtc, hash, target.Index);
-                target.Counters.AddCopied(size);
+                if (!again) target.Counters.AddCopied(size);
+                Placed(target, new CopiedFile(file, action, size, writeUtc, hash));
                 return CopyOutcome.Copied;
             }
             finally
             {
                 if (!placed) TryDelete(temp);
             }
+        }
+
+        /// <summary>Records a copy now, or keeps it for the check after the copy, which records it
+        /// with what it found.</summary>
+        private void Placed(Target target, CopiedFile copy)
+        {
+            lock (target)
+            {
+                target.Written.Add(copy.File.Relative);
+                if (task.Verify != VerifyMode.None && !engine.VerifyBackup)
+                {
+                    target.Unchecked[copy.File.Relative] = copy;
+                    return;
+                }
+            }
+            _recorder.File(copy.Action, copy.File.Relative, copy.Size, copy.Hash, false, target.Index);
+        }
+
+        /// <summary>Records the copies the check after the copy did not get to, as not verified.</summary>
+        private void RecordUnchecked(Target target)
+        {
+            List<CopiedFile> left;
+            lock (target)
+            {
+                left = [.. target.Unchecked.Values];
+                target.Unchecked.Clear();
+            }
+            foreach (var copy in left)
+                _recorder.File(copy.Action, copy.File.Relative, copy.Size, copy.Hash, false, target.Index);
         }
 
         private static string CopyHashed(Stream input, Stream output, CancellationToken token)
@@ -973,10 +1037,15 @@ public sealed class BackupEngine
         private void Adopt(Target target, SourceFile file)
         {
             var path = OnDisk(target.CurrentRoot, file.Relative);
-            using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize,
-                FileOptions.SequentialScan);
-            var hash = Convert.ToHexStringLower(SHA256.HashData(input));
-            _recorder.CatalogSet(file.Relative, file.Size, File.GetLastWriteTimeUtc(path), hash, target.Index);
+            _recorder.CatalogSet(file.Relative, file.Size, File.GetLastWriteTimeUtc(path), HashOf(path), target.Index);
+        }
+
+        /// <summary>The hex SHA-256 of a file's content, as the catalog keeps it.</summary>
+        private static string HashOf(string path)
+        {
+            using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete,
+                BufferSize, FileOptions.SequentialScan);
+            return Convert.ToHexStringLower(SHA256.HashData(input));
         }
 
         /// <summary>Moves a copy out of Current into this run's version folder, times and all.</summary>
@@ -1073,6 +1142,411 @@ public sealed class BackupEngine
         {
             try { File.Delete(path); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+
+        // ── checks of the copies ──
+
+        /// <summary>
+        /// Reads this run's copies back and compares them with what was copied: size and write
+        /// time (Quick) or the content's hash (Full). A copy that differs is copied once more and
+        /// checked again. Each copy is recorded with whether it passed.
+        /// </summary>
+        private void CheckCopies(Target target)
+        {
+            List<CopiedFile> copies;
+            lock (target) copies = [.. target.Unchecked.Values];
+            var full = task.Verify == VerifyMode.Full;
+            long filesDone = 0, bytesDone = 0;
+            var bytesTotal = copies.Sum(c => c.Size);
+            Report(BackupPhase.Verifying, 0, copies.Count, 0, bytesTotal, "", target, target.Path);
+            foreach (var copy in copies)
+            {
+                ct.ThrowIfCancellationRequested();
+                var path = OnDisk(target.CurrentRoot, copy.File.Relative);
+                var checkedCopy = copy;
+                var verified = target.Io(() => Matches(path, copy));
+                if (!verified)
+                {
+                    target.Counters.AddMismatch();
+                    Log(EventLevel.Warning, "VerifyMismatch", path, null, target);
+                    try
+                    {
+                        if (target.Io(() => CopyFile(target, copy.File, copy.Action, ct, again: true)) == CopyOutcome.Copied)
+                        {
+                            lock (target) checkedCopy = target.Unchecked[copy.File.Relative];
+                            verified = target.Io(() => Matches(path, checkedCopy));
+                        }
+                    }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                    {
+                        Log(EventLevel.Error, ErrorClassifier.Classify(e), copy.File.SourcePath, e.Message, target);
+                    }
+                    if (verified)
+                    {
+                        target.Counters.AddRecopied();
+                        Log(EventLevel.Info, "VerifyRecopied", path, null, target);
+                    }
+                    else target.Counters.AddFailed();
+                }
+                if (verified) target.Counters.AddVerified();
+
+                _recorder.File(checkedCopy.Action, checkedCopy.File.Relative, checkedCopy.Size, checkedCopy.Hash, verified,
+                    target.Index);
+                if (verified && full) _recorder.CatalogVerified(copy.File.Relative, DateTime.UtcNow, target.Index);
+                lock (target) target.Unchecked.Remove(copy.File.Relative);
+                Report(BackupPhase.Verifying, ++filesDone, copies.Count, bytesDone += copy.Size, bytesTotal, path,
+                    target, target.Path, force: false);
+            }
+            // Read back right after it was written, a copy may well come from the cache.
+            if (full && copies.Count > 0) Log(EventLevel.Info, "VerifyBuffered", target.Path, null, target);
+        }
+
+        /// <summary>Whether a copy reads back as it was written: size and write time, or the whole content.</summary>
+        private bool Matches(string path, CopiedFile copy)
+        {
+            try
+            {
+                var info = new FileInfo(path);
+                if (!info.Exists || info.Length != copy.Size) return false;
+                return task.Verify == VerifyMode.Full
+                    ? HashOf(path).Equals(copy.Hash, StringComparison.OrdinalIgnoreCase)
+                    : Same(new Held(info.Length, info.LastWriteTimeUtc, null), copy.Size, copy.WriteUtc);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The rolling verification: within the task's time, re-reads the older copies, those
+        /// never checked first, then those checked longest ago, and compares them with the hash
+        /// the catalog keeps. Progress carries the seconds used and allowed in place of the totals.
+        /// </summary>
+        private void CheckOlderCopies(Target target, ScanResult scan)
+        {
+            var allowed = TimeSpan.FromMinutes(BackupTask.ClampRotatingVerifyMinutes(task.RotatingVerifyMinutes));
+            _recorder.FlushNow();
+            var (_, total) = engine._database.CountUnverified(task.Id, target.Index);
+            var queue = engine._database.GetVerificationQueue(task.Id, target.Index, (int)Math.Min(total, int.MaxValue));
+            var sources = SourcesOf(scan);
+            var clock = Stopwatch.StartNew();
+            long files = 0, bytes = 0, freshUnverified = 0;
+            var outOfTime = false;
+            Report(BackupPhase.RotatingVerify, 0, 0, 0, (long)allowed.TotalSeconds, "", target, target.Path);
+            foreach (var (relative, entry, verified) in queue)
+            {
+                ct.ThrowIfCancellationRequested();
+                if (target.Written.Contains(relative))
+                {
+                    // Just copied: not an older copy, and read back now it would come from the cache.
+                    if (verified is null) freshUnverified++;
+                    continue;
+                }
+                if (clock.Elapsed >= allowed)
+                {
+                    outOfTime = true;
+                    break;
+                }
+
+                var path = OnDisk(target.CurrentRoot, relative);
+                var exists = target.Io(() => File.Exists(path));
+                if (!exists) Log(EventLevel.Warning, "VerifyMissing", path, null, target);
+                var hash = exists ? ReadCopy(target, path) : null;
+                if (hash is not null && hash.Equals(entry.Hash, StringComparison.OrdinalIgnoreCase))
+                {
+                    _recorder.CatalogVerified(relative, DateTime.UtcNow, target.Index);
+                    target.Counters.AddRotationChecked(entry.Size);
+                }
+                else
+                {
+                    if (hash is not null) Log(EventLevel.Warning, "VerifyDamaged", path, null, target);
+                    if (exists) target.Counters.AddMismatch();
+                    Mend(target, relative, sources.GetValueOrDefault(relative), exists ? FileAction.Updated : FileAction.New, path);
+                }
+                Report(BackupPhase.RotatingVerify, ++files, (long)clock.Elapsed.TotalSeconds, bytes += exists ? entry.Size : 0,
+                    (long)allowed.TotalSeconds, path, target, target.Path, force: false);
+            }
+            if (files == 0 && !outOfTime) return; // nothing older than this run's copies yet
+
+            _recorder.FlushNow();
+            var (waiting, _) = engine._database.CountUnverified(task.Id, target.Index);
+            var neverChecked = waiting - freshUnverified;
+            Log(EventLevel.Info, "RotatingVerifyDone", target.Path, $"{files} ({TextFormat.Bytes(bytes)})", target);
+            if (!outOfTime) Log(EventLevel.Info, "RotatingVerifyAllChecked", target.Path, null, target);
+            else if (neverChecked > 0) Log(EventLevel.Info, "RotatingVerifyNeverChecked", target.Path, neverChecked.ToString(), target);
+        }
+
+        /// <summary>
+        /// The verification run for one destination: every catalogued copy is read and compared
+        /// with the hash the catalog keeps and with its source. Damaged and missing copies are put
+        /// back from the source, the damaged ones moved to a version folder first. The counters
+        /// say here: scanned = checked, verified = intact, mismatch = damaged, deleted = missing,
+        /// copied = repaired, failed = not repaired, skipped = out of date (not compared).
+        /// </summary>
+        private void CheckBackup(Target target, ScanResult scan)
+        {
+            var catalog = target.Usable ? engine._database.GetCatalog(task.Id, target.Index) : [];
+            // Out of reach, or holding no backup yet: there is nothing to check.
+            if (!target.Usable || catalog.Count == 0 && !target.Io(() => Directory.Exists(target.CurrentRoot)))
+            {
+                target.Outcome = RunStatus.Skipped;
+                return;
+            }
+            target.Counters = new RunCounters { SourceBytes = target.Counters.SourceBytes };
+            var sources = SourcesOf(scan);
+            long filesDone = 0, bytesDone = 0;
+            var bytesTotal = catalog.Values.Sum(e => e.Size);
+            Report(BackupPhase.Verifying, 0, catalog.Count, 0, bytesTotal, "", target, target.Path);
+            try
+            {
+                foreach (var (relative, entry) in catalog)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var path = OnDisk(target.CurrentRoot, relative);
+                    CheckCopy(target, relative, entry, sources.GetValueOrDefault(relative), path);
+                    Report(BackupPhase.Verifying, ++filesDone, catalog.Count, bytesDone += entry.Size, bytesTotal, path,
+                        target, target.Path, force: false);
+                }
+                foreach (var relative in target.Io(() => OnDestination(target)).Keys.Where(k => !catalog.ContainsKey(k)))
+                    Log(EventLevel.Note, "VerifyUntracked", OnDisk(target.CurrentRoot, relative), null, target);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Fail(target, ErrorClassifier.Classify(e), e.Message);
+            }
+            target.Finished = true;
+        }
+
+        private void CheckCopy(Target target, string relative, CatalogEntry entry, SourceFile? source, string path)
+        {
+            target.Counters.AddScanned();
+            if (source is not null && !Same(new Held(entry.Size, entry.LastWriteUtc, null), source.Size, source.WriteUtc))
+            {
+                target.Counters.AddSkipped();
+                Log(EventLevel.Note, "VerifyOutOfDate", source.SourcePath, null, target);
+                return;
+            }
+            if (!target.Io(() => File.Exists(path)))
+            {
+                target.Counters.AddDeleted();
+                Log(EventLevel.Warning, "VerifyMissing", path, null, target);
+                Mend(target, relative, source, FileAction.New, path);
+                return;
+            }
+
+            var copyHash = ReadCopy(target, path);
+            string? sourceHash = null;
+            if (source is not null)
+            {
+                try
+                {
+                    sourceHash = HashOf(source.ReadPath);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    Log(EventLevel.Warning, ErrorClassifier.Classify(e), source.SourcePath, e.Message, target);
+                }
+            }
+
+            var matchesCatalog = copyHash is not null && copyHash.Equals(entry.Hash, StringComparison.OrdinalIgnoreCase);
+            var matchesSource = copyHash is not null && copyHash.Equals(sourceHash, StringComparison.OrdinalIgnoreCase);
+            if (matchesSource || matchesCatalog && sourceHash is null)
+            {
+                target.Counters.AddVerified();
+                // A copy that matches its source although the catalog says otherwise puts the catalog right.
+                if (matchesCatalog) _recorder.CatalogVerified(relative, DateTime.UtcNow, target.Index);
+                else _recorder.CatalogSet(relative, entry.Size, entry.LastWriteUtc, copyHash!, target.Index, DateTime.UtcNow);
+                return;
+            }
+
+            target.Counters.AddMismatch();
+            // Matching its checksum but not the source, the copy was taken from a source that changed unseen.
+            if (matchesCatalog) Log(EventLevel.Warning, "VerifyMismatch", path, null, target);
+            else if (copyHash is not null) Log(EventLevel.Warning, "VerifyDamaged", path, null, target);
+            Mend(target, relative, source, FileAction.Updated, path);
+        }
+
+        /// <summary>The hash of a copy in the backup; null, with the event, when it cannot be read.</summary>
+        private string? ReadCopy(Target target, string path)
+        {
+            try
+            {
+                return target.Io(() => HashOf(path));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Log(EventLevel.Error, "VerifyUnreadable", path, e.Message, target);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Puts a damaged or missing copy right from the source: the damaged copy goes to this
+        /// run's version folder, the source is copied anew. What cannot be repaired is counted
+        /// failed; a copy with a source is left out of the catalog, so the next backup copies it.
+        /// </summary>
+        private void Mend(Target target, string relative, SourceFile? source, FileAction action, string path)
+        {
+            if (source is not null)
+            {
+                try
+                {
+                    var outcome = target.Io(() =>
+                    {
+                        if (File.Exists(path))
+                        {
+                            ClearReadOnly(path);
+                            MoveToVersions(target, relative, path);
+                        }
+                        return CopyFile(target, source, action, ct);
+                    });
+                    if (outcome == CopyOutcome.Copied)
+                    {
+                        Log(EventLevel.Info, "VerifyRepaired", path, null, target);
+                        return;
+                    }
+                    if (outcome == CopyOutcome.Vanished) Log(EventLevel.Note, "SourceFileVanished", source.SourcePath, null, target);
+                    else Log(EventLevel.Warning, "ChangedDuringCopy", source.SourcePath, null, target);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    Log(EventLevel.Error, ErrorClassifier.Classify(e), source.SourcePath, e.Message, target);
+                }
+            }
+
+            target.Counters.AddFailed();
+            if (source is not null || action == FileAction.New) _recorder.CatalogRemove(relative, target.Index);
+            if (source is not null && action == FileAction.New)
+                Log(EventLevel.Warning, "VerifyMissingForgotten", path, null, target);
+            else Log(EventLevel.Error, "VerifyNotRepairable", path, null, target);
+        }
+
+        private Dictionary<string, SourceFile>? _sources;
+
+        /// <summary>The scanned source files by their relative path.</summary>
+        private Dictionary<string, SourceFile> SourcesOf(ScanResult scan) =>
+            _sources ??= scan.Files.ToDictionary(f => f.Relative, StringComparer.OrdinalIgnoreCase);
+
+        // ── cleanup ──
+
+        /// <summary>Removes what an interrupted run left in the temporary folder, and the version
+        /// folders beyond what the task keeps.</summary>
+        private void Cleanup(Target target)
+        {
+            Report(BackupPhase.Cleanup, 0, 0, 0, 0, "", target, target.Path);
+            target.Io(() =>
+            {
+                RemoveStaleTemps(target);
+                PruneVersions(target);
+            });
+        }
+
+        /// <summary>One run at a time, and this one's copies are all in place: whatever is still in
+        /// the temporary folder was left by a run that never finished.</summary>
+        private void RemoveStaleTemps(Target target)
+        {
+            var folder = Path.Combine(target.Path, TempFolder);
+            if (!Directory.Exists(folder)) return;
+            foreach (var file in Directory.EnumerateFiles(folder, "*", new EnumerationOptions
+                     { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None }))
+            {
+                try
+                {
+                    ClearReadOnly(file);
+                    File.Delete(file);
+                    Log(EventLevel.Info, "StaleTempRemoved", file, null, target);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    // Tried again by the next run.
+                }
+            }
+            RemoveTempFolder(target);
+        }
+
+        /// <summary>Deletes the version folders older than the task's days or beyond its number
+        /// of versions, newest kept first (0 = no limit for either).</summary>
+        private void PruneVersions(Target target)
+        {
+            if (!Directory.Exists(target.VersionsRoot)) return;
+            var oldest = task.KeepVersionsDays > 0 ? DateTime.Now.AddDays(-task.KeepVersionsDays) : DateTime.MinValue;
+            var folders = new List<(string Path, DateTime Stamp, int Same)>();
+            foreach (var folder in Directory.EnumerateDirectories(target.VersionsRoot))
+                if (VersionStore.TryParseFolderName(Path.GetFileName(folder), out var stamp, out var same))
+                    folders.Add((folder, stamp, same));
+            var pruned = 0;
+            foreach (var (folder, index) in folders.OrderByDescending(f => f.Stamp).ThenByDescending(f => f.Same)
+                         .Select((f, i) => (f, i)))
+            {
+                if (folder.Stamp >= oldest && (task.KeepVersionsCount <= 0 || index < task.KeepVersionsCount)) continue;
+                try
+                {
+                    Directory.Delete(folder.Path, recursive: true);
+                    pruned++;
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    Log(EventLevel.Warning, "VersionsPruneFailed", folder.Path, e.Message, target);
+                }
+            }
+            if (pruned > 0) Log(EventLevel.Info, "VersionsPruned", target.VersionsRoot, pruned.ToString(), target);
+        }
+
+        // ── actions before and after ──
+
+        /// <summary>Runs the actions before the backup, in order. One that fails and is set to
+        /// stop the task ends the run before any destination is touched.</summary>
+        private void RunActionsBefore(StoppedServices stopped)
+        {
+            foreach (var action in task.ActionsBefore.Where(a => !a.IsPower))
+            {
+                var name = TaskActions.Describe(action);
+                Report(BackupPhase.ActionsBefore, 0, 0, 0, 0, name, null);
+                var outcome = TaskActions.RunAsync(action, ct, stopped).GetAwaiter().GetResult();
+                if (outcome.Succeeded)
+                {
+                    Log(EventLevel.Info, "ActionBeforeDone", name, outcome.Detail);
+                    continue;
+                }
+                Log(action.StopOnFailure ? EventLevel.Error : EventLevel.Warning, "ActionBeforeFailed", name, outcome.Detail);
+                if (!action.StopOnFailure) continue;
+                Log(EventLevel.Error, "BackupStoppedByAction", name);
+                throw new StoppedByAction();
+            }
+        }
+
+        /// <summary>
+        /// Runs the actions after the backup, whatever became of it, with the services the
+        /// actions before stopped; those meant only for a successful backup are skipped otherwise.
+        /// The power action is the runner's. Cancelling no longer applies here. False when one failed.
+        /// </summary>
+        private bool RunActionsAfter(RunStatus status, StoppedServices stopped)
+        {
+            var allDone = true;
+            try
+            {
+                foreach (var action in task.ActionsAfter.Where(a => !a.IsPower))
+                {
+                    var name = TaskActions.Describe(action);
+                    if (!action.RunsAfter(status))
+                    {
+                        Log(EventLevel.Info, "ActionSkipped", name);
+                        continue;
+                    }
+                    Report(BackupPhase.ActionsAfter, 0, 0, 0, 0, name, null);
+                    var outcome = TaskActions.RunAsync(action, CancellationToken.None, stopped).GetAwaiter().GetResult();
+                    Log(outcome.Succeeded ? EventLevel.Info : EventLevel.Warning,
+                        outcome.Succeeded ? "ActionAfterDone" : "ActionAfterFailed", name, outcome.Detail);
+                    allDone &= outcome.Succeeded;
+                }
+            }
+            catch (Exception e)
+            {
+                Log(EventLevel.Error, "UnexpectedError", null, e.Message);
+                allDone = false;
+            }
+            return allDone;
         }
 
         // ── configuration copy ──

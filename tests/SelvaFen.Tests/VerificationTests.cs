@@ -1,0 +1,200 @@
+using SelvaFen.Core.Engine;
+using SelvaFen.Core.Model;
+using SelvaFen.Core.Running;
+using SelvaFen.Core.Storage;
+
+namespace SelvaFen.Tests;
+
+/// <summary>Checks of the copies, actions around a backup, and the versions a backup keeps.</summary>
+public class VerificationTests
+{
+    /// <summary>A task backing up the folder Docs to the folder backup, with its own data folder.</summary>
+    private sealed class Setup : IDisposable
+    {
+        public readonly TempFolder Dir = new();
+        public readonly SelvaFenPaths Paths;
+        public SelvaFenDatabase Database => new(Paths.Database);
+        public readonly BackupTask Task;
+        public string Source => Dir.Combine("Docs");
+        public string Dest => Dir.Combine("backup");
+
+        public Setup()
+        {
+            Paths = new SelvaFenPaths(Dir.Combine("data"));
+            Directory.CreateDirectory(Paths.Folder);
+            Directory.CreateDirectory(Source);
+            Task = new BackupTask { Name = "Docs", Sources = [Source], Type = BackupType.Incremental };
+            Task.Destination = Dest;
+        }
+
+        public void Write(string name, string text, int minutesAgo = 60)
+        {
+            File.WriteAllText(Path.Combine(Source, name), text);
+            File.SetLastWriteTimeUtc(Path.Combine(Source, name), DateTime.UtcNow.AddMinutes(-minutesAgo));
+        }
+
+        public string Copy(string name) => Path.Combine(Dest, "SelvaFen-Current", "Docs", name);
+
+        /// <summary>Overwrites a copy in the backup with other bytes of the same length and time.</summary>
+        public void Damage(string name)
+        {
+            var time = File.GetLastWriteTimeUtc(Copy(name));
+            File.WriteAllText(Copy(name), File.ReadAllText(Copy(name)).ToUpperInvariant());
+            File.SetLastWriteTimeUtc(Copy(name), time);
+        }
+
+        public HistoryReader History => new(Database);
+
+        public async Task<RunSummary> RunAsync(bool verify = false)
+        {
+            var runner = new BackupRunner(Paths);
+            runner.TaskStore.Save([Task]);
+            Assert.Equal(StartResult.Started, runner.Start(Task.Id, forceFull: false, verify: verify));
+            await runner.WhenIdle;
+            return History.GetRuns(Task.Id, false, null, 1).Single();
+        }
+
+        public List<string> Codes(RunSummary run) =>
+            History.GetEvents(run.Id, includeInfo: true).Select(e => e.Code).ToList();
+
+        public void Dispose() => Dir.Dispose();
+    }
+
+    [Fact]
+    public async Task CheckingAfterTheCopyRecordsTheCopiesAsVerified()
+    {
+        using var s = new Setup();
+        s.Task.Verify = VerifyMode.Full;
+        s.Write("a.txt", "one");
+        s.Write("b.txt", "two");
+        var full = await s.RunAsync();
+        Assert.Equal((RunStatus.Success, 2L, 2L), (full.Status, full.FilesCopied, full.FilesVerified));
+        Assert.All(s.History.GetFiles(full.Id), f => Assert.True(f.Verified));
+        Assert.Contains("VerifyBuffered", s.Codes(full));
+        Assert.All(s.Database.GetVerificationQueue(s.Task.Id, 0, 10), q => Assert.NotNull(q.Verified));
+
+        s.Task.Verify = VerifyMode.Quick;
+        s.Write("a.txt", "one, changed", minutesAgo: 1);
+        var quick = await s.RunAsync();
+        Assert.Equal((1L, 1L), (quick.FilesCopied, quick.FilesVerified));
+        Assert.True(Assert.Single(s.History.GetFiles(quick.Id)).Verified);
+    }
+
+    [Fact]
+    public async Task AVerificationRunRepairsDamagedAndMissingCopiesThenFindsThemIntact()
+    {
+        using var s = new Setup();
+        foreach (var name in new[] { "a", "b", "c", "d" }) s.Write(name + ".txt", "content of " + name);
+        await s.RunAsync();
+
+        s.Damage("a.txt");
+        File.Delete(s.Copy("b.txt"));
+        s.Write("c.txt", "changed since", minutesAgo: 1);
+        File.Delete(s.Copy("d.txt"));
+        File.Delete(Path.Combine(s.Source, "d.txt"));
+        File.WriteAllText(s.Copy("stray.txt"), "put here by hand");
+
+        var run = await s.RunAsync(verify: true);
+        Assert.True(run.Verification);
+        Assert.Equal((RunStatus.Warning, 4L, 0L, 1L, 2L, 2L, 1L, 1L),
+            (run.Status, run.FilesScanned, run.FilesVerified, run.FilesMismatch, run.FilesDeleted, run.FilesCopied,
+                run.FilesFailed, run.FilesSkipped));
+        var codes = s.Codes(run);
+        foreach (var code in new[] { "VerificationRun", "VerifyDamaged", "VerifyMissing", "VerifyRepaired", "VerifyNotRepairable",
+                     "VerifyOutOfDate", "VerifyUntracked" })
+            Assert.Contains(code, codes);
+        Assert.Equal(("content of a", "content of b"), (File.ReadAllText(s.Copy("a.txt")), File.ReadAllText(s.Copy("b.txt"))));
+        Assert.Equal("CONTENT OF A",
+            File.ReadAllText(Path.Combine(s.Dest, "SelvaFen-Versions", run.VersionFolder!, "Docs", "a.txt")));
+        Assert.Equal("content of c", File.ReadAllText(s.Copy("c.txt")));
+
+        var again = await s.RunAsync(verify: true);
+        Assert.Equal((RunStatus.Success, 3L, 2L, 1L, 0L), (again.Status, again.FilesScanned, again.FilesVerified,
+            again.FilesSkipped, again.FilesMismatch + again.FilesDeleted));
+    }
+
+    [Fact]
+    public async Task RollingVerificationChecksTheNeverCheckedCopiesFirst()
+    {
+        using var s = new Setup();
+        s.Write("a.txt", "one");
+        s.Write("b.txt", "two");
+        var first = await s.RunAsync();
+        Assert.Equal(0L, first.RotationChecked);
+
+        var second = await s.RunAsync();
+        Assert.Equal(2L, second.RotationChecked);
+        Assert.Contains("RotatingVerifyAllChecked", s.Codes(second));
+
+        s.Write("c.txt", "three");
+        await s.RunAsync();
+        var fourth = await s.RunAsync();
+        Assert.Equal(3L, fourth.RotationChecked);
+        Assert.Equal(@"Docs\c.txt", s.Database.GetVerificationQueue(s.Task.Id, 0, 10)[0].RelativePath);
+
+        s.Damage("a.txt");
+        var fifth = await s.RunAsync();
+        Assert.Equal((RunStatus.Warning, 1L, 2L), (fifth.Status, fifth.FilesMismatch, fifth.RotationChecked));
+        Assert.Contains("VerifyDamaged", s.Codes(fifth));
+        Assert.Equal("one", File.ReadAllText(s.Copy("a.txt")));
+    }
+
+    private static TaskAction Shell(string script, bool stopOnFailure = false, bool onlyIfSucceeded = false) => new()
+    {
+        Kind = TaskActionKind.RunProgram, Target = "/bin/sh", Arguments = $"-c \"{script}\"",
+        StopOnFailure = stopOnFailure, OnlyIfSucceeded = onlyIfSucceeded,
+    };
+
+    [Fact]
+    public async Task ActionsRunAroundTheBackupAndAFailingOneStopsIt()
+    {
+        using var s = new Setup();
+        s.Write("a.txt", "one");
+        var before = s.Dir.Combine("before.txt");
+        var after = s.Dir.Combine("after.txt");
+        s.Task.ActionsBefore = [Shell($"echo ran > {before}")];
+        s.Task.ActionsAfter = [Shell($"echo ran > {after}", onlyIfSucceeded: true)];
+        var run = await s.RunAsync();
+        Assert.Equal((RunStatus.Success, 1L), (run.Status, run.FilesCopied));
+        Assert.True(File.Exists(before) && File.Exists(after));
+        Assert.Equal(["ActionBeforeDone", "ActionAfterDone"], s.Codes(run).Where(c => c.StartsWith("Action")));
+
+        File.Delete(after);
+        s.Write("a.txt", "one, changed", minutesAgo: 1);
+        s.Task.ActionsBefore = [Shell("exit 3", stopOnFailure: true)];
+        s.Task.ActionsAfter = [Shell($"echo ran > {after}"), Shell("echo never", onlyIfSucceeded: true)];
+        var stopped = await s.RunAsync();
+        Assert.Equal((RunStatus.Failed, 0L), (stopped.Status, stopped.FilesCopied));
+        Assert.Equal("one", File.ReadAllText(s.Copy("a.txt")));
+        Assert.True(File.Exists(after));
+        Assert.Equal(["ActionBeforeFailed", "BackupStoppedByAction", "ActionAfterDone", "ActionSkipped"],
+            s.Codes(stopped).Where(c => c.StartsWith("Action") || c == "BackupStoppedByAction"));
+    }
+
+    [Fact]
+    public async Task RetentionKeepsOnlyTheNewestVersionFolders()
+    {
+        using var s = new Setup();
+        s.Task.KeepVersions = true;
+        s.Task.KeepVersionsCount = 3;
+        var versions = Path.Combine(s.Dest, "SelvaFen-Versions");
+        var old = new[] { 1, 2, 3, 40 }.Select(days => VersionStore.FolderName(DateTime.Now.AddDays(-days))).ToList();
+        foreach (var name in old.Append("notes")) Directory.CreateDirectory(Path.Combine(versions, name, "Docs"));
+        var temp = Path.Combine(s.Dest, "SelvaFen-Temp", "left.tmp");
+        Directory.CreateDirectory(Path.GetDirectoryName(temp)!);
+        File.WriteAllText(temp, "half a copy");
+        s.Write("a.txt", "one");
+
+        var first = await s.RunAsync();
+        Assert.Equal(old.Take(3).Append("notes").Order(), Directory.GetDirectories(versions).Select(Path.GetFileName).Order());
+        Assert.Contains("VersionsPruned", s.Codes(first));
+        Assert.Contains("StaleTempRemoved", s.Codes(first));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(temp)));
+
+        s.Task.KeepVersionsCount = 2;
+        s.Write("a.txt", "one, changed", minutesAgo: 1);
+        var second = await s.RunAsync();
+        Assert.Equal(new[] { second.VersionFolder!, old[0], "notes" }.Order(),
+            Directory.GetDirectories(versions).Select(Path.GetFileName).Order());
+    }
+}
