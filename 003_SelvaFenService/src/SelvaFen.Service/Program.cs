@@ -25,8 +25,8 @@ internal static class Program
             paths,
             ServiceNames.PipeFor(paths),
             ServicePipeServer.DefaultSecurity(),
-            usingDefaultPaths: paths.IsDefault,
-            console: true);
+            secureFolder: paths.IsDefault,
+            useWakeTimer: true);
         host.Start();
         if (Console.IsInputRedirected)
         {
@@ -60,8 +60,8 @@ internal sealed class SelvaFenWindowsService : System.ServiceProcess.ServiceBase
             paths,
             "SelvaFen.Service.v1",
             ServicePipeServer.DefaultSecurity(),
-            usingDefaultPaths: true,
-            console: true);
+            secureFolder: true,
+            useWakeTimer: true);
         _host.Start();
     }
 
