@@ -79,6 +79,7 @@ public partial class StatisticsView : UserControl
         ChartBox.SelectedIndex = 0;
 
         Tips.ForItems(ChartBox);
+        Chart.RunClicked += Chart_RunClicked;
 
         _loading = false;
     }

@@ -88,7 +88,7 @@ public partial class TaskEditorWindow : Window
 
         NameBox.Text = task.Name;
         foreach (var s in task.Sources) SourceList.Items.Add(s);
-        foreach (var d in task.Destinations.Take(1).Concat(task.Destinations.Skip(1).Where(d => !string.IsNullOrWhiteSpace(d.Path))))
+        foreach (var d in task.Destinations.Take(1).DefaultIfEmpty(new()).Concat(task.Destinations.Skip(1).Where(d => !string.IsNullOrWhiteSpace(d.Path))))
             AddDestinationRow(d);
         _destinations.ForEach(r => r.Refresh());
         MirrorDeletionsBox.IsChecked = task.MirrorDeletions;
