@@ -9,60 +9,10 @@ namespace SelvaFen.Tests;
 /// <summary>Backups as the program runs them, and restores from what they leave.</summary>
 public class BackupTests
 {
-    /// <summary>A task backing up the folder Docs to the folder backup, with its own data folder.</summary>
-    private sealed class Setup : IDisposable
-    {
-        public readonly TempFolder Dir = new();
-        public readonly SelvaFenPaths Paths;
-        public SelvaFenDatabase Database => new(Paths.Database);
-        public readonly BackupTask Task;
-        public string Source => Dir.Combine("Docs");
-        public string Dest => Dir.Combine("backup");
-
-        public Setup()
-        {
-            Paths = new SelvaFenPaths(Dir.Combine("data"));
-            Directory.CreateDirectory(Paths.Folder);
-            Directory.CreateDirectory(Source);
-            Task = new BackupTask { Name = "Docs", Sources = [Source], Type = BackupType.Incremental };
-            Task.Destination = Dest;
-        }
-
-        public string Write(string relative, string text, int minutesAgo = 60)
-        {
-            var path = Path.Combine(Source, relative);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, text);
-            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(-minutesAgo));
-            return path;
-        }
-
-        /// <summary>The copy in the backup, by its path below the source folder.</summary>
-        public string Copy(params string[] parts) => Path.Combine([Dest, "SelvaFen-Current", "Docs", .. parts]);
-
-        public HistoryReader History => new(Database);
-
-        /// <summary>Runs the task as the program starts it and returns the run's record.</summary>
-        public async Task<RunSummary> RunAsync(bool simulate = false, bool cancel = false, IPowerControl? power = null)
-        {
-            var runner = new BackupRunner(Paths) { Power = power ?? new WindowsPowerControl() };
-            runner.TaskStore.Save([Task]);
-            Assert.Equal(StartResult.Started, runner.Start(Task.Id, forceFull: false, simulate));
-            if (cancel) runner.Cancel();
-            await runner.WhenIdle;
-            return History.GetRuns(Task.Id, false, null, 1).Single();
-        }
-
-        public List<string> Codes(RunSummary run, int? target = null) =>
-            History.GetEvents(run.Id, includeInfo: true, target).Select(e => e.Code).ToList();
-
-        public void Dispose() => Dir.Dispose();
-    }
-
     [Fact]
     public async Task BackingUpCopiesTheSourcesThenOnlyWhatChanged()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         s.Write(Path.Combine("sub", "b.txt"), "two");
 
@@ -91,7 +41,7 @@ public class BackupTests
     [Fact]
     public async Task KeptVersionsBecomeRestorePointsThatBringTheOldContentBack()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Task.KeepVersions = true;
         s.Task.MassDeletionGuard = false;
         s.Write("a.txt", "old a");
@@ -143,7 +93,7 @@ public class BackupTests
     [Fact]
     public async Task MirrorDeletionsGoThroughButAMassDeletionWaitsForPermission()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         foreach (var name in new[] { "1", "2", "3", "4", "5" }) s.Write(name + ".txt", name);
         await s.RunAsync();
 
@@ -168,7 +118,7 @@ public class BackupTests
     [Fact]
     public async Task ExclusionsAndTheSizeLimitLeaveTheirFilesOut()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("keep.txt", "kept");
         s.Write("scratch.tmp", "temporary");
         s.Write(Path.Combine("cache", "x.bin"), "cached");
@@ -187,7 +137,7 @@ public class BackupTests
     [Fact]
     public async Task ASimulationWritesNothingAndCountsWhatItWouldCopy()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         s.Write("b.txt", "four");
 
@@ -202,7 +152,7 @@ public class BackupTests
     [Fact]
     public async Task ACancelledRunEndsCancelled()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         for (var i = 0; i < 300; i++) s.Write(Path.Combine("many", i + ".txt"), "data " + i);
         var run = await s.RunAsync(cancel: true);
         Assert.Equal(RunStatus.Cancelled, run.Status);
@@ -213,7 +163,7 @@ public class BackupTests
     [Fact]
     public async Task AnAbsentOptionalDestinationIsSkipped()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         var optional = s.Task.DestinationAt(1);
         optional.Path = s.Dir.Combine("unplugged", "backup");
@@ -228,7 +178,7 @@ public class BackupTests
     [Fact]
     public async Task ARotationDiskIsKnownByItsNoteAndAnUnregisteredOneIsReported()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         var disk = new RotationDisk { Name = "Blue", RegisteredUtc = DateTime.UtcNow };
         s.Task.Destinations[0].Rotation = true;
@@ -252,7 +202,7 @@ public class BackupTests
     [Fact]
     public async Task TheConfigurationCopyLandsBesideTheBackup()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         new SettingsStore(s.Paths.Settings).Save(new AppSettings { SaveConfigToDestinations = true });
         var exports = Directory.GetFiles(Path.GetTempPath(), "selvafen-config-*.selvafen").ToHashSet();
@@ -281,7 +231,7 @@ public class BackupTests
     [Fact]
     public async Task APowerActionAfterTheRunIsConfirmedThenCarriedOutOrCancelled()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         s.Task.ActionsAfter = [new TaskAction { Kind = TaskActionKind.Hibernate }];
 

@@ -8,62 +8,10 @@ namespace SelvaFen.Tests;
 /// <summary>Checks of the copies, actions around a backup, and the versions a backup keeps.</summary>
 public class VerificationTests
 {
-    /// <summary>A task backing up the folder Docs to the folder backup, with its own data folder.</summary>
-    private sealed class Setup : IDisposable
-    {
-        public readonly TempFolder Dir = new();
-        public readonly SelvaFenPaths Paths;
-        public SelvaFenDatabase Database => new(Paths.Database);
-        public readonly BackupTask Task;
-        public string Source => Dir.Combine("Docs");
-        public string Dest => Dir.Combine("backup");
-
-        public Setup()
-        {
-            Paths = new SelvaFenPaths(Dir.Combine("data"));
-            Directory.CreateDirectory(Paths.Folder);
-            Directory.CreateDirectory(Source);
-            Task = new BackupTask { Name = "Docs", Sources = [Source], Type = BackupType.Incremental };
-            Task.Destination = Dest;
-        }
-
-        public void Write(string name, string text, int minutesAgo = 60)
-        {
-            File.WriteAllText(Path.Combine(Source, name), text);
-            File.SetLastWriteTimeUtc(Path.Combine(Source, name), DateTime.UtcNow.AddMinutes(-minutesAgo));
-        }
-
-        public string Copy(string name) => Path.Combine(Dest, "SelvaFen-Current", "Docs", name);
-
-        /// <summary>Overwrites a copy in the backup with other bytes of the same length and time.</summary>
-        public void Damage(string name)
-        {
-            var time = File.GetLastWriteTimeUtc(Copy(name));
-            File.WriteAllText(Copy(name), File.ReadAllText(Copy(name)).ToUpperInvariant());
-            File.SetLastWriteTimeUtc(Copy(name), time);
-        }
-
-        public HistoryReader History => new(Database);
-
-        public async Task<RunSummary> RunAsync(bool verify = false)
-        {
-            var runner = new BackupRunner(Paths);
-            runner.TaskStore.Save([Task]);
-            Assert.Equal(StartResult.Started, runner.Start(Task.Id, forceFull: false, verify: verify));
-            await runner.WhenIdle;
-            return History.GetRuns(Task.Id, false, null, 1).Single();
-        }
-
-        public List<string> Codes(RunSummary run) =>
-            History.GetEvents(run.Id, includeInfo: true).Select(e => e.Code).ToList();
-
-        public void Dispose() => Dir.Dispose();
-    }
-
     [Fact]
     public async Task CheckingAfterTheCopyRecordsTheCopiesAsVerified()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Task.Verify = VerifyMode.Full;
         s.Write("a.txt", "one");
         s.Write("b.txt", "two");
@@ -83,7 +31,7 @@ public class VerificationTests
     [Fact]
     public async Task AVerificationRunRepairsDamagedAndMissingCopiesThenFindsThemIntact()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         foreach (var name in new[] { "a", "b", "c", "d" }) s.Write(name + ".txt", "content of " + name);
         await s.RunAsync();
 
@@ -116,7 +64,7 @@ public class VerificationTests
     [Fact]
     public async Task RollingVerificationChecksTheNeverCheckedCopiesFirst()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         s.Write("b.txt", "two");
         var first = await s.RunAsync();
@@ -148,7 +96,7 @@ public class VerificationTests
     [Fact]
     public async Task ActionsRunAroundTheBackupAndAFailingOneStopsIt()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Write("a.txt", "one");
         var before = s.Dir.Combine("before.txt");
         var after = s.Dir.Combine("after.txt");
@@ -174,7 +122,7 @@ public class VerificationTests
     [Fact]
     public async Task RetentionKeepsOnlyTheNewestVersionFolders()
     {
-        using var s = new Setup();
+        using var s = new BackupSetup();
         s.Task.KeepVersions = true;
         s.Task.KeepVersionsCount = 3;
         var versions = Path.Combine(s.Dest, "SelvaFen-Versions");

@@ -637,7 +637,7 @@ public partial class StatisticsView : UserControl
     private double[] Outcome(RunStatus status) =>
         _buckets.Select(b => (double)b.Runs.Count(r => r.Status == status)).ToArray();
 
-    private void Chart_RunClicked(object sender, long runId) => RunRequested?.Invoke(this, runId);
+    private void Chart_RunClicked(object? sender, long runId) => RunRequested?.Invoke(this, runId);
 
     /// <summary>Raised with a run's id when one of its points is clicked, so the window can open its entry.</summary>
     public event EventHandler<long>? RunRequested;
