@@ -8,18 +8,7 @@ namespace SelvaFen.Core.Scheduling;
 public sealed class OverdueEmailLog(string path)
 {
     /// <summary>The log, or empty when there is none or it cannot be read.</summary>
-    public Dictionary<Guid, DateTime> Load()
-    {
-        try
-        {
-            using var stream = File.OpenRead(path);
-            return JsonSerializer.Deserialize<Dictionary<Guid, DateTime>>(stream) ?? [];
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
-        {
-            return [];
-        }
-    }
+    public Dictionary<Guid, DateTime> Load() => AtomicFile.ReadJson<Dictionary<Guid, DateTime>>(path);
 
     /// <summary>Written whole, atomically.</summary>
     public void Save(Dictionary<Guid, DateTime> sent) => AtomicFile.Write(path, stream => JsonSerializer.Serialize(stream, sent));

@@ -129,6 +129,21 @@ internal static class AtomicFile
     public const string BackupSuffix = ".bak";
     private const int Attempts = 10;
 
+    /// <summary>The JSON document in <paramref name="path"/>; a fresh <typeparamref name="T"/> when the file is missing,
+    /// cannot be read, does not parse or holds null.</summary>
+    public static T ReadJson<T>(string path) where T : new()
+    {
+        try
+        {
+            using var stream = File.OpenRead(path);
+            return JsonSerializer.Deserialize<T>(stream) ?? new T();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return new T();
+        }
+    }
+
     public static void Write(string path, Action<Stream> write)
     {
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);

@@ -35,18 +35,7 @@ public static class UpdateSchedule
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelvaFen", "update-state.json");
 
     /// <summary>The remembered state; a fresh one (check due at once) when there is none or it is damaged.</summary>
-    public static UpdateState Read()
-    {
-        try
-        {
-            using var stream = File.OpenRead(StatePath);
-            return JsonSerializer.Deserialize<UpdateState>(stream) ?? new UpdateState();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-            return new UpdateState();
-        }
-    }
+    public static UpdateState Read() => AtomicFile.ReadJson<UpdateState>(StatePath);
 
     public static void Write(UpdateState state)
     {

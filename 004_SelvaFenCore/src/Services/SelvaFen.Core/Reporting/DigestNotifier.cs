@@ -92,15 +92,7 @@ public sealed class DigestLog(string path)
     /// <summary>The log, or empty when there is none or it cannot be read.</summary>
     public Dictionary<DigestKind, DigestMark> Load()
     {
-        try
-        {
-            using var stream = File.OpenRead(Path);
-            return JsonSerializer.Deserialize<Dictionary<DigestKind, DigestMark>>(stream) ?? [];
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
-        {
-            return [];
-        }
+        return AtomicFile.ReadJson<Dictionary<DigestKind, DigestMark>>(Path);
     }
 
     /// <summary>Written whole, atomically.</summary>
