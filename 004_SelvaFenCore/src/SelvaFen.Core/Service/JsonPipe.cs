@@ -155,3 +155,33 @@ internal static class JsonPipe
         await pipe.FlushAsync(ct);
     }
 }
+
+/// <summary>
+/// The server end of one of SelvaFen's pipes, what <see cref="ServicePipeServer"/> and <see cref="AgentStatusServer"/> share:
+/// from <see cref="Start"/> until it is disposed it answers each request with what its handler returns, several clients at once.
+/// </summary>
+public abstract class JsonPipeServer<TRequest, TReply> : IAsyncDisposable where TRequest : class
+{
+    private readonly string _pipeName;
+    private readonly PipeSecurity? _security;
+    private readonly Func<TRequest, TReply> _answer;
+    private readonly CancellationTokenSource _stop = new();
+    private Task _serving = Task.CompletedTask;
+
+    private protected JsonPipeServer(string pipeName, PipeSecurity? security, Func<TRequest, TReply> answer)
+    {
+        _pipeName = pipeName;
+        _security = security;
+        _answer = answer;
+    }
+
+    /// <summary>Opens the pipe and starts answering in the background.</summary>
+    public void Start() => _serving = JsonPipe.Serve(_pipeName, _security, _answer, _stop.Token);
+
+    /// <summary>Stops answering and closes the pipe.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        await _stop.CancelAsync();
+        await _serving.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+    }
+}
