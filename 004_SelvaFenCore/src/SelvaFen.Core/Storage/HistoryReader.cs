@@ -62,81 +62,57 @@ public sealed class HistoryReader
     }
 
     /// <summary>One run, or null when there is no such run.</summary>
-    public RunSummary? GetRun(long runId)
+    public RunSummary? GetRun(long runId) => Query(command =>
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
         command.CommandText = RunColumns + " WHERE id = $id";
         command.Parameters.AddWithValue("$id", runId);
-        return ReadRuns(command).FirstOrDefault();
-    }
+    }, ReadRun).FirstOrDefault();
 
     /// <summary>The runs the filter picks, newest first, at most <paramref name="limit"/>.</summary>
-    public List<RunSummary> GetRuns(Guid? taskId, bool onlyProblems, DateTime? sinceUtc, int limit)
+    public List<RunSummary> GetRuns(Guid? taskId, bool onlyProblems, DateTime? sinceUtc, int limit) => Query(command =>
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
         command.CommandText = RunColumns + RunFilter(command, taskId, onlyProblems, sinceUtc)
             + " ORDER BY started_utc DESC, id DESC LIMIT $limit";
         command.Parameters.AddWithValue("$limit", limit);
-        return ReadRuns(command);
-    }
+    }, ReadRun);
 
     /// <summary>The runs started from <paramref name="fromUtc"/> up to (not including) <paramref name="toUtc"/>,
     /// oldest first; simulations left out.</summary>
-    public List<RunSummary> GetRunsBetween(DateTime fromUtc, DateTime toUtc)
+    public List<RunSummary> GetRunsBetween(DateTime fromUtc, DateTime toUtc) => Query(command =>
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
         command.CommandText = RunColumns
             + " WHERE started_utc >= $from AND started_utc < $to AND simulated = 0 ORDER BY started_utc, id";
         command.Parameters.AddWithValue("$from", SelvaFenDatabase.Iso(fromUtc));
         command.Parameters.AddWithValue("$to", SelvaFenDatabase.Iso(toUtc));
-        return ReadRuns(command);
-    }
+    }, ReadRun);
 
     /// <summary>How many runs one task (or all) has, or how many of them are problem runs.</summary>
-    public long CountRuns(Guid? taskId, bool onlyProblems = false)
-    {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*) FROM runs" + RunFilter(command, taskId, onlyProblems, null);
-        return (long)command.ExecuteScalar()!;
-    }
+    public long CountRuns(Guid? taskId, bool onlyProblems = false) => Query(command =>
+        command.CommandText = "SELECT COUNT(*) FROM runs" + RunFilter(command, taskId, onlyProblems, null),
+        reader => reader.GetInt64(0))[0];
 
     /// <summary>The newest backup of each task, by task id; simulations and verifications left out.</summary>
-    public Dictionary<Guid, RunSummary> GetLastRuns()
-    {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
+    public Dictionary<Guid, RunSummary> GetLastRuns() => Query(command =>
         command.CommandText = RunColumns + """
              WHERE id IN (SELECT id FROM (
                 SELECT id, ROW_NUMBER() OVER (PARTITION BY task_id ORDER BY started_utc DESC, id DESC) AS n
                 FROM runs WHERE simulated = 0 AND verification = 0) WHERE n = 1)
-            """;
-        return ReadRuns(command).ToDictionary(r => r.TaskId);
-    }
+            """, ReadRun).ToDictionary(r => r.TaskId);
 
     /// <summary>The destinations of one run, in their order.</summary>
-    public List<RunTarget> GetTargets(long runId)
-    {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = TargetColumns + " WHERE run_id = $run ORDER BY target";
-        command.Parameters.AddWithValue("$run", runId);
-        return ReadTargets(command).Select(t => t.Target).ToList();
-    }
+    public List<RunTarget> GetTargets(long runId) => GetTargets([runId]).GetValueOrDefault(runId) ?? [];
 
     /// <summary>The destinations of several runs, by run; a run without any is left out.</summary>
     public Dictionary<long, List<RunTarget>> GetTargets(IReadOnlyCollection<long> runIds)
     {
         var targets = new Dictionary<long, List<RunTarget>>();
         if (runIds.Count == 0) return targets;
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = TargetColumns + " WHERE run_id IN (SELECT value FROM json_each($runs)) ORDER BY run_id, target";
-        command.Parameters.AddWithValue("$runs", "[" + string.Join(",", runIds) + "]");
-        foreach (var (runId, target) in ReadTargets(command))
+        var rows = Query(command =>
+        {
+            command.CommandText = TargetColumns + " WHERE run_id IN (SELECT value FROM json_each($runs)) ORDER BY run_id, target";
+            command.Parameters.AddWithValue("$runs", "[" + string.Join(",", runIds) + "]");
+        }, ReadTarget);
+        foreach (var (runId, target) in rows)
         {
             if (!targets.TryGetValue(runId, out var list)) targets[runId] = list = [];
             list.Add(target);
@@ -149,10 +125,8 @@ public sealed class HistoryReader
     /// <paramref name="includeInfo"/> the informative ones too. With a target, that destination's
     /// events and those about the whole run.
     /// </summary>
-    public List<RunEvent> GetEvents(long runId, bool includeInfo = false, int? target = null)
+    public List<RunEvent> GetEvents(long runId, bool includeInfo = false, int? target = null) => Query(command =>
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
         command.CommandText = "SELECT id, time_utc, level, code, path, detail, target FROM run_events WHERE run_id = $run"
             + (includeInfo ? "" : " AND level <> $info")
             + (target is null ? "" : " AND (target = $target OR target IS NULL)")
@@ -160,79 +134,68 @@ public sealed class HistoryReader
         command.Parameters.AddWithValue("$run", runId);
         if (!includeInfo) command.Parameters.AddWithValue("$info", nameof(EventLevel.Info));
         if (target is { } t) command.Parameters.AddWithValue("$target", t);
-        using var reader = command.ExecuteReader();
-        var events = new List<RunEvent>();
-        while (reader.Read())
-            events.Add(new RunEvent(reader.GetInt64(0), SelvaFenDatabase.ParseUtc(reader.GetString(1)),
-                Parse(reader.GetString(2), EventLevel.Info), reader.GetString(3), Text(reader, 4), Text(reader, 5),
-                reader.IsDBNull(6) ? null : reader.GetInt32(6)));
-        return events;
-    }
+    }, reader => new RunEvent(reader.GetInt64(0), SelvaFenDatabase.ParseUtc(reader.GetString(1)),
+        Parse(reader.GetString(2), EventLevel.Info), reader.GetString(3), Text(reader, 4), Text(reader, 5),
+        reader.IsDBNull(6) ? null : reader.GetInt32(6)));
 
     /// <summary>
     /// A run's files in the order they were recorded, at most <paramref name="limit"/>: all of them,
     /// or one destination's, or those whose path holds <paramref name="search"/> (any case).
     /// </summary>
-    public List<RunFileEntry> GetFiles(long runId, string? search = null, int limit = 1000, int? target = null)
+    public List<RunFileEntry> GetFiles(long runId, string? search = null, int limit = 1000, int? target = null) => Query(command =>
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
         command.CommandText = "SELECT action, rel_path, size, hash, verified, target FROM run_files"
             + FileFilter(command, runId, target, search) + " ORDER BY id LIMIT $limit";
         command.Parameters.AddWithValue("$limit", limit);
-        using var reader = command.ExecuteReader();
-        var files = new List<RunFileEntry>();
-        while (reader.Read())
-            files.Add(new RunFileEntry(Parse(reader.GetString(0), FileAction.Updated), reader.GetString(1),
-                reader.GetInt64(2), Text(reader, 3) ?? "", reader.GetInt64(4) != 0, reader.GetInt32(5)));
-        return files;
-    }
+    }, reader => new RunFileEntry(Parse(reader.GetString(0), FileAction.Updated), reader.GetString(1),
+        reader.GetInt64(2), Text(reader, 3) ?? "", reader.GetInt64(4) != 0, reader.GetInt32(5)));
 
     /// <summary>How many files <see cref="GetFiles"/> would give without its limit.</summary>
-    public long CountFiles(long runId, int? target = null, string? search = null)
-    {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*) FROM run_files" + FileFilter(command, runId, target, search);
-        return (long)command.ExecuteScalar()!;
-    }
+    public long CountFiles(long runId, int? target = null, string? search = null) => Query(command =>
+        command.CommandText = "SELECT COUNT(*) FROM run_files" + FileFilter(command, runId, target, search),
+        reader => reader.GetInt64(0))[0];
 
     /// <summary>When each task last finished a backup that succeeded (with or without warnings).</summary>
     public Dictionary<Guid, DateTime> GetLastSuccesses()
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT task_id, finished_utc FROM last_successes";
-        using var reader = command.ExecuteReader();
         var successes = new Dictionary<Guid, DateTime>();
-        while (reader.Read())
-            successes[Guid.Parse(reader.GetString(0))] = SelvaFenDatabase.ParseUtc(reader.GetString(1));
+        foreach (var (task, finished) in Query(command => command.CommandText = "SELECT task_id, finished_utc FROM last_successes",
+                     reader => (Guid.Parse(reader.GetString(0)), SelvaFenDatabase.ParseUtc(reader.GetString(1)))))
+            successes[task] = finished;
         return successes;
     }
 
     /// <summary>When a task last backed up to one destination (a path, or a rotation disk's record key); null if never.</summary>
-    public DateTime? GetLastDestinationSuccess(Guid taskId, string destination)
+    public DateTime? GetLastDestinationSuccess(Guid taskId, string destination) => Query(command =>
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
         command.CommandText = "SELECT finished_utc FROM destination_successes WHERE task_id = $task AND destination = $destination";
         command.Parameters.AddWithValue("$task", taskId.ToString());
         command.Parameters.AddWithValue("$destination", destination);
-        return command.ExecuteScalar() is string finished ? SelvaFenDatabase.ParseUtc(finished) : null;
-    }
+    }, reader => reader.GetValue(0)).FirstOrDefault() is string finished ? SelvaFenDatabase.ParseUtc(finished) : null;
 
     /// <summary>The last measured size of each task's sources.</summary>
     public Dictionary<Guid, SourceSize> GetSourceSizes()
     {
+        var sizes = new Dictionary<Guid, SourceSize>();
+        foreach (var (task, size) in Query(command => command.CommandText = "SELECT task_id, measured_utc, files, bytes FROM source_sizes",
+                     reader => (Guid.Parse(reader.GetString(0)), new SourceSize(
+                         SelvaFenDatabase.ParseUtc(reader.GetString(1)), reader.GetInt64(2), reader.GetInt64(3)))))
+            sizes[task] = size;
+        return sizes;
+    }
+
+    /// <summary>Runs one query on a connection of its own: <paramref name="prepare"/> sets the command's text and adds its
+    /// parameters, <paramref name="map"/> turns each row into an item, in the order the rows come.</summary>
+    private List<T> Query<T>(Action<SqliteCommand> prepare, Func<SqliteDataReader, T> map)
+    {
         using var connection = _database.Open();
         using var command = connection.CreateCommand();
-        command.CommandText = "SELECT task_id, measured_utc, files, bytes FROM source_sizes";
+        prepare(command);
         using var reader = command.ExecuteReader();
-        var sizes = new Dictionary<Guid, SourceSize>();
+        var rows = new List<T>();
         while (reader.Read())
-            sizes[Guid.Parse(reader.GetString(0))] = new SourceSize(
-                SelvaFenDatabase.ParseUtc(reader.GetString(1)), reader.GetInt64(2), reader.GetInt64(3));
-        return sizes;
+            rows.Add(map(reader));
+        return rows;
     }
 
     /// <summary>The WHERE clause of a run's files: one destination's, and those whose path holds the search text.</summary>
@@ -254,44 +217,30 @@ public sealed class HistoryReader
         return filter;
     }
 
-    private static List<RunSummary> ReadRuns(SqliteCommand command)
-    {
-        using var reader = command.ExecuteReader();
-        var runs = new List<RunSummary>();
-        while (reader.Read())
-            runs.Add(new RunSummary(
-                reader.GetInt64(0), Guid.Parse(reader.GetString(1)), reader.GetString(2), reader.GetString(3),
-                SelvaFenDatabase.ParseUtc(reader.GetString(4)),
-                reader.IsDBNull(5) ? null : SelvaFenDatabase.ParseUtc(reader.GetString(5)),
-                Parse(reader.GetString(6), RunStatus.Failed), Text(reader, 7),
-                reader.GetInt64(8), reader.GetInt64(9), reader.GetInt64(10), reader.GetInt64(11), reader.GetInt64(12),
-                reader.GetInt64(13), reader.GetInt64(14), reader.GetInt64(15), reader.GetInt64(16), reader.GetInt64(17),
-                SourceBytes: Number(reader, 18),
-                TargetCount: reader.GetInt32(19),
-                Simulated: reader.GetInt64(20) != 0,
-                Verification: reader.GetInt64(21) != 0,
-                RotationChecked: reader.GetInt64(22),
-                RotationBytes: reader.GetInt64(23),
-                CopySeconds: reader.IsDBNull(24) ? null : reader.GetDouble(24),
-                TargetsFilesCopied: Number(reader, 25),
-                TargetsBytesCopied: Number(reader, 26),
-                TargetsErrors: Number(reader, 27)));
-        return runs;
-    }
+    private static RunSummary ReadRun(SqliteDataReader reader) => new(
+        reader.GetInt64(0), Guid.Parse(reader.GetString(1)), reader.GetString(2), reader.GetString(3),
+        SelvaFenDatabase.ParseUtc(reader.GetString(4)),
+        reader.IsDBNull(5) ? null : SelvaFenDatabase.ParseUtc(reader.GetString(5)),
+        Parse(reader.GetString(6), RunStatus.Failed), Text(reader, 7),
+        reader.GetInt64(8), reader.GetInt64(9), reader.GetInt64(10), reader.GetInt64(11), reader.GetInt64(12),
+        reader.GetInt64(13), reader.GetInt64(14), reader.GetInt64(15), reader.GetInt64(16), reader.GetInt64(17),
+        SourceBytes: Number(reader, 18),
+        TargetCount: reader.GetInt32(19),
+        Simulated: reader.GetInt64(20) != 0,
+        Verification: reader.GetInt64(21) != 0,
+        RotationChecked: reader.GetInt64(22),
+        RotationBytes: reader.GetInt64(23),
+        CopySeconds: reader.IsDBNull(24) ? null : reader.GetDouble(24),
+        TargetsFilesCopied: Number(reader, 25),
+        TargetsBytesCopied: Number(reader, 26),
+        TargetsErrors: Number(reader, 27));
 
-    private static List<(long RunId, RunTarget Target)> ReadTargets(SqliteCommand command)
-    {
-        using var reader = command.ExecuteReader();
-        var targets = new List<(long, RunTarget)>();
-        while (reader.Read())
-            targets.Add((reader.GetInt64(0), new RunTarget(
-                reader.GetInt32(1), reader.GetString(2), Parse(reader.GetString(3), RunStatus.Failed), Text(reader, 4),
-                reader.GetInt64(5), reader.GetInt64(6), reader.GetInt64(7), reader.GetInt64(8), reader.GetInt64(9),
-                reader.GetInt64(10), reader.GetInt64(11), reader.GetInt64(12), reader.GetInt64(13), reader.GetInt64(14),
-                reader.GetInt64(15), reader.GetInt64(16), reader.IsDBNull(17) ? null : reader.GetDouble(17),
-                Text(reader, 18))));
-        return targets;
-    }
+    private static (long RunId, RunTarget Target) ReadTarget(SqliteDataReader reader) => (reader.GetInt64(0), new RunTarget(
+        reader.GetInt32(1), reader.GetString(2), Parse(reader.GetString(3), RunStatus.Failed), Text(reader, 4),
+        reader.GetInt64(5), reader.GetInt64(6), reader.GetInt64(7), reader.GetInt64(8), reader.GetInt64(9),
+        reader.GetInt64(10), reader.GetInt64(11), reader.GetInt64(12), reader.GetInt64(13), reader.GetInt64(14),
+        reader.GetInt64(15), reader.GetInt64(16), reader.IsDBNull(17) ? null : reader.GetDouble(17),
+        Text(reader, 18)));
 
     /// <summary>A stored name read back as its enum member, or the fallback for a name it does not know.</summary>
     private static T Parse<T>(string value, T fallback) where T : struct, Enum =>
