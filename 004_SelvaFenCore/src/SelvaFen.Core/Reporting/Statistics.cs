@@ -41,10 +41,10 @@ public static class Statistics
     public static List<DiskForecast> Forecasts(IReadOnlyList<SpaceSample> space, DateTime nowUtc, IEnumerable<string> destinations)
     {
         var forecasts = new List<DiskForecast>();
+        var byDestination = space.ToLookup(s => DestinationKey(s.Destination));
         foreach (var destination in destinations.DistinctBy(DestinationKey))
         {
-            var key = DestinationKey(destination);
-            var samples = space.Where(s => DestinationKey(s.Destination) == key).OrderBy(s => s.MeasuredUtc).ToList();
+            var samples = byDestination[DestinationKey(destination)].OrderBy(s => s.MeasuredUtc).ToList();
             if (samples.Count == 0) continue;
 
             var last = samples[^1];
