@@ -1,7 +1,5 @@
-using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
+using SelvaFen.Core.Service;
 using SelvaFen.Core.Storage;
 
 namespace SelvaFen.App;
@@ -87,10 +85,5 @@ internal static class SingleInstance
     internal static string SignalName(SelvaFenPaths paths, bool updates) => Name(updates ? "ShowUpdates" : "Show", paths);
 
     /// <summary>A session-wide name for this data folder: a name cannot hold the folder's backslashes.</summary>
-    private static string Name(string what, SelvaFenPaths paths)
-    {
-        var folder = Path.GetFullPath(paths.Folder).TrimEnd('\\', '/').ToUpperInvariant();
-        var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(folder)))[..16];
-        return $@"Local\SelvaFen.{what}.{key}";
-    }
+    private static string Name(string what, SelvaFenPaths paths) => $@"Local\SelvaFen.{what}.{ServiceNames.FolderHash(paths)}";
 }

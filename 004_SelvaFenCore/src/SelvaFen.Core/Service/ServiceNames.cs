@@ -27,8 +27,15 @@ public static class ServiceNames
             return name;
         }
 
-        // Compared as SelvaFenPaths.IsDefault compares folders: full path, no trailing separator, any case.
+        return name + "." + FolderHash(paths);
+    }
+
+    /// <summary>The data folder as a name may hold it, for the pipes here and the window's session-wide names: 16 hex
+    /// digits of the SHA-256 of the folder as SelvaFenPaths.IsDefault compares folders (full path, no trailing separator,
+    /// any case).</summary>
+    public static string FolderHash(SelvaFenPaths paths)
+    {
         var folder = Path.GetFullPath(paths.Folder).TrimEnd('\\', '/').ToUpperInvariant();
-        return name + "." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(folder)), 0, 8);
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(folder)), 0, 8);
     }
 }
