@@ -53,14 +53,24 @@ public static class ScheduleCalculator
     public static DateTime? NextWakeUtc(IEnumerable<BackupTask> tasks, DateTime nowUtc, TimeSpan lead)
     {
         var nowLocal = DateTime.SpecifyKind(nowUtc, DateTimeKind.Utc).ToLocalTime();
-        DateTime? earliest = null;
-        foreach (var task in tasks.Where(t => t.Enabled && t.Schedule.WakeComputer))
+        return EarliestNext(tasks.Where(t => t.Enabled && t.Schedule.WakeComputer), nowLocal, at => at.ToUniversalTime())
+            ?.Local.ToUniversalTime() - lead;
+    }
+
+    /// <summary>The enabled task whose next run after <paramref name="nowLocal"/> comes first, with that run in local time
+    /// (the first such task on a tie); null when none has a next run. Runs are compared by <paramref name="key"/>: the local
+    /// clock itself, or the instant (<see cref="DateTime.ToUniversalTime"/>), which orders them differently inside the hour
+    /// a change to summer time skips.</summary>
+    internal static (BackupTask Task, DateTime Local)? EarliestNext(IEnumerable<BackupTask> tasks, DateTime nowLocal,
+        Func<DateTime, DateTime> key)
+    {
+        (BackupTask Task, DateTime Local)? earliest = null;
+        foreach (var task in tasks.Where(t => t.Enabled))
         {
-            if (NextAfter(task.Schedule, nowLocal) is { } next
-                && (earliest is null || next.ToUniversalTime() < earliest))
-                earliest = next.ToUniversalTime();
+            if (NextAfter(task.Schedule, nowLocal) is { } next && (earliest is null || key(next) < key(earliest.Value.Local)))
+                earliest = (task, next);
         }
-        return earliest - lead;
+        return earliest;
     }
 
     /// <summary>The latest run in (<paramref name="afterUtc"/>, <paramref name="untilUtc"/>];

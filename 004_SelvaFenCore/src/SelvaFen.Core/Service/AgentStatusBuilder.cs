@@ -22,15 +22,7 @@ public static class AgentStatusBuilder
         var last = ended.MaxBy(r => r.Id);
         var overdue = Overdue.Find(tasks, lastSuccessesUtc, nowLocal.ToUniversalTime(), current?.TaskId);
 
-        BackupTask? nextTask = null;
-        DateTime? nextLocal = null;
-        foreach (var task in tasks.Where(t => t.Enabled))
-        {
-            if (ScheduleCalculator.NextAfter(task.Schedule, nowLocal) is { } at && (nextLocal is null || at < nextLocal))
-            {
-                (nextTask, nextLocal) = (task, at);
-            }
-        }
+        var next = ScheduleCalculator.EarliestNext(tasks, nowLocal, at => at);
 
         return new AgentStatus
         {
@@ -42,8 +34,8 @@ public static class AgentStatusBuilder
             LastRunId = last?.Id ?? 0,
             LastRunTask = last?.TaskName,
             LastRunStatus = last?.Status,
-            NextTask = nextTask?.Name,
-            NextRunUtc = nextLocal?.ToUniversalTime(),
+            NextTask = next?.Task.Name,
+            NextRunUtc = next?.Local.ToUniversalTime(),
             Overdue = overdue.Select(o => new AgentOverdue(o.Task.Name, o.Days)).ToList(),
             Language = language,
         };
