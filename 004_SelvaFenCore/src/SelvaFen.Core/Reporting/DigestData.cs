@@ -20,7 +20,7 @@ public sealed class DigestData
     public required IReadOnlyList<RunSummary> Runs { get; init; }
 
     /// <summary>The real backups among <see cref="Runs"/>.</summary>
-    public IReadOnlyList<RunSummary> Backups => Runs.Where(r => r.IsBackup).ToList();
+    public required IReadOnlyList<RunSummary> Backups { get; init; }
 
     public required IReadOnlyList<BackupTask> Tasks { get; init; }
 
@@ -39,13 +39,15 @@ public sealed class DigestData
         var shown = tasks.Where(t => t.InDigests).ToList();
         var hidden = tasks.Where(t => !t.InDigests).Select(t => t.Id).ToHashSet();
         var lastSuccesses = history.GetLastSuccesses();
+        var runs = history.GetRunsBetween(period.FromUtc, period.ToUtc).Where(r => !hidden.Contains(r.TaskId)).ToList();
 
         return new DigestData
         {
             Period = period,
             Computer = Environment.MachineName,
             Test = test,
-            Runs = history.GetRunsBetween(period.FromUtc, period.ToUtc).Where(r => !hidden.Contains(r.TaskId)).ToList(),
+            Runs = runs,
+            Backups = runs.Where(r => r.IsBackup).ToList(),
             Tasks = shown,
             LastSuccesses = lastSuccesses,
             Overdue = Running.Overdue.Find(shown, lastSuccesses, nowUtc, null),
