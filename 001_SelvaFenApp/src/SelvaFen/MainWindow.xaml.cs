@@ -1849,24 +1849,21 @@ public partial class MainWindow : Window
 
         using (browser)
         {
-            var folder = Path.GetDirectoryName(file.Path) ?? "";
-            var name = Path.GetFileName(file.Path);
-            BackupEntry? entry;
-            try
-            {
-                entry = await Task.Run(() => browser.Points()
-                    .Select(point => browser.List(folder, point)
-                        .FirstOrDefault(x => !x.IsDirectory && x.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
-                    .FirstOrDefault(x => x is not null));
-            }
+            // Its newest stored copy: the current one, else the newest version holding it.
+            List<FileVersion> versions;
+            try { versions = await Task.Run(() => browser.VersionsOf(file.Path)); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
             {
                 ShowOpenFailed(destination, ex.Message);
                 return;
             }
 
-            if (entry is null) ShowOpenFailed(destination, Strings.Restore_NoVersions);
-            else new FileVersionsWindow(task, browser, entry, () => IsBusy) { Owner = this }.ShowDialog();
+            if (versions.Count == 0) ShowOpenFailed(destination, Strings.Restore_NoVersions);
+            else
+            {
+                var entry = FileVersionsWindow.EntryFor(versions[0], Path.GetFileName(file.Path), file.Path);
+                new FileVersionsWindow(task, browser, entry, () => IsBusy) { Owner = this }.ShowDialog();
+            }
         }
     }
 

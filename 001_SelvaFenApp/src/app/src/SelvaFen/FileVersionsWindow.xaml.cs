@@ -183,7 +183,7 @@ public partial class FileVersionsWindow
     // Restorer runs a BackupEntry, and a version is nothing more than one - so
     // the Restorer is used unchanged. The size and dates are the copy's own so
     // the restored file matches it rather than being stamped with the original's.
-    private BackupEntry EntryFor(FileVersion version, string name, string relative)
+    internal static BackupEntry EntryFor(FileVersion version, string name, string relative)
         => new(name, relative, false, version.Length, version.LastWriteUtc, version.CreationUtc,
             version.PhysicalPath, version.ReplacedAt?.VersionFolder);
 
