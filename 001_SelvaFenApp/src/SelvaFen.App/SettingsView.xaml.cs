@@ -12,6 +12,7 @@ using SelvaFen.Core.Model;
 using SelvaFen.Core.Reporting;
 using SelvaFen.Core.Service;
 using SelvaFen.Core.Storage;
+using SelvaFen.Core.Updates;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 
@@ -570,7 +571,7 @@ public partial class SettingsView : UserControl
         var file = dialog.FileName;
         var password = ask.Password ?? "";
         var history = ask.IncludeHistory ? _database : null;
-        var version = typeof(SettingsView).Assembly.GetName().Version?.ToString(3) ?? "";
+        var version = UpdateChecker.CurrentVersion.ToString(3);
 
         SetTransferring(true);
         ShowStatus(TransferStatusText, Strings.Transfer_Exporting, RunStatus.None);
