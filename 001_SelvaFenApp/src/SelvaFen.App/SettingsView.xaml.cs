@@ -37,8 +37,8 @@ public partial class SettingsView : UserControl
     private SelvaFenDatabase _database = null!;
     private SelvaFenPaths _paths = null!;
 
-    /// <summary>The settings as saved; the form is compared with them.</summary>
-    private AppSettings _saved = new();
+    /// <summary>The settings as saved, as their JSON text: the form starts from them and is compared with them.</summary>
+    private string _savedText = Text(new AppSettings());
 
     /// <summary>The agent's autostart as found; null when this window does not offer it.</summary>
     private bool? _agentSaved;
@@ -132,17 +132,20 @@ public partial class SettingsView : UserControl
     /// <summary>Whether the form holds edits not saved yet, the appearance tried out included.</summary>
     public bool HasChanges =>
         _paths is not null
-        && (Text(Form(protect: false)) != Text(_saved)
+        && (Text(Form(protect: false)) != _savedText
             || EmailPasswordBox.Password.Length > 0
             || ConfigCopyPasswordBox.Password.Length > 0
-            || _agentSaved is { } on && (AgentAutoStartBox.IsChecked == true) != on);
+            || AgentChanged);
+
+    /// <summary>Whether the agent's autostart box differs from the autostart as found.</summary>
+    private bool AgentChanged => _agentSaved is { } on && (AgentAutoStartBox.IsChecked == true) != on;
 
     // ---- form ------------------------------------------------------------
 
     private void Load(AppSettings settings)
     {
         _loading = true;
-        _saved = settings;
+        _savedText = Text(settings);
 
         var languages = new List<Choice<string>>
         {
@@ -209,7 +212,7 @@ public partial class SettingsView : UserControl
     /// number that cannot be read is -1.</summary>
     private AppSettings Form(bool protect)
     {
-        var settings = Copy(_saved);
+        var settings = JsonSerializer.Deserialize<AppSettings>(_savedText, JsonOptions)!;
         Apply(settings, protect);
         return settings;
     }
@@ -296,9 +299,7 @@ public partial class SettingsView : UserControl
             return;
         }
 
-        var agentError = _agentSaved is { } on && (AgentAutoStartBox.IsChecked == true) != on
-            ? AgentControl.Apply(AgentAutoStartBox.IsChecked == true)
-            : null;
+        var agentError = AgentChanged ? AgentControl.Apply(AgentAutoStartBox.IsChecked == true) : null;
 
         Load(settings);
         if (agentError is not null) ShowStatus(SaveStatusText, string.Format(Strings.Settings_AgentFailed, agentError), RunStatus.Failed);
@@ -744,9 +745,6 @@ public partial class SettingsView : UserControl
             ?? ((IEnumerable<Choice<T>>)box.ItemsSource).First();
 
     private static string Text(AppSettings settings) => JsonSerializer.Serialize(settings, JsonOptions);
-
-    private static AppSettings Copy(AppSettings settings) =>
-        JsonSerializer.Deserialize<AppSettings>(Text(settings), JsonOptions)!;
 
     private sealed record Choice<T>(string Label, T Value, string? Tip = null, Brush? Swatch = null)
     {
