@@ -1,14 +1,18 @@
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
+using System.Windows;
 using SelvaFen.Core.Storage;
 
 namespace SelvaFen.App;
 
 /// <summary>
 /// One window per data folder and Windows session. A second start hands over to the window already open and
-/// exits; a test folder (SELVAFEN_DATA) has a window of its own beside the default one.
+/// exits; a test folder (SELVAFEN_DATA) has a window of its own beside the default one. Both halves of the
+/// hand-over are here: <see cref="ShowExisting"/> signals, <see cref="AcceptShowRequests"/> listens in the window.
 /// </summary>
 internal static class SingleInstance
 {
@@ -74,6 +78,51 @@ internal static class SingleInstance
         }
     }
 
+    /// <summary>The receiving end of <see cref="ShowExisting"/>: a second start of the program brings this
+    /// window back to the front, and runs <paramref name="showUpdates"/> when that start asked for the update
+    /// offer. Listens until the window closes.</summary>
+    public static void AcceptShowRequests(Window window, Action showUpdates)
+    {
+        // The window runs as administrator, whose objects only administrators may open: the signed-in user's own
+        // starts (the agent's among them) are let in to signal it.
+        EventWaitHandle Signal(bool withUpdates)
+        {
+            using var user = WindowsIdentity.GetCurrent();
+            var security = new EventWaitHandleSecurity();
+            security.AddAccessRule(new EventWaitHandleAccessRule(user.User!,
+                EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
+            return EventWaitHandleAcl.Create(false, EventResetMode.AutoReset,
+                SignalName(AppPaths.Data, withUpdates), out _, security);
+        }
+
+        var show = Signal(false);
+        var updates = Signal(true);
+
+        RegisteredWaitHandle Listen(EventWaitHandle signal, bool withUpdates) => ThreadPool.RegisterWaitForSingleObject(signal,
+            (_, _) => window.Dispatcher.BeginInvoke(() =>
+            {
+                BringToFront(window);
+                if (withUpdates) showUpdates();
+            }), null, Timeout.Infinite, executeOnlyOnce: false);
+
+        var waits = new[] { (Listen(show, false), show), (Listen(updates, true), updates) };
+        window.Closed += (_, _) =>
+        {
+            foreach (var (wait, signal) in waits)
+            {
+                wait.Unregister(null);
+                signal.Dispose();
+            }
+        };
+    }
+
+    private static void BringToFront(Window window)
+    {
+        window.Show();
+        if (window.WindowState == WindowState.Minimized) SystemCommands.RestoreWindow(window);
+        window.Activate();
+    }
+
     /// <summary>Lets go of the claim, so a copy started as administrator can take it.</summary>
     public static void Release()
     {
@@ -83,8 +132,8 @@ internal static class SingleInstance
         _claim = null;
     }
 
-    /// <summary>The event a window listens on for <see cref="ShowExisting"/> (WindowLayout.AcceptShowRequests).</summary>
-    internal static string SignalName(SelvaFenPaths paths, bool updates) => Name(updates ? "ShowUpdates" : "Show", paths);
+    /// <summary>The event a window listens on for <see cref="ShowExisting"/> (<see cref="AcceptShowRequests"/>).</summary>
+    private static string SignalName(SelvaFenPaths paths, bool updates) => Name(updates ? "ShowUpdates" : "Show", paths);
 
     /// <summary>A session-wide name for this data folder: a name cannot hold the folder's backslashes.</summary>
     private static string Name(string what, SelvaFenPaths paths)

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         WindowLayout.RememberPlacement(this, "window");
-        WindowLayout.AcceptShowRequests(this, ShowUpdates);
+        SingleInstance.AcceptShowRequests(this, ShowUpdates);
         _history = new HistoryReader(_database);
         _tasks = _store.Load();
 
