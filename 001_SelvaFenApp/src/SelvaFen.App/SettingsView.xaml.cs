@@ -621,19 +621,9 @@ public partial class SettingsView : UserControl
             manifest = ConfigTransfer.ReadManifest(file);
             current = _tasks.Load().Count;
         }
-        catch (ConfigFileException ex)
+        catch (Exception ex) when (ImportProblem(ex, Strings.Import_ErrSingleTask) is { } problem)
         {
-            Warn(ex.NewerVersion ? Strings.Import_ErrNewer : ex.OtherKind ? Strings.Import_ErrSingleTask : Strings.Import_ErrDamaged);
-            return;
-        }
-        catch (Exception ex) when (ex is InvalidDataException or JsonException)
-        {
-            Warn(Strings.Import_ErrDamaged);
-            return;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Warn(string.Format(Strings.Import_ErrFile, ex.Message));
+            Warn(problem);
             return;
         }
 
@@ -691,6 +681,18 @@ public partial class SettingsView : UserControl
         void Warn(string text) =>
             MessageDialog.Show(owner, text, Strings.Import_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
     }
+
+    /// <summary>What to tell the user when an export file cannot be read, or null for an exception that is not about
+    /// the file; <paramref name="otherKind"/> tells of an export of the other kind. The window's task import says
+    /// the same (MainWindow.ImportTask_Click).</summary>
+    internal static string? ImportProblem(Exception ex, string otherKind) => ex switch
+    {
+        ConfigFileException { NewerVersion: true } => Strings.Import_ErrNewer,
+        ConfigFileException { OtherKind: true } => otherKind,
+        ConfigFileException or InvalidDataException or JsonException => Strings.Import_ErrDamaged,
+        IOException or UnauthorizedAccessException => string.Format(Strings.Import_ErrFile, ex.Message),
+        _ => null,
+    };
 
     /// <summary>Where the previous configuration went, and what the user has to look at now: paths this
     /// computer does not have, and passwords the file did not bring.</summary>

@@ -792,23 +792,9 @@ public partial class MainWindow : Window
             else
                 imported = await Task.Run(() => ConfigTransfer.ReadTask(file, null, DateTime.UtcNow, existing));
         }
-        catch (ConfigFileException ex)
+        catch (Exception ex) when (SettingsView.ImportProblem(ex, Strings.ImportTask_ErrFullConfig) is { } problem)
         {
-            MessageDialog.Show(this, ex.NewerVersion ? Strings.Import_ErrNewer
-                : ex.OtherKind ? Strings.ImportTask_ErrFullConfig
-                : Strings.Import_ErrDamaged,
-                Strings.ImportTask_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        catch (Exception ex) when (ex is InvalidDataException or JsonException)
-        {
-            MessageDialog.Show(this, Strings.Import_ErrDamaged,
-                Strings.ImportTask_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            MessageDialog.Show(this, string.Format(Strings.Import_ErrFile, ex.Message),
+            MessageDialog.Show(this, problem,
                 Strings.ImportTask_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
