@@ -12,6 +12,7 @@ using SelvaFen.Core.Model;
 using SelvaFen.Core.Reporting;
 using SelvaFen.Core.Service;
 using SelvaFen.Core.Storage;
+using SelvaFen.Core.Updates;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 
@@ -36,8 +37,8 @@ public partial class SettingsView : UserControl
     private SelvaFenDatabase _database = null!;
     private SelvaFenPaths _paths = null!;
 
-    /// <summary>The settings as saved; the form is compared with them.</summary>
-    private AppSettings _saved = new();
+    /// <summary>The settings as saved, as their JSON text: the form starts from them and is compared with them.</summary>
+    private string _savedText = Text(new AppSettings());
 
     /// <summary>The agent's autostart as found; null when this window does not offer it.</summary>
     private bool? _agentSaved;
@@ -131,17 +132,20 @@ public partial class SettingsView : UserControl
     /// <summary>Whether the form holds edits not saved yet, the appearance tried out included.</summary>
     public bool HasChanges =>
         _paths is not null
-        && (Text(Form(protect: false)) != Text(_saved)
+        && (Text(Form(protect: false)) != _savedText
             || EmailPasswordBox.Password.Length > 0
             || ConfigCopyPasswordBox.Password.Length > 0
-            || _agentSaved is { } on && (AgentAutoStartBox.IsChecked == true) != on);
+            || AgentChanged);
+
+    /// <summary>Whether the agent's autostart box differs from the autostart as found.</summary>
+    private bool AgentChanged => _agentSaved is { } on && (AgentAutoStartBox.IsChecked == true) != on;
 
     // ---- form ------------------------------------------------------------
 
     private void Load(AppSettings settings)
     {
         _loading = true;
-        _saved = settings;
+        _savedText = Text(settings);
 
         var languages = new List<Choice<string>>
         {
@@ -208,7 +212,7 @@ public partial class SettingsView : UserControl
     /// number that cannot be read is -1.</summary>
     private AppSettings Form(bool protect)
     {
-        var settings = Copy(_saved);
+        var settings = JsonSerializer.Deserialize<AppSettings>(_savedText, JsonOptions)!;
         Apply(settings, protect);
         return settings;
     }
@@ -295,9 +299,7 @@ public partial class SettingsView : UserControl
             return;
         }
 
-        var agentError = _agentSaved is { } on && (AgentAutoStartBox.IsChecked == true) != on
-            ? AgentControl.Apply(AgentAutoStartBox.IsChecked == true)
-            : null;
+        var agentError = AgentChanged ? AgentControl.Apply(AgentAutoStartBox.IsChecked == true) : null;
 
         Load(settings);
         if (agentError is not null) ShowStatus(SaveStatusText, string.Format(Strings.Settings_AgentFailed, agentError), RunStatus.Failed);
@@ -570,7 +572,7 @@ public partial class SettingsView : UserControl
         var file = dialog.FileName;
         var password = ask.Password ?? "";
         var history = ask.IncludeHistory ? _database : null;
-        var version = typeof(SettingsView).Assembly.GetName().Version?.ToString(3) ?? "";
+        var version = UpdateChecker.CurrentVersion.ToString(3);
 
         SetTransferring(true);
         ShowStatus(TransferStatusText, Strings.Transfer_Exporting, RunStatus.None);
@@ -619,19 +621,9 @@ public partial class SettingsView : UserControl
             manifest = ConfigTransfer.ReadManifest(file);
             current = _tasks.Load().Count;
         }
-        catch (ConfigFileException ex)
+        catch (Exception ex) when (ImportProblem(ex, Strings.Import_ErrSingleTask) is { } problem)
         {
-            Warn(ex.NewerVersion ? Strings.Import_ErrNewer : ex.OtherKind ? Strings.Import_ErrSingleTask : Strings.Import_ErrDamaged);
-            return;
-        }
-        catch (Exception ex) when (ex is InvalidDataException or JsonException)
-        {
-            Warn(Strings.Import_ErrDamaged);
-            return;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Warn(string.Format(Strings.Import_ErrFile, ex.Message));
+            Warn(problem);
             return;
         }
 
@@ -690,6 +682,18 @@ public partial class SettingsView : UserControl
             MessageDialog.Show(owner, text, Strings.Import_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
+    /// <summary>What to tell the user when an export file cannot be read, or null for an exception that is not about
+    /// the file; <paramref name="otherKind"/> tells of an export of the other kind. The window's task import says
+    /// the same (MainWindow.ImportTask_Click).</summary>
+    internal static string? ImportProblem(Exception ex, string otherKind) => ex switch
+    {
+        ConfigFileException { NewerVersion: true } => Strings.Import_ErrNewer,
+        ConfigFileException { OtherKind: true } => otherKind,
+        ConfigFileException or InvalidDataException or JsonException => Strings.Import_ErrDamaged,
+        IOException or UnauthorizedAccessException => string.Format(Strings.Import_ErrFile, ex.Message),
+        _ => null,
+    };
+
     /// <summary>Where the previous configuration went, and what the user has to look at now: paths this
     /// computer does not have, and passwords the file did not bring.</summary>
     private static string ImportReport(ImportResult result, ImportedConfig config)
@@ -743,9 +747,6 @@ public partial class SettingsView : UserControl
             ?? ((IEnumerable<Choice<T>>)box.ItemsSource).First();
 
     private static string Text(AppSettings settings) => JsonSerializer.Serialize(settings, JsonOptions);
-
-    private static AppSettings Copy(AppSettings settings) =>
-        JsonSerializer.Deserialize<AppSettings>(Text(settings), JsonOptions)!;
 
     private sealed record Choice<T>(string Label, T Value, string? Tip = null, Brush? Swatch = null)
     {

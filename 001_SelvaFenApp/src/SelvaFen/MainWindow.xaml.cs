@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         WindowLayout.RememberPlacement(this, "window");
-        WindowLayout.AcceptShowRequests(this, ShowUpdates);
+        SingleInstance.AcceptShowRequests(this, ShowUpdates);
         _history = new HistoryReader(_database);
         _tasks = _store.Load();
 
@@ -792,23 +792,9 @@ public partial class MainWindow : Window
             else
                 imported = await Task.Run(() => ConfigTransfer.ReadTask(file, null, DateTime.UtcNow, existing));
         }
-        catch (ConfigFileException ex)
+        catch (Exception ex) when (SettingsView.ImportProblem(ex, Strings.ImportTask_ErrFullConfig) is { } problem)
         {
-            MessageDialog.Show(this, ex.NewerVersion ? Strings.Import_ErrNewer
-                : ex.OtherKind ? Strings.ImportTask_ErrFullConfig
-                : Strings.Import_ErrDamaged,
-                Strings.ImportTask_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        catch (Exception ex) when (ex is InvalidDataException or JsonException)
-        {
-            MessageDialog.Show(this, Strings.Import_ErrDamaged,
-                Strings.ImportTask_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            MessageDialog.Show(this, string.Format(Strings.Import_ErrFile, ex.Message),
+            MessageDialog.Show(this, problem,
                 Strings.ImportTask_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -1849,24 +1835,21 @@ public partial class MainWindow : Window
 
         using (browser)
         {
-            var folder = Path.GetDirectoryName(file.Path) ?? "";
-            var name = Path.GetFileName(file.Path);
-            BackupEntry? entry;
-            try
-            {
-                entry = await Task.Run(() => browser.Points()
-                    .Select(point => browser.List(folder, point)
-                        .FirstOrDefault(x => !x.IsDirectory && x.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
-                    .FirstOrDefault(x => x is not null));
-            }
+            // Its newest stored copy: the current one, else the newest version holding it.
+            List<FileVersion> versions;
+            try { versions = await Task.Run(() => browser.VersionsOf(file.Path)); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
             {
                 ShowOpenFailed(destination, ex.Message);
                 return;
             }
 
-            if (entry is null) ShowOpenFailed(destination, Strings.Restore_NoVersions);
-            else new FileVersionsWindow(task, browser, entry, () => IsBusy) { Owner = this }.ShowDialog();
+            if (versions.Count == 0) ShowOpenFailed(destination, Strings.Restore_NoVersions);
+            else
+            {
+                var entry = FileVersionsWindow.EntryFor(versions[0], Path.GetFileName(file.Path), file.Path);
+                new FileVersionsWindow(task, browser, entry, () => IsBusy) { Owner = this }.ShowDialog();
+            }
         }
     }
 
