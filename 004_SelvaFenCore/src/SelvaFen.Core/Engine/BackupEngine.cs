@@ -428,14 +428,10 @@ public sealed class BackupEngine
                 && !serial.Equals(disk.VolumeSerial, StringComparison.OrdinalIgnoreCase))
                 Log(EventLevel.Warning, "RotationDiskSerialChanged", target.Path, disk.Name, target);
 
-            var history = new HistoryReader(engine._database);
-            var days = TimeSpan.FromDays(BackupDestination.ClampRotationDays(target.Destination.RotationDays));
-            foreach (var other in target.Destination.Disks.Where(d => d.Id != disk.Id))
-            {
-                var last = history.GetLastDestinationSuccess(task.Id, RotationDisks.RecordKey(target.Destination.Path, other.Id));
-                if (RotationDiskStates.Away(target.Destination, other, last, DateTime.UtcNow) >= days)
-                    Log(EventLevel.Warning, "RotationDiskStale", target.Path, other.Name, target);
-            }
+            var states = RotationDiskStates.For(task, target.Index, target.Destination,
+                new HistoryReader(engine._database), DateTime.UtcNow);
+            foreach (var other in states.Where(s => s.Disk.Id != disk.Id && s.Late))
+                Log(EventLevel.Warning, "RotationDiskStale", target.Path, other.Disk.Name, target);
         }
 
         /// <summary>Gives each destination position its own catalog: the folder's, or the

@@ -62,21 +62,35 @@ namespace SelvaFen.Core.Running
                     var destination = destinations[i];
                     if (!destination.Rotation) continue;
 
-                    // Clamp here rather than trusting the file.
-                    var rotationDays = BackupDestination.ClampRotationDays(destination.RotationDays);
-
-                    foreach (var disk in destination.Disks)
-                    {
-                        var lastBackup = history.GetLastDestinationSuccess(
-                            task.Id, RotationDisks.RecordKey(destination.Path, disk.Id));
-
-                        var away = Away(destination, disk, lastBackup, nowUtc);
-
-                        states.Add(new RotationDiskState(
-                            task, i, destination, disk, lastBackup,
-                            (int)away.TotalDays, away >= TimeSpan.FromDays(rotationDays)));
-                    }
+                    states.AddRange(For(task, i, destination, history, nowUtc));
                 }
+            }
+
+            return states;
+        }
+
+        /// <summary>
+        /// The state of each disk of one rotation destination of <paramref name="task"/>, at
+        /// <paramref name="index"/> among its active destinations, whether the task is enabled or not.
+        /// </summary>
+        internal static List<RotationDiskState> For(BackupTask task, int index, BackupDestination destination,
+            HistoryReader history, DateTime nowUtc)
+        {
+            var states = new List<RotationDiskState>();
+
+            // Clamp here rather than trusting the file.
+            var rotationDays = BackupDestination.ClampRotationDays(destination.RotationDays);
+
+            foreach (var disk in destination.Disks)
+            {
+                var lastBackup = history.GetLastDestinationSuccess(
+                    task.Id, RotationDisks.RecordKey(destination.Path, disk.Id));
+
+                var away = Away(destination, disk, lastBackup, nowUtc);
+
+                states.Add(new RotationDiskState(
+                    task, index, destination, disk, lastBackup,
+                    (int)away.TotalDays, away >= TimeSpan.FromDays(rotationDays)));
             }
 
             return states;
