@@ -1,4 +1,5 @@
 using SelvaFen.Core.Model;
+using SelvaFen.Core.Storage;
 
 namespace SelvaFen.Core.Engine;
 
@@ -46,7 +47,8 @@ internal sealed class SourceScan
         _maxBytes = task.MaxFileBytes();
         _skipCloud = task.CloudFiles == CloudFilePolicy.Skip;
         _backups = otherBackups.Concat(task.ActiveDestinations().Select(d => d.Path))
-            .Where(p => !string.IsNullOrWhiteSpace(p)).Select(FolderKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            .Where(p => !string.IsNullOrWhiteSpace(p)).Select(SelvaFenDatabase.FolderKey)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -97,7 +99,7 @@ internal sealed class SourceScan
                 var link = !onlineOnly && (entry.Attributes & FileAttributes.ReparsePoint) != 0 && entry.LinkTarget is not null;
                 var rule = excludedBy;
                 var verdict = entry is DirectoryInfo
-                    ? _backups.Contains(FolderKey(original)) ? ScanVerdict.OtherBackup
+                    ? _backups.Contains(SelvaFenDatabase.FolderKey(original)) ? ScanVerdict.OtherBackup
                     : link ? ScanVerdict.Link
                     : rule >= 0 || (rule = _rules.FolderRule(root, original)) >= 0 ? ScanVerdict.Excluded
                     : ScanVerdict.Included
@@ -113,7 +115,4 @@ internal sealed class SourceScan
             }
         }
     }
-
-    /// <summary>A folder as a key: trimmed, without trailing separators, compared without case.</summary>
-    private static string FolderKey(string path) => path.Trim().TrimEnd('\\', '/');
 }
