@@ -207,8 +207,7 @@ public sealed class BackupEngine
                 OpenDestinations();
                 if (!Simulate) AlignCatalogs();
                 if (task.UseShadowCopy && !Simulate)
-                    shadows = new ShadowCopies(Path.Combine(
-                        Path.GetDirectoryName(Path.GetFullPath(engine._database.Path))!, "shadow-copies.txt"));
+                    shadows = new ShadowCopies(ShadowCopies.ListFile(engine._database));
                 var scan = ScanSources(shadows);
                 foreach (var target in _targets)
                     if (engine.VerifyBackup) CheckBackup(target, scan);

@@ -1,4 +1,5 @@
 using System.Management;
+using SelvaFen.Core.Storage;
 
 namespace SelvaFen.Core.Engine;
 
@@ -16,6 +17,10 @@ public sealed class ShadowCopies : IDisposable
 
     /// <param name="listFile">The data folder's shadow-copies.txt.</param>
     public ShadowCopies(string listFile) => _listFile = listFile;
+
+    /// <summary>The list file, shadow-copies.txt in the folder of <paramref name="database"/>.</summary>
+    internal static string ListFile(SelvaFenDatabase database) =>
+        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(database.Path))!, "shadow-copies.txt");
 
     /// <summary>
     /// Where to read <paramref name="path"/> from: the same path inside a snapshot of its volume,

@@ -164,8 +164,7 @@ public sealed class BackupRunner
 
             Database.MarkInterruptedRuns();
 
-            ShadowCopies.CleanUpLeftovers(Path.Combine(
-                Path.GetDirectoryName(Path.GetFullPath(Database.Path))!, "shadow-copies.txt"));
+            ShadowCopies.CleanUpLeftovers(ShadowCopies.ListFile(Database));
         }
     }
 
