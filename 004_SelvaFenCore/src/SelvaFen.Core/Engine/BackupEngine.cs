@@ -142,6 +142,9 @@ public sealed class BackupEngine
         /// <summary>The relative paths this run copied into Current.</summary>
         public HashSet<string> Written { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The folders this run made on the destination (see <c>MakeOnce</c>).</summary>
+        public HashSet<string> Made { get; } = new(StringComparer.Ordinal);
+
         /// <summary>This run's copies that wait for the check after the copy before they are
         /// recorded, by relative path.</summary>
         public Dictionary<string, CopiedFile> Unchecked { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -741,7 +744,7 @@ public sealed class BackupEngine
             target.Io(() =>
             {
                 foreach (var folder in scan.Folders)
-                    Directory.CreateDirectory(OnDisk(target.CurrentRoot, folder));
+                    MakeOnce(target, OnDisk(target.CurrentRoot, folder));
             });
 
             void Stop(string code, string path, string detail)
@@ -889,7 +892,7 @@ public sealed class BackupEngine
             var writeUtc = source.LastWriteTimeUtc;
 
             var tempFolder = Path.Combine(target.Path, TempFolder);
-            Directory.CreateDirectory(tempFolder);
+            MakeOnce(target, tempFolder);
             var temp = Path.Combine(tempFolder, Guid.NewGuid().ToString("N") + ".tmp");
             var placed = false;
             try
@@ -913,7 +916,7 @@ public sealed class BackupEngine
                 File.SetLastWriteTimeUtc(temp, writeUtc);
 
                 var destination = OnDisk(target.CurrentRoot, file.Relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                MakeOnce(target, Path.GetDirectoryName(destination)!);
                 if (File.Exists(destination))
                 {
                     ClearReadOnly(destination);
@@ -999,11 +1002,24 @@ public sealed class BackupEngine
             lock (target)
             {
                 target.VersionFolder ??= VersionStore.NewFolderName(target.VersionsRoot, _startedUtc.ToLocalTime());
-                Directory.CreateDirectory(Path.Combine(target.VersionsRoot, target.VersionFolder));
+                MakeOnce(target, Path.Combine(target.VersionsRoot, target.VersionFolder));
             }
             var aside = OnDisk(Path.Combine(target.VersionsRoot, target.VersionFolder), relative);
-            Directory.CreateDirectory(Path.GetDirectoryName(aside)!);
+            MakeOnce(target, Path.GetDirectoryName(aside)!);
             File.Move(current, aside, overwrite: true);
+        }
+
+        /// <summary>Makes a folder on the destination the first time this run needs it: the copy
+        /// makes the scan's folders in Current before it starts, the temporary folder and the
+        /// version folders are made on the first copy or move into them.</summary>
+        private static void MakeOnce(Target target, string folder)
+        {
+            lock (target)
+            {
+                if (target.Made.Contains(folder)) return;
+                Directory.CreateDirectory(folder);
+                target.Made.Add(folder);
+            }
         }
 
         /// <summary>Takes out of the backup what left the sources: into the version folder with
@@ -1069,7 +1085,10 @@ public sealed class BackupEngine
             var folder = Path.Combine(target.Path, TempFolder);
             try
             {
-                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+                if (!Directory.Exists(folder) || Directory.EnumerateFileSystemEntries(folder).Any()) return;
+                Directory.Delete(folder);
+                // A copy after this (the check after the copy, a repair) makes it again.
+                lock (target) target.Made.Remove(folder);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
