@@ -40,6 +40,11 @@ public sealed class BackupEngine
 
     private const int BufferSize = 1 << 20;
 
+    /// <summary>How the version folders are listed for pruning: every one, and a root that cannot
+    /// be read is an error.</summary>
+    private static readonly EnumerationOptions VersionListing = new()
+        { IgnoreInaccessible = false, AttributesToSkip = FileAttributes.None };
+
     private readonly SelvaFenDatabase _database;
 
     public BackupEngine(SelvaFenDatabase database) => _database = database;
@@ -1433,25 +1438,21 @@ public sealed class BackupEngine
         /// of versions, newest kept first (0 = no limit for either).</summary>
         private void PruneVersions(Target target)
         {
-            if (!Directory.Exists(target.VersionsRoot)) return;
             var oldest = task.KeepVersionsDays > 0 ? DateTime.Now.AddDays(-task.KeepVersionsDays) : DateTime.MinValue;
-            var folders = new List<(string Path, DateTime Stamp, int Same)>();
-            foreach (var folder in Directory.EnumerateDirectories(target.VersionsRoot))
-                if (VersionStore.TryParseFolderName(Path.GetFileName(folder), out var stamp, out var same))
-                    folders.Add((folder, stamp, same));
+            var folders = VersionStore.Folders(target.VersionsRoot, VersionListing, newestFirst: true);
             var pruned = 0;
-            foreach (var (folder, index) in folders.OrderByDescending(f => f.Stamp).ThenByDescending(f => f.Same)
-                         .Select((f, i) => (f, i)))
+            foreach (var (folder, index) in folders.Select((f, i) => (f, i)))
             {
                 if (folder.Stamp >= oldest && (task.KeepVersionsCount <= 0 || index < task.KeepVersionsCount)) continue;
+                var path = Path.Combine(target.VersionsRoot, folder.Name);
                 try
                 {
-                    Directory.Delete(folder.Path, recursive: true);
+                    Directory.Delete(path, recursive: true);
                     pruned++;
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
-                    Log(EventLevel.Warning, "VersionsPruneFailed", folder.Path, e.Message, target);
+                    Log(EventLevel.Warning, "VersionsPruneFailed", path, e.Message, target);
                 }
             }
             if (pruned > 0) Log(EventLevel.Info, "VersionsPruned", target.VersionsRoot, pruned.ToString(), target);

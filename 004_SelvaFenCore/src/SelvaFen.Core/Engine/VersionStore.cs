@@ -48,6 +48,24 @@ public static class VersionStore
         return false;
     }
 
+    /// <summary>
+    /// The version folders in <paramref name="versionsRoot"/>, listed with <paramref name="options"/>,
+    /// by stamp and then number: oldest first, or newest first. Other folders are left out; none
+    /// when the root is not there.
+    /// </summary>
+    internal static List<(string Name, DateTime Stamp, int Same)> Folders(string versionsRoot, EnumerationOptions options,
+        bool newestFirst = false)
+    {
+        var found = new List<(string Name, DateTime Stamp, int Same)>();
+        if (Directory.Exists(versionsRoot))
+            foreach (var folder in new DirectoryInfo(versionsRoot).EnumerateDirectories("*", options))
+                if (TryParseFolderName(folder.Name, out var stamp, out var same))
+                    found.Add((folder.Name, stamp, same));
+        return newestFirst
+            ? [.. found.OrderByDescending(f => f.Stamp).ThenByDescending(f => f.Same)]
+            : [.. found.OrderBy(f => f.Stamp).ThenBy(f => f.Same)];
+    }
+
     /// <summary>The first name for this stamp that no folder in <paramref name="versionsRoot"/>
     /// has yet, so a run never mixes its copies into an earlier run's folder.</summary>
     public static string NewFolderName(string versionsRoot, DateTime stampLocal)

@@ -50,16 +50,7 @@ public sealed class BackupBrowser : IDisposable
     /// <summary>The versions, oldest first.</summary>
     private List<(string Folder, DateTime Stamp)> VersionFolders()
     {
-    var found = new List<(string Folder, DateTime Stamp, int Same)>();
-    if (Directory.Exists(VersionsRoot))
-    {
-        foreach (var folder in new DirectoryInfo(VersionsRoot).EnumerateDirectories("*", ListOptions))
-        {
-            if (VersionStore.TryParseFolderName(folder.Name, out var stamp, out var same))
-                found.Add((folder.Name, stamp, same));
-        }
-    }
-    return found.OrderBy(f => f.Stamp).ThenBy(f => f.Same).Select(f => (f.Folder, f.Stamp)).ToList();
+    return VersionStore.Folders(VersionsRoot, ListOptions).Select(f => (f.Name, f.Stamp)).ToList();
     }
 
     /// <summary>What to look in; the first one holding a name wins.</summary>
