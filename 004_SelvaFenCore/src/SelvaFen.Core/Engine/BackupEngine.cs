@@ -471,67 +471,64 @@ public sealed class BackupEngine
             var walk = new SourceScan(task, engine.OtherTaskDestinations);
             Report(BackupPhase.Scanning, 0, 0, 0, 0, "", null);
 
-            foreach (var (source, folder) in task.Sources.Zip(MirrorFolders.NamesFor(task)))
+            // With shadow copies a source is read from a snapshot of its volume, when one can be made.
+            Func<string, string>? readRootOf = shadows is null ? null : root =>
             {
-                var root = Path.GetFullPath(source.Trim());
-                var readRoot = root;
-                if (shadows is not null)
+                try
                 {
-                    try
-                    {
-                        (readRoot, var created) = shadows.Map(root);
-                        if (created) Log(EventLevel.Info, "ShadowCopyCreated", Path.GetPathRoot(root));
-                        Log(EventLevel.Info, "ShadowCopyUsed", root);
-                    }
-                    catch (Exception e) when (e is not OperationCanceledException)
-                    {
-                        Log(EventLevel.Warning, "ShadowCopyFailed", root, e.Message);
-                        readRoot = root;
-                    }
+                    var (readRoot, created) = shadows.Map(root);
+                    if (created) Log(EventLevel.Info, "ShadowCopyCreated", Path.GetPathRoot(root));
+                    Log(EventLevel.Info, "ShadowCopyUsed", root);
+                    return readRoot;
                 }
-
-                foreach (var entry in walk.Walk(root, readRoot, folder, ct))
+                catch (Exception e) when (e is not OperationCanceledException)
                 {
-                    var original = entry.Original;
-                    switch (entry.Verdict)
-                    {
-                        case ScanVerdict.Missing:
-                            Log(EventLevel.Error, "SourceMissing", source);
-                            scan.Untouchable[folder] = true;
-                            break;
-                        case ScanVerdict.Unreadable:
-                            var code = ErrorClassifier.Classify(entry.Error!);
-                            Log(EventLevel.Warning, code is "AccessDenied" or "PathTooLong" ? code : "ReadError", original, entry.Error!.Message);
-                            scan.Untouchable[entry.Relative] = false;
-                            break;
-                        case ScanVerdict.OtherBackup:
-                            Log(EventLevel.Note, "OtherBackupSkipped", original);
-                            break;
-                        case ScanVerdict.Link:
-                            Log(EventLevel.Note, "LinkSkipped", original);
-                            if (entry.Info is FileInfo) SkippedEverywhere();
-                            break;
-                        case ScanVerdict.CloudOnly:
-                            Log(EventLevel.Note, "CloudFileSkipped", original);
-                            scan.Kept[entry.Relative] = (original, false);
-                            SkippedEverywhere();
-                            break;
-                        case ScanVerdict.TooLarge:
-                            Log(EventLevel.Note, "LargeFileSkipped", original);
-                            scan.Kept[entry.Relative] = (original, true);
-                            SkippedEverywhere();
-                            break;
-                        case ScanVerdict.Included when entry.Info is DirectoryInfo:
-                            scan.Folders.Add(entry.Relative);
-                            break;
-                        case ScanVerdict.Included:
-                            var file = (FileInfo)entry.Info;
-                            scan.Files.Add(new SourceFile(entry.Relative, file.FullName, original, file.Length, file.LastWriteTimeUtc));
-                            scan.Bytes += file.Length;
-                            foreach (var target in _targets) target.Counters.AddScanned();
-                            Report(BackupPhase.Scanning, scan.Files.Count, 0, scan.Bytes, 0, original, null, force: false);
-                            break;
-                    }
+                    Log(EventLevel.Warning, "ShadowCopyFailed", root, e.Message);
+                    return root;
+                }
+            };
+
+            foreach (var (_, source, entry) in walk.WalkSources(ct, readRootOf: readRootOf))
+            {
+                var original = entry.Original;
+                switch (entry.Verdict)
+                {
+                    case ScanVerdict.Missing:
+                        Log(EventLevel.Error, "SourceMissing", source);
+                        scan.Untouchable[entry.Relative] = true;
+                        break;
+                    case ScanVerdict.Unreadable:
+                        var code = ErrorClassifier.Classify(entry.Error!);
+                        Log(EventLevel.Warning, code is "AccessDenied" or "PathTooLong" ? code : "ReadError", original, entry.Error!.Message);
+                        scan.Untouchable[entry.Relative] = false;
+                        break;
+                    case ScanVerdict.OtherBackup:
+                        Log(EventLevel.Note, "OtherBackupSkipped", original);
+                        break;
+                    case ScanVerdict.Link:
+                        Log(EventLevel.Note, "LinkSkipped", original);
+                        if (entry.Info is FileInfo) SkippedEverywhere();
+                        break;
+                    case ScanVerdict.CloudOnly:
+                        Log(EventLevel.Note, "CloudFileSkipped", original);
+                        scan.Kept[entry.Relative] = (original, false);
+                        SkippedEverywhere();
+                        break;
+                    case ScanVerdict.TooLarge:
+                        Log(EventLevel.Note, "LargeFileSkipped", original);
+                        scan.Kept[entry.Relative] = (original, true);
+                        SkippedEverywhere();
+                        break;
+                    case ScanVerdict.Included when entry.Info is DirectoryInfo:
+                        scan.Folders.Add(entry.Relative);
+                        break;
+                    case ScanVerdict.Included:
+                        var file = (FileInfo)entry.Info;
+                        scan.Files.Add(new SourceFile(entry.Relative, file.FullName, original, file.Length, file.LastWriteTimeUtc));
+                        scan.Bytes += file.Length;
+                        foreach (var target in _targets) target.Counters.AddScanned();
+                        Report(BackupPhase.Scanning, scan.Files.Count, 0, scan.Bytes, 0, original, null, force: false);
+                        break;
                 }
             }
 

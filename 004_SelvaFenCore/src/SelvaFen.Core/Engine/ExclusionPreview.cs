@@ -57,42 +57,37 @@ public static class ExclusionPreview
             var sinceReport = Stopwatch.StartNew();
             try
             {
-                var walk = new SourceScan(task, otherDestinations);
-                var sources = task.Sources.Zip(MirrorFolders.NamesFor(task)).ToList();
-                for (var i = 0; i < sources.Count; i++)
+                var count = task.Sources.Count;
+                var walk = new SourceScan(task, otherDestinations).WalkSources(ct, intoExcluded: true,
+                    starting: (i, source) => progress?.Report(new(i + 1, count, source, files, folders)));
+                foreach (var (i, source, entry) in walk)
                 {
-                    var (source, folder) = sources[i];
-                    progress?.Report(new(i + 1, sources.Count, source, files, folders));
-                    var root = Path.GetFullPath(source.Trim());
-                    foreach (var entry in walk.Walk(root, root, folder, ct, intoExcluded: true))
+                    var isFile = entry.Info is FileInfo;
+                    var size = isFile ? ((FileInfo)entry.Info).Length : 0;
+                    switch (entry.Verdict)
                     {
-                        var isFile = entry.Info is FileInfo;
-                        var size = isFile ? ((FileInfo)entry.Info).Length : 0;
-                        switch (entry.Verdict)
-                        {
-                            case ScanVerdict.Missing:
-                                missing.Add(source);
-                                continue;
-                            case ScanVerdict.Unreadable:
-                                if (entry.Rule < 0) unreadable++;
-                                continue;
-                            case ScanVerdict.Excluded:
-                                perRule[entry.Rule] = perRule[entry.Rule].Plus(isFile, size);
-                                perSource[i] = perSource[i].Plus(isFile, size);
-                                break;
-                            case ScanVerdict.TooLarge:
-                                large = large.Plus(true, size);
-                                perSource[i] = perSource[i].Plus(true, size);
-                                break;
-                            case ScanVerdict.Included:
-                                included = included.Plus(isFile, size);
-                                break;
-                        }
-                        if (isFile) files++; else folders++;
-                        if (sinceReport.Elapsed < ReportEvery) continue;
-                        progress?.Report(new(i + 1, sources.Count, source, files, folders));
-                        sinceReport.Restart();
+                        case ScanVerdict.Missing:
+                            missing.Add(source);
+                            continue;
+                        case ScanVerdict.Unreadable:
+                            if (entry.Rule < 0) unreadable++;
+                            continue;
+                        case ScanVerdict.Excluded:
+                            perRule[entry.Rule] = perRule[entry.Rule].Plus(isFile, size);
+                            perSource[i] = perSource[i].Plus(isFile, size);
+                            break;
+                        case ScanVerdict.TooLarge:
+                            large = large.Plus(true, size);
+                            perSource[i] = perSource[i].Plus(true, size);
+                            break;
+                        case ScanVerdict.Included:
+                            included = included.Plus(isFile, size);
+                            break;
                     }
+                    if (isFile) files++; else folders++;
+                    if (sinceReport.Elapsed < ReportEvery) continue;
+                    progress?.Report(new(i + 1, count, source, files, folders));
+                    sinceReport.Restart();
                 }
             }
             catch (Exception e) when (e is not OperationCanceledException)

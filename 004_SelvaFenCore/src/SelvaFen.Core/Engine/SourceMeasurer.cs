@@ -31,20 +31,15 @@ public static class SourceMeasurer
             var sinceReport = Stopwatch.StartNew();
             try
             {
-                var walk = new SourceScan(task, otherDestinations);
-                foreach (var (source, folder) in task.Sources.Zip(MirrorFolders.NamesFor(task)))
+                foreach (var (_, source, entry) in new SourceScan(task, otherDestinations).WalkSources(ct))
                 {
-                    var root = Path.GetFullPath(source.Trim());
-                    foreach (var entry in walk.Walk(root, root, folder, ct))
-                    {
-                        if (entry.Verdict == ScanVerdict.Missing) missing.Add(source);
-                        if (entry is not { Verdict: ScanVerdict.Included, Info: FileInfo file }) continue;
-                        files++;
-                        bytes += file.Length;
-                        if (sinceReport.Elapsed < ReportEvery) continue;
-                        progress?.Report(new(files, bytes));
-                        sinceReport.Restart();
-                    }
+                    if (entry.Verdict == ScanVerdict.Missing) missing.Add(source);
+                    if (entry is not { Verdict: ScanVerdict.Included, Info: FileInfo file }) continue;
+                    files++;
+                    bytes += file.Length;
+                    if (sinceReport.Elapsed < ReportEvery) continue;
+                    progress?.Report(new(files, bytes));
+                    sinceReport.Restart();
                 }
             }
             catch (Exception e) when (e is not OperationCanceledException)

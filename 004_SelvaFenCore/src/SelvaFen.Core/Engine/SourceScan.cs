@@ -35,6 +35,7 @@ internal sealed class SourceScan
         ReturnSpecialDirectories = false,
     };
 
+    private readonly BackupTask _task;
     private readonly ExclusionRules _rules;
     private readonly long _maxBytes;
     private readonly bool _skipCloud;
@@ -43,6 +44,7 @@ internal sealed class SourceScan
     /// <param name="otherBackups">The other tasks' destinations.</param>
     public SourceScan(BackupTask task, IEnumerable<string> otherBackups)
     {
+        _task = task;
         _rules = new ExclusionRules(task.ExcludeMasks);
         _maxBytes = task.MaxFileBytes();
         _skipCloud = task.CloudFiles == CloudFilePolicy.Skip;
@@ -52,13 +54,35 @@ internal sealed class SourceScan
     }
 
     /// <summary>
+    /// Every entry of all the task's sources, in order, each source walked (<see cref="Walk"/>)
+    /// from its full path into its mirror folder, with its index and its path as the task lists
+    /// it. <paramref name="starting"/> hears of each source before its path is read;
+    /// <paramref name="readRootOf"/> says where a source's full path is read from (a shadow
+    /// copy), by default the path itself.
+    /// </summary>
+    public IEnumerable<(int Index, string Source, ScanEntry Entry)> WalkSources(CancellationToken ct,
+        bool intoExcluded = false, Action<int, string>? starting = null, Func<string, string>? readRootOf = null)
+    {
+        var index = 0;
+        foreach (var (source, folder) in _task.Sources.Zip(MirrorFolders.NamesFor(_task)))
+        {
+            starting?.Invoke(index, source);
+            var root = Path.GetFullPath(source.Trim());
+            var readRoot = readRootOf is null ? root : readRootOf(root);
+            foreach (var entry in Walk(root, readRoot, folder, ct, intoExcluded))
+                yield return (index, source, entry);
+            index++;
+        }
+    }
+
+    /// <summary>
     /// Every entry of one source: first the source folder itself (Included, or Missing and
     /// nothing more), then each folder before what it holds. <paramref name="readRoot"/> is where
     /// the source is read (a shadow copy of <paramref name="root"/>, or the root itself).
     /// With <paramref name="intoExcluded"/> the walk also goes through excluded folders, and
     /// all they hold comes out Excluded with the folder's rule.
     /// </summary>
-    public IEnumerable<ScanEntry> Walk(string root, string readRoot, string relativeRoot, CancellationToken ct,
+    private IEnumerable<ScanEntry> Walk(string root, string readRoot, string relativeRoot, CancellationToken ct,
         bool intoExcluded = false)
     {
         var top = new DirectoryInfo(readRoot);
