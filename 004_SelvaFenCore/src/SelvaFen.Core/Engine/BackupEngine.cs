@@ -70,6 +70,12 @@ public sealed class BackupEngine
         RunTrigger? trigger) =>
         Task.Run(() => new Run(this, task, progress, ct, trigger).Execute(), CancellationToken.None);
 
+    /// <summary>Whether two files are the same by size and write time, the write times counting
+    /// as the same within <see cref="TimeTolerance"/>: how a backup tells an unchanged file and a
+    /// restore an identical one.</summary>
+    internal static bool SameFile(long size, DateTime writeUtc, long otherSize, DateTime otherWriteUtc) =>
+        size == otherSize && (writeUtc - otherWriteUtc).Duration() <= TimeTolerance;
+
     /// <summary>The path on disk of a relative path of the backup, whose steps are separated by \.</summary>
     internal static string OnDisk(string root, string relative) =>
         Path.Join(root, Path.DirectorySeparatorChar == '\\' ? relative : relative.Replace('\\', Path.DirectorySeparatorChar));
@@ -613,11 +619,11 @@ public sealed class BackupEngine
             foreach (var file in scan.Files)
             {
                 seen.Add(file.Relative);
-                if (held.TryGetValue(file.Relative, out var copy) && Same(copy, file.Size, file.WriteUtc))
+                if (held.TryGetValue(file.Relative, out var copy) && SameFile(copy.Size, copy.WriteUtc, file.Size, file.WriteUtc))
                 {
                     target.Counters.AddUnchanged();
                     if (byDisk && (!catalog.TryGetValue(file.Relative, out var known) || known.Hash is null
-                                   || !Same(new Held(known.Size, known.LastWriteUtc, null), file.Size, file.WriteUtc)))
+                                   || !SameFile(known.Size, known.LastWriteUtc, file.Size, file.WriteUtc)))
                         plan.Adopt.Add(file);
                     continue;
                 }
@@ -659,9 +665,6 @@ public sealed class BackupEngine
             plan.Deletions.AddRange(deletions);
             return plan;
         }
-
-        private static bool Same(Held copy, long size, DateTime writeUtc) =>
-            copy.Size == size && (copy.WriteUtc - writeUtc).Duration() <= TimeTolerance;
 
         /// <summary>The copies in the destination's Current folder.</summary>
         private static Dictionary<string, Held> OnDestination(Target target)
@@ -1176,7 +1179,7 @@ public sealed class BackupEngine
                 if (!info.Exists || info.Length != copy.Size) return false;
                 return task.Verify == VerifyMode.Full
                     ? HashOf(path).Equals(copy.Hash, StringComparison.OrdinalIgnoreCase)
-                    : Same(new Held(info.Length, info.LastWriteTimeUtc, null), copy.Size, copy.WriteUtc);
+                    : SameFile(info.Length, info.LastWriteTimeUtc, copy.Size, copy.WriteUtc);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
@@ -1287,7 +1290,7 @@ public sealed class BackupEngine
         private void CheckCopy(Target target, string relative, CatalogEntry entry, SourceFile? source, string path)
         {
             target.Counters.AddScanned();
-            if (source is not null && !Same(new Held(entry.Size, entry.LastWriteUtc, null), source.Size, source.WriteUtc))
+            if (source is not null && !SameFile(entry.Size, entry.LastWriteUtc, source.Size, source.WriteUtc))
             {
                 target.Counters.AddSkipped();
                 Log(EventLevel.Note, "VerifyOutOfDate", source.SourcePath, null, target);

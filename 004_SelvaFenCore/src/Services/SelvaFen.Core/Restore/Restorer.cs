@@ -20,9 +20,6 @@ public static class Restorer
     /// <summary>The failure recorded when the restore would write into the backup itself.</summary>
     public const string IntoBackupCode = "RestoreIntoBackup";
 
-    /// <summary>How far apart two last write times may be and still count as the same file.</summary>
-    private static readonly TimeSpan TimeTolerance = TimeSpan.FromSeconds(2);
-
     /// <summary>Run a restore end to end on its own task (the I/O is synchronous: its time goes on the thread pool).
     /// <paramref name="ct"/> cancels the restore; its absence runs it to the end.</summary>
     public static async Task<RestoreResult> RunAsync(BackupBrowser browser, RestoreRequest request,
@@ -110,7 +107,7 @@ public static class Restorer
         {
             var info = new FileInfo(target);
             if (!info.Exists) return null;
-            return info.Length == entry.Length && (info.LastWriteTimeUtc - entry.LastWriteUtc).Duration() <= TimeTolerance;
+            return BackupEngine.SameFile(info.Length, info.LastWriteTimeUtc, entry.Length, entry.LastWriteUtc);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
