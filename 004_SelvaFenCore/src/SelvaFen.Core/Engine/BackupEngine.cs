@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using SelvaFen.Core.Model;
 using SelvaFen.Core.Reporting;
+using SelvaFen.Core.Restore;
 using SelvaFen.Core.Running;
 using SelvaFen.Core.Storage;
 
@@ -924,7 +925,7 @@ public sealed class BackupEngine
                 MakeOnce(target, Path.GetDirectoryName(destination)!);
                 if (File.Exists(destination))
                 {
-                    ClearReadOnly(destination);
+                    Restorer.ClearReadOnly(destination);
                     if (task.KeepVersions) MoveToVersions(target, file.Relative, destination);
                 }
                 File.Move(temp, destination, overwrite: true);
@@ -939,7 +940,7 @@ public sealed class BackupEngine
             }
             finally
             {
-                if (!placed) TryDelete(temp);
+                if (!placed) Restorer.TryDelete(temp);
             }
         }
 
@@ -1040,7 +1041,7 @@ public sealed class BackupEngine
                     target.Io(() =>
                     {
                         if (!File.Exists(path)) return;
-                        ClearReadOnly(path);
+                        Restorer.ClearReadOnly(path);
                         if (task.KeepVersions) MoveToVersions(target, relative, path);
                         else File.Delete(path);
                     });
@@ -1099,18 +1100,6 @@ public sealed class BackupEngine
             {
                 // Left for the next run.
             }
-        }
-
-        private static void ClearReadOnly(string path)
-        {
-            var attributes = File.GetAttributes(path);
-            if ((attributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(path, attributes & ~FileAttributes.ReadOnly);
-        }
-
-        private static void TryDelete(string path)
-        {
-            try { File.Delete(path); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
 
         // ── checks of the copies ──
@@ -1365,7 +1354,7 @@ public sealed class BackupEngine
                     {
                         if (File.Exists(path))
                         {
-                            ClearReadOnly(path);
+                            Restorer.ClearReadOnly(path);
                             MoveToVersions(target, relative, path);
                         }
                         return CopyFile(target, source, action, ct);
@@ -1422,7 +1411,7 @@ public sealed class BackupEngine
             {
                 try
                 {
-                    ClearReadOnly(file);
+                    Restorer.ClearReadOnly(file);
                     File.Delete(file);
                     Log(EventLevel.Info, "StaleTempRemoved", file, null, target);
                 }
@@ -1549,14 +1538,14 @@ public sealed class BackupEngine
                     }
                     catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                     {
-                        target.Io(() => TryDelete(copy + ".tmp"));
+                        target.Io(() => Restorer.TryDelete(copy + ".tmp"));
                         Log(EventLevel.Warning, "ConfigCopyFailed", copy, e.Message, target);
                     }
                 }
             }
             finally
             {
-                TryDelete(export);
+                Restorer.TryDelete(export);
             }
         }
     }

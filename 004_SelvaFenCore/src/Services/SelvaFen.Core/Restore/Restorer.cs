@@ -243,7 +243,7 @@ public static class Restorer
     }
 
     /// <summary>Read-only is the one attribute that stops a copy from replacing a file, so it is cleared before the copy and the move over it.</summary>
-    private static void ClearReadOnly(string path)
+    internal static void ClearReadOnly(string path)
     {
         if (!File.Exists(path)) return;
         var attrs = File.GetAttributes(path);
@@ -251,7 +251,7 @@ public static class Restorer
     }
 
     /// <summary>Best effort, and failure to remove the temporary is never the error worth a second result entry.</summary>
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { ClearReadOnly(path); File.Delete(path); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
