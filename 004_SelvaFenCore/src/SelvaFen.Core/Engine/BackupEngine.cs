@@ -1185,8 +1185,7 @@ public sealed class BackupEngine
         {
             var allowed = TimeSpan.FromMinutes(BackupTask.ClampRotatingVerifyMinutes(task.RotatingVerifyMinutes));
             _recorder.FlushNow();
-            var (_, total) = engine._database.CountUnverified(task.Id, target.Index);
-            var queue = engine._database.GetVerificationQueue(task.Id, target.Index, (int)Math.Min(total, int.MaxValue));
+            var queue = engine._database.GetVerificationQueue(task.Id, target.Index, int.MaxValue);
             var sources = SourcesOf(scan);
             var clock = Stopwatch.StartNew();
             long files = 0, bytes = 0, freshUnverified = 0;
