@@ -37,32 +37,32 @@ public class EngineRuleTests
         Assert.Equal(2, rules.FolderRule(src, P("x", "unpacked.tmp")));
         Assert.Equal(3, rules.FileRule(src, P(".~lock.notes.odt#")));
         Assert.Equal(-1, rules.FileRule(src, P("x", "data.tmp.txt")));
-        Assert.False(rules.ExcludesFile(src, P("report.docx")));
+        Assert.True(rules.FileRule(src, P("report.docx")) < 0);
 
         // A folder path: that folder only, not a file of that name nor a namesake elsewhere.
         Assert.Equal(5, rules.FolderRule(src, P("cache")));
-        Assert.False(rules.ExcludesFile(src, P("Cache")));
-        Assert.False(rules.ExcludesFolder(src, P("Other", "Cache")));
+        Assert.True(rules.FileRule(src, P("Cache")) < 0);
+        Assert.True(rules.FolderRule(src, P("Other", "Cache")) < 0);
 
         // A file path: that one file.
-        Assert.True(rules.ExcludesFile(src, P("Docs", "secret.txt")));
-        Assert.False(rules.ExcludesFile(src, P("Docs", "Sub", "secret.txt")));
+        Assert.True(rules.FileRule(src, P("Docs", "secret.txt")) >= 0);
+        Assert.True(rules.FileRule(src, P("Docs", "Sub", "secret.txt")) < 0);
 
         // A pattern in a path: files in that one folder, not deeper, not folders.
         Assert.Equal(7, rules.FileRule(src, P("Logs", "today.log")));
-        Assert.False(rules.ExcludesFile(src, P("Logs", "old", "today.log")));
-        Assert.False(rules.ExcludesFolder(src, P("Logs", "archive.log")));
+        Assert.True(rules.FileRule(src, P("Logs", "old", "today.log")) < 0);
+        Assert.True(rules.FolderRule(src, P("Logs", "archive.log")) < 0);
 
         // ** reaches any depth, none included; a name ending in \ means folders only.
         Assert.Equal(8, rules.FolderRule(src, P("bin")));
         Assert.Equal(8, rules.FolderRule(src, P("a", "b", "c", "bin")));
-        Assert.False(rules.ExcludesFile(src, P("a", "bin")));
+        Assert.True(rules.FileRule(src, P("a", "bin")) < 0);
         Assert.Equal(9, rules.FolderRule(src, P("a", "obj")));
-        Assert.False(rules.ExcludesFile(src, P("a", "obj")));
+        Assert.True(rules.FileRule(src, P("a", "obj")) < 0);
 
         // A relative path counts from each source's root.
         Assert.Equal(10, rules.FolderRule(src, P("Build", "Out")));
-        Assert.False(rules.ExcludesFolder(src, P("x", "Build", "Out")));
+        Assert.True(rules.FolderRule(src, P("x", "Build", "Out")) < 0);
     }
 
     [Fact]

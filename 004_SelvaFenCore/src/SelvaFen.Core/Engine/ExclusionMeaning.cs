@@ -1,3 +1,4 @@
+using static SelvaFen.Core.Engine.ExclusionRules;
 using static SelvaFen.Core.Engine.RuleMeaning;
 
 namespace SelvaFen.Core.Engine;
@@ -30,7 +31,7 @@ public static class ExclusionMeaning
         if (read.Place == ExclusionRules.RulePlace.InSources)
             return new(PathInSources, text, read.Steps[^1], "", AnyDepth: read.Steps[0] == "**", null, false);
 
-        if (!read.HasWildcard)
+        if (!HasWildcard(text))
             return new(folders || exists ? OneFolder : OneFile, text, "", "", false, null, false);
 
         // A full pattern: the folder before its first wildcard, then what it asks for there.
@@ -74,8 +75,6 @@ public static class ExclusionMeaning
 
     private static RuleExplanation Matching(ExclusionRules.Rule read, string parent, string part, string? deeper) =>
         new(read.FoldersOnly ? FoldersMatching : FilesMatching, read.Text, part, parent, false, deeper, false);
-
-    private static bool HasWildcard(string text) => text.IndexOfAny(['*', '?']) >= 0;
 
     /// <summary>"abc" for abc*: a start of name and nothing else to match.</summary>
     private static string? PrefixOf(string mask) =>

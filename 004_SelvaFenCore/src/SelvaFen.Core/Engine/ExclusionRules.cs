@@ -39,12 +39,6 @@ public sealed class ExclusionRules
     /// <summary>The rule for a picked or typed file: its full path.</summary>
     public static string ForFile(string path) => Path.GetFullPath(path.Trim());
 
-    /// <summary>Whether a folder of the source <paramref name="source"/> is left out, with all
-    /// it holds.</summary>
-    public bool ExcludesFolder(string source, string fullPath) => FolderRule(source, fullPath) >= 0;
-
-    public bool ExcludesFile(string source, string fullPath) => FileRule(source, fullPath) >= 0;
-
     /// <summary>The index of the first rule that leaves the folder out, or -1.</summary>
     public int FolderRule(string source, string fullPath) => FirstMatch(source, fullPath, folder: true);
 
@@ -77,10 +71,10 @@ public sealed class ExclusionRules
 
     /// <summary>One rule, read: its steps (names or masks, ** for any depth) and what it
     /// covers.</summary>
-    internal sealed record Rule(int Index, string Text, RulePlace Place, string[] Steps, bool FoldersOnly, bool FilesOnly)
-    {
-        public bool HasWildcard => Text.IndexOfAny(['*', '?']) >= 0;
-    }
+    internal sealed record Rule(int Index, string Text, RulePlace Place, string[] Steps, bool FoldersOnly, bool FilesOnly);
+
+    /// <summary>Whether a rule, or a part of one, holds * or ?.</summary>
+    internal static bool HasWildcard(string text) => text.IndexOfAny(['*', '?']) >= 0;
 
     /// <summary>Reads one rule; null for a blank one.</summary>
     internal static Rule? Parse(string text, int index = 0)
@@ -95,10 +89,9 @@ public sealed class ExclusionRules
         var place = IsFullPath(text) ? RulePlace.Full
             : steps.Length > 1 ? RulePlace.InSources
             : RulePlace.Name;
-        var wildcard = text.IndexOfAny(['*', '?']) >= 0;
         return new Rule(index, text, place, steps,
             FoldersOnly: endsWithSeparator,
-            FilesOnly: place == RulePlace.Full && !endsWithSeparator && wildcard);
+            FilesOnly: place == RulePlace.Full && !endsWithSeparator && HasWildcard(text));
     }
 
     /// <summary>Whether the text names a place from the root: a drive, a share or an absolute path.</summary>
