@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using SelvaFen.Core.Model;
 using SelvaFen.Core.Reporting;
+using SelvaFen.Core.Restore;
 using SelvaFen.Core.Running;
 using SelvaFen.Core.Storage;
 
@@ -40,6 +41,11 @@ public sealed class BackupEngine
 
     private const int BufferSize = 1 << 20;
 
+    /// <summary>How the version folders are listed for pruning: every one, and a root that cannot
+    /// be read is an error.</summary>
+    private static readonly EnumerationOptions VersionListing = new()
+        { IgnoreInaccessible = false, AttributesToSkip = FileAttributes.None };
+
     private readonly SelvaFenDatabase _database;
 
     public BackupEngine(SelvaFenDatabase database) => _database = database;
@@ -64,6 +70,12 @@ public sealed class BackupEngine
     public Task<RunResult> RunAsync(BackupTask task, IProgress<BackupProgress> progress, CancellationToken ct,
         RunTrigger? trigger) =>
         Task.Run(() => new Run(this, task, progress, ct, trigger).Execute(), CancellationToken.None);
+
+    /// <summary>Whether two files are the same by size and write time, the write times counting
+    /// as the same within <see cref="TimeTolerance"/>: how a backup tells an unchanged file and a
+    /// restore an identical one.</summary>
+    internal static bool SameFile(long size, DateTime writeUtc, long otherSize, DateTime otherWriteUtc) =>
+        size == otherSize && (writeUtc - otherWriteUtc).Duration() <= TimeTolerance;
 
     /// <summary>The path on disk of a relative path of the backup, whose steps are separated by \.</summary>
     internal static string OnDisk(string root, string relative) =>
@@ -142,6 +154,9 @@ public sealed class BackupEngine
         /// <summary>The relative paths this run copied into Current.</summary>
         public HashSet<string> Written { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The folders this run made on the destination (see <c>MakeOnce</c>).</summary>
+        public HashSet<string> Made { get; } = new(StringComparer.Ordinal);
+
         /// <summary>This run's copies that wait for the check after the copy before they are
         /// recorded, by relative path.</summary>
         public Dictionary<string, CopiedFile> Unchecked { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -207,8 +222,7 @@ public sealed class BackupEngine
                 OpenDestinations();
                 if (!Simulate) AlignCatalogs();
                 if (task.UseShadowCopy && !Simulate)
-                    shadows = new ShadowCopies(Path.Combine(
-                        Path.GetDirectoryName(Path.GetFullPath(engine._database.Path))!, "shadow-copies.txt"));
+                    shadows = new ShadowCopies(ShadowCopies.ListFile(engine._database));
                 var scan = ScanSources(shadows);
                 foreach (var target in _targets)
                     if (engine.VerifyBackup) CheckBackup(target, scan);
@@ -428,14 +442,10 @@ public sealed class BackupEngine
                 && !serial.Equals(disk.VolumeSerial, StringComparison.OrdinalIgnoreCase))
                 Log(EventLevel.Warning, "RotationDiskSerialChanged", target.Path, disk.Name, target);
 
-            var history = new HistoryReader(engine._database);
-            var days = TimeSpan.FromDays(BackupDestination.ClampRotationDays(target.Destination.RotationDays));
-            foreach (var other in target.Destination.Disks.Where(d => d.Id != disk.Id))
-            {
-                var last = history.GetLastDestinationSuccess(task.Id, RotationDisks.RecordKey(target.Destination.Path, other.Id));
-                if (RotationDiskStates.Away(target.Destination, other, last, DateTime.UtcNow) >= days)
-                    Log(EventLevel.Warning, "RotationDiskStale", target.Path, other.Name, target);
-            }
+            var states = RotationDiskStates.For(task, target.Index, target.Destination,
+                new HistoryReader(engine._database), DateTime.UtcNow);
+            foreach (var other in states.Where(s => s.Disk.Id != disk.Id && s.Late))
+                Log(EventLevel.Warning, "RotationDiskStale", target.Path, other.Disk.Name, target);
         }
 
         /// <summary>Gives each destination position its own catalog: the folder's, or the
@@ -468,67 +478,64 @@ public sealed class BackupEngine
             var walk = new SourceScan(task, engine.OtherTaskDestinations);
             Report(BackupPhase.Scanning, 0, 0, 0, 0, "", null);
 
-            foreach (var (source, folder) in task.Sources.Zip(MirrorFolders.NamesFor(task)))
+            // With shadow copies a source is read from a snapshot of its volume, when one can be made.
+            Func<string, string>? readRootOf = shadows is null ? null : root =>
             {
-                var root = Path.GetFullPath(source.Trim());
-                var readRoot = root;
-                if (shadows is not null)
+                try
                 {
-                    try
-                    {
-                        (readRoot, var created) = shadows.Map(root);
-                        if (created) Log(EventLevel.Info, "ShadowCopyCreated", Path.GetPathRoot(root));
-                        Log(EventLevel.Info, "ShadowCopyUsed", root);
-                    }
-                    catch (Exception e) when (e is not OperationCanceledException)
-                    {
-                        Log(EventLevel.Warning, "ShadowCopyFailed", root, e.Message);
-                        readRoot = root;
-                    }
+                    var (readRoot, created) = shadows.Map(root);
+                    if (created) Log(EventLevel.Info, "ShadowCopyCreated", Path.GetPathRoot(root));
+                    Log(EventLevel.Info, "ShadowCopyUsed", root);
+                    return readRoot;
                 }
-
-                foreach (var entry in walk.Walk(root, readRoot, folder, ct))
+                catch (Exception e) when (e is not OperationCanceledException)
                 {
-                    var original = entry.Original;
-                    switch (entry.Verdict)
-                    {
-                        case ScanVerdict.Missing:
-                            Log(EventLevel.Error, "SourceMissing", source);
-                            scan.Untouchable[folder] = true;
-                            break;
-                        case ScanVerdict.Unreadable:
-                            var code = ErrorClassifier.Classify(entry.Error!);
-                            Log(EventLevel.Warning, code is "AccessDenied" or "PathTooLong" ? code : "ReadError", original, entry.Error!.Message);
-                            scan.Untouchable[entry.Relative] = false;
-                            break;
-                        case ScanVerdict.OtherBackup:
-                            Log(EventLevel.Note, "OtherBackupSkipped", original);
-                            break;
-                        case ScanVerdict.Link:
-                            Log(EventLevel.Note, "LinkSkipped", original);
-                            if (entry.Info is FileInfo) SkippedEverywhere();
-                            break;
-                        case ScanVerdict.CloudOnly:
-                            Log(EventLevel.Note, "CloudFileSkipped", original);
-                            scan.Kept[entry.Relative] = (original, false);
-                            SkippedEverywhere();
-                            break;
-                        case ScanVerdict.TooLarge:
-                            Log(EventLevel.Note, "LargeFileSkipped", original);
-                            scan.Kept[entry.Relative] = (original, true);
-                            SkippedEverywhere();
-                            break;
-                        case ScanVerdict.Included when entry.Info is DirectoryInfo:
-                            scan.Folders.Add(entry.Relative);
-                            break;
-                        case ScanVerdict.Included:
-                            var file = (FileInfo)entry.Info;
-                            scan.Files.Add(new SourceFile(entry.Relative, file.FullName, original, file.Length, file.LastWriteTimeUtc));
-                            scan.Bytes += file.Length;
-                            foreach (var target in _targets) target.Counters.AddScanned();
-                            Report(BackupPhase.Scanning, scan.Files.Count, 0, scan.Bytes, 0, original, null, force: false);
-                            break;
-                    }
+                    Log(EventLevel.Warning, "ShadowCopyFailed", root, e.Message);
+                    return root;
+                }
+            };
+
+            foreach (var (_, source, entry) in walk.WalkSources(ct, readRootOf: readRootOf))
+            {
+                var original = entry.Original;
+                switch (entry.Verdict)
+                {
+                    case ScanVerdict.Missing:
+                        Log(EventLevel.Error, "SourceMissing", source);
+                        scan.Untouchable[entry.Relative] = true;
+                        break;
+                    case ScanVerdict.Unreadable:
+                        var code = ErrorClassifier.Classify(entry.Error!);
+                        Log(EventLevel.Warning, code is "AccessDenied" or "PathTooLong" ? code : "ReadError", original, entry.Error!.Message);
+                        scan.Untouchable[entry.Relative] = false;
+                        break;
+                    case ScanVerdict.OtherBackup:
+                        Log(EventLevel.Note, "OtherBackupSkipped", original);
+                        break;
+                    case ScanVerdict.Link:
+                        Log(EventLevel.Note, "LinkSkipped", original);
+                        if (entry.Info is FileInfo) SkippedEverywhere();
+                        break;
+                    case ScanVerdict.CloudOnly:
+                        Log(EventLevel.Note, "CloudFileSkipped", original);
+                        scan.Kept[entry.Relative] = (original, false);
+                        SkippedEverywhere();
+                        break;
+                    case ScanVerdict.TooLarge:
+                        Log(EventLevel.Note, "LargeFileSkipped", original);
+                        scan.Kept[entry.Relative] = (original, true);
+                        SkippedEverywhere();
+                        break;
+                    case ScanVerdict.Included when entry.Info is DirectoryInfo:
+                        scan.Folders.Add(entry.Relative);
+                        break;
+                    case ScanVerdict.Included:
+                        var file = (FileInfo)entry.Info;
+                        scan.Files.Add(new SourceFile(entry.Relative, file.FullName, original, file.Length, file.LastWriteTimeUtc));
+                        scan.Bytes += file.Length;
+                        foreach (var target in _targets) target.Counters.AddScanned();
+                        Report(BackupPhase.Scanning, scan.Files.Count, 0, scan.Bytes, 0, original, null, force: false);
+                        break;
                 }
             }
 
@@ -613,11 +620,11 @@ public sealed class BackupEngine
             foreach (var file in scan.Files)
             {
                 seen.Add(file.Relative);
-                if (held.TryGetValue(file.Relative, out var copy) && Same(copy, file.Size, file.WriteUtc))
+                if (held.TryGetValue(file.Relative, out var copy) && SameFile(copy.Size, copy.WriteUtc, file.Size, file.WriteUtc))
                 {
                     target.Counters.AddUnchanged();
                     if (byDisk && (!catalog.TryGetValue(file.Relative, out var known) || known.Hash is null
-                                   || !Same(new Held(known.Size, known.LastWriteUtc, null), file.Size, file.WriteUtc)))
+                                   || !SameFile(known.Size, known.LastWriteUtc, file.Size, file.WriteUtc)))
                         plan.Adopt.Add(file);
                     continue;
                 }
@@ -659,9 +666,6 @@ public sealed class BackupEngine
             plan.Deletions.AddRange(deletions);
             return plan;
         }
-
-        private static bool Same(Held copy, long size, DateTime writeUtc) =>
-            copy.Size == size && (copy.WriteUtc - writeUtc).Duration() <= TimeTolerance;
 
         /// <summary>The copies in the destination's Current folder.</summary>
         private static Dictionary<string, Held> OnDestination(Target target)
@@ -746,7 +750,7 @@ public sealed class BackupEngine
             target.Io(() =>
             {
                 foreach (var folder in scan.Folders)
-                    Directory.CreateDirectory(OnDisk(target.CurrentRoot, folder));
+                    MakeOnce(target, OnDisk(target.CurrentRoot, folder));
             });
 
             void Stop(string code, string path, string detail)
@@ -894,7 +898,7 @@ public sealed class BackupEngine
             var writeUtc = source.LastWriteTimeUtc;
 
             var tempFolder = Path.Combine(target.Path, TempFolder);
-            Directory.CreateDirectory(tempFolder);
+            MakeOnce(target, tempFolder);
             var temp = Path.Combine(tempFolder, Guid.NewGuid().ToString("N") + ".tmp");
             var placed = false;
             try
@@ -918,10 +922,10 @@ public sealed class BackupEngine
                 File.SetLastWriteTimeUtc(temp, writeUtc);
 
                 var destination = OnDisk(target.CurrentRoot, file.Relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                MakeOnce(target, Path.GetDirectoryName(destination)!);
                 if (File.Exists(destination))
                 {
-                    ClearReadOnly(destination);
+                    Restorer.ClearReadOnly(destination);
                     if (task.KeepVersions) MoveToVersions(target, file.Relative, destination);
                 }
                 File.Move(temp, destination, overwrite: true);
@@ -936,7 +940,7 @@ public sealed class BackupEngine
             }
             finally
             {
-                if (!placed) TryDelete(temp);
+                if (!placed) Restorer.TryDelete(temp);
             }
         }
 
@@ -1004,11 +1008,24 @@ public sealed class BackupEngine
             lock (target)
             {
                 target.VersionFolder ??= VersionStore.NewFolderName(target.VersionsRoot, _startedUtc.ToLocalTime());
-                Directory.CreateDirectory(Path.Combine(target.VersionsRoot, target.VersionFolder));
+                MakeOnce(target, Path.Combine(target.VersionsRoot, target.VersionFolder));
             }
             var aside = OnDisk(Path.Combine(target.VersionsRoot, target.VersionFolder), relative);
-            Directory.CreateDirectory(Path.GetDirectoryName(aside)!);
+            MakeOnce(target, Path.GetDirectoryName(aside)!);
             File.Move(current, aside, overwrite: true);
+        }
+
+        /// <summary>Makes a folder on the destination the first time this run needs it: the copy
+        /// makes the scan's folders in Current before it starts, the temporary folder and the
+        /// version folders are made on the first copy or move into them.</summary>
+        private static void MakeOnce(Target target, string folder)
+        {
+            lock (target)
+            {
+                if (target.Made.Contains(folder)) return;
+                Directory.CreateDirectory(folder);
+                target.Made.Add(folder);
+            }
         }
 
         /// <summary>Takes out of the backup what left the sources: into the version folder with
@@ -1024,7 +1041,7 @@ public sealed class BackupEngine
                     target.Io(() =>
                     {
                         if (!File.Exists(path)) return;
-                        ClearReadOnly(path);
+                        Restorer.ClearReadOnly(path);
                         if (task.KeepVersions) MoveToVersions(target, relative, path);
                         else File.Delete(path);
                     });
@@ -1074,24 +1091,15 @@ public sealed class BackupEngine
             var folder = Path.Combine(target.Path, TempFolder);
             try
             {
-                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+                if (!Directory.Exists(folder) || Directory.EnumerateFileSystemEntries(folder).Any()) return;
+                Directory.Delete(folder);
+                // A copy after this (the check after the copy, a repair) makes it again.
+                lock (target) target.Made.Remove(folder);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // Left for the next run.
             }
-        }
-
-        private static void ClearReadOnly(string path)
-        {
-            var attributes = File.GetAttributes(path);
-            if ((attributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(path, attributes & ~FileAttributes.ReadOnly);
-        }
-
-        private static void TryDelete(string path)
-        {
-            try { File.Delete(path); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
 
         // ── checks of the copies ──
@@ -1160,7 +1168,7 @@ public sealed class BackupEngine
                 if (!info.Exists || info.Length != copy.Size) return false;
                 return task.Verify == VerifyMode.Full
                     ? HashOf(path).Equals(copy.Hash, StringComparison.OrdinalIgnoreCase)
-                    : Same(new Held(info.Length, info.LastWriteTimeUtc, null), copy.Size, copy.WriteUtc);
+                    : SameFile(info.Length, info.LastWriteTimeUtc, copy.Size, copy.WriteUtc);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
@@ -1177,8 +1185,7 @@ public sealed class BackupEngine
         {
             var allowed = TimeSpan.FromMinutes(BackupTask.ClampRotatingVerifyMinutes(task.RotatingVerifyMinutes));
             _recorder.FlushNow();
-            var (_, total) = engine._database.CountUnverified(task.Id, target.Index);
-            var queue = engine._database.GetVerificationQueue(task.Id, target.Index, (int)Math.Min(total, int.MaxValue));
+            var queue = engine._database.GetVerificationQueue(task.Id, target.Index, int.MaxValue);
             var sources = SourcesOf(scan);
             var clock = Stopwatch.StartNew();
             long files = 0, bytes = 0, freshUnverified = 0;
@@ -1271,7 +1278,7 @@ public sealed class BackupEngine
         private void CheckCopy(Target target, string relative, CatalogEntry entry, SourceFile? source, string path)
         {
             target.Counters.AddScanned();
-            if (source is not null && !Same(new Held(entry.Size, entry.LastWriteUtc, null), source.Size, source.WriteUtc))
+            if (source is not null && !SameFile(entry.Size, entry.LastWriteUtc, source.Size, source.WriteUtc))
             {
                 target.Counters.AddSkipped();
                 Log(EventLevel.Note, "VerifyOutOfDate", source.SourcePath, null, target);
@@ -1346,7 +1353,7 @@ public sealed class BackupEngine
                     {
                         if (File.Exists(path))
                         {
-                            ClearReadOnly(path);
+                            Restorer.ClearReadOnly(path);
                             MoveToVersions(target, relative, path);
                         }
                         return CopyFile(target, source, action, ct);
@@ -1403,7 +1410,7 @@ public sealed class BackupEngine
             {
                 try
                 {
-                    ClearReadOnly(file);
+                    Restorer.ClearReadOnly(file);
                     File.Delete(file);
                     Log(EventLevel.Info, "StaleTempRemoved", file, null, target);
                 }
@@ -1419,25 +1426,21 @@ public sealed class BackupEngine
         /// of versions, newest kept first (0 = no limit for either).</summary>
         private void PruneVersions(Target target)
         {
-            if (!Directory.Exists(target.VersionsRoot)) return;
             var oldest = task.KeepVersionsDays > 0 ? DateTime.Now.AddDays(-task.KeepVersionsDays) : DateTime.MinValue;
-            var folders = new List<(string Path, DateTime Stamp, int Same)>();
-            foreach (var folder in Directory.EnumerateDirectories(target.VersionsRoot))
-                if (VersionStore.TryParseFolderName(Path.GetFileName(folder), out var stamp, out var same))
-                    folders.Add((folder, stamp, same));
+            var folders = VersionStore.Folders(target.VersionsRoot, VersionListing, newestFirst: true);
             var pruned = 0;
-            foreach (var (folder, index) in folders.OrderByDescending(f => f.Stamp).ThenByDescending(f => f.Same)
-                         .Select((f, i) => (f, i)))
+            foreach (var (folder, index) in folders.Select((f, i) => (f, i)))
             {
                 if (folder.Stamp >= oldest && (task.KeepVersionsCount <= 0 || index < task.KeepVersionsCount)) continue;
+                var path = Path.Combine(target.VersionsRoot, folder.Name);
                 try
                 {
-                    Directory.Delete(folder.Path, recursive: true);
+                    Directory.Delete(path, recursive: true);
                     pruned++;
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
-                    Log(EventLevel.Warning, "VersionsPruneFailed", folder.Path, e.Message, target);
+                    Log(EventLevel.Warning, "VersionsPruneFailed", path, e.Message, target);
                 }
             }
             if (pruned > 0) Log(EventLevel.Info, "VersionsPruned", target.VersionsRoot, pruned.ToString(), target);
@@ -1534,14 +1537,14 @@ public sealed class BackupEngine
                     }
                     catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                     {
-                        target.Io(() => TryDelete(copy + ".tmp"));
+                        target.Io(() => Restorer.TryDelete(copy + ".tmp"));
                         Log(EventLevel.Warning, "ConfigCopyFailed", copy, e.Message, target);
                     }
                 }
             }
             finally
             {
-                TryDelete(export);
+                Restorer.TryDelete(export);
             }
         }
     }

@@ -1,4 +1,5 @@
 using SelvaFen.Core.Model;
+using SelvaFen.Core.Storage;
 
 namespace SelvaFen.Core.Engine;
 
@@ -34,6 +35,7 @@ internal sealed class SourceScan
         ReturnSpecialDirectories = false,
     };
 
+    private readonly BackupTask _task;
     private readonly ExclusionRules _rules;
     private readonly long _maxBytes;
     private readonly bool _skipCloud;
@@ -42,11 +44,35 @@ internal sealed class SourceScan
     /// <param name="otherBackups">The other tasks' destinations.</param>
     public SourceScan(BackupTask task, IEnumerable<string> otherBackups)
     {
+        _task = task;
         _rules = new ExclusionRules(task.ExcludeMasks);
         _maxBytes = task.MaxFileBytes();
         _skipCloud = task.CloudFiles == CloudFilePolicy.Skip;
         _backups = otherBackups.Concat(task.ActiveDestinations().Select(d => d.Path))
-            .Where(p => !string.IsNullOrWhiteSpace(p)).Select(FolderKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            .Where(p => !string.IsNullOrWhiteSpace(p)).Select(SelvaFenDatabase.FolderKey)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Every entry of all the task's sources, in order, each source walked (<see cref="Walk"/>)
+    /// from its full path into its mirror folder, with its index and its path as the task lists
+    /// it. <paramref name="starting"/> hears of each source before its path is read;
+    /// <paramref name="readRootOf"/> says where a source's full path is read from (a shadow
+    /// copy), by default the path itself.
+    /// </summary>
+    public IEnumerable<(int Index, string Source, ScanEntry Entry)> WalkSources(CancellationToken ct,
+        bool intoExcluded = false, Action<int, string>? starting = null, Func<string, string>? readRootOf = null)
+    {
+        var index = 0;
+        foreach (var (source, folder) in _task.Sources.Zip(MirrorFolders.NamesFor(_task)))
+        {
+            starting?.Invoke(index, source);
+            var root = Path.GetFullPath(source.Trim());
+            var readRoot = readRootOf is null ? root : readRootOf(root);
+            foreach (var entry in Walk(root, readRoot, folder, ct, intoExcluded))
+                yield return (index, source, entry);
+            index++;
+        }
     }
 
     /// <summary>
@@ -56,7 +82,7 @@ internal sealed class SourceScan
     /// With <paramref name="intoExcluded"/> the walk also goes through excluded folders, and
     /// all they hold comes out Excluded with the folder's rule.
     /// </summary>
-    public IEnumerable<ScanEntry> Walk(string root, string readRoot, string relativeRoot, CancellationToken ct,
+    private IEnumerable<ScanEntry> Walk(string root, string readRoot, string relativeRoot, CancellationToken ct,
         bool intoExcluded = false)
     {
         var top = new DirectoryInfo(readRoot);
@@ -97,7 +123,7 @@ internal sealed class SourceScan
                 var link = !onlineOnly && (entry.Attributes & FileAttributes.ReparsePoint) != 0 && entry.LinkTarget is not null;
                 var rule = excludedBy;
                 var verdict = entry is DirectoryInfo
-                    ? _backups.Contains(FolderKey(original)) ? ScanVerdict.OtherBackup
+                    ? _backups.Contains(SelvaFenDatabase.FolderKey(original)) ? ScanVerdict.OtherBackup
                     : link ? ScanVerdict.Link
                     : rule >= 0 || (rule = _rules.FolderRule(root, original)) >= 0 ? ScanVerdict.Excluded
                     : ScanVerdict.Included
@@ -113,7 +139,4 @@ internal sealed class SourceScan
             }
         }
     }
-
-    /// <summary>A folder as a key: trimmed, without trailing separators, compared without case.</summary>
-    private static string FolderKey(string path) => path.Trim().TrimEnd('\\', '/');
 }

@@ -20,9 +20,6 @@ public static class Restorer
     /// <summary>The failure recorded when the restore would write into the backup itself.</summary>
     public const string IntoBackupCode = "RestoreIntoBackup";
 
-    /// <summary>How far apart two last write times may be and still count as the same file.</summary>
-    private static readonly TimeSpan TimeTolerance = TimeSpan.FromSeconds(2);
-
     /// <summary>Run a restore end to end on its own task (the I/O is synchronous: its time goes on the thread pool).
     /// <paramref name="ct"/> cancels the restore; its absence runs it to the end.</summary>
     public static async Task<RestoreResult> RunAsync(BackupBrowser browser, RestoreRequest request,
@@ -110,7 +107,7 @@ public static class Restorer
         {
             var info = new FileInfo(target);
             if (!info.Exists) return null;
-            return info.Length == entry.Length && (info.LastWriteTimeUtc - entry.LastWriteUtc).Duration() <= TimeTolerance;
+            return BackupEngine.SameFile(info.Length, info.LastWriteTimeUtc, entry.Length, entry.LastWriteUtc);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
@@ -246,7 +243,7 @@ public static class Restorer
     }
 
     /// <summary>Read-only is the one attribute that stops a copy from replacing a file, so it is cleared before the copy and the move over it.</summary>
-    private static void ClearReadOnly(string path)
+    internal static void ClearReadOnly(string path)
     {
         if (!File.Exists(path)) return;
         var attrs = File.GetAttributes(path);
@@ -254,7 +251,7 @@ public static class Restorer
     }
 
     /// <summary>Best effort, and failure to remove the temporary is never the error worth a second result entry.</summary>
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { ClearReadOnly(path); File.Delete(path); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
