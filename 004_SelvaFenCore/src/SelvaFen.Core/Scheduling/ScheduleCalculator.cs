@@ -53,7 +53,7 @@ public static class ScheduleCalculator
     public static DateTime? NextWakeUtc(IEnumerable<BackupTask> tasks, DateTime nowUtc, TimeSpan lead)
     {
         var nowLocal = DateTime.SpecifyKind(nowUtc, DateTimeKind.Utc).ToLocalTime();
-        return EarliestNext(tasks.Where(t => t.Enabled && t.Schedule.WakeComputer), nowLocal, at => at.ToUniversalTime())
+        return EarliestNext(tasks.Where(t => t.Schedule.WakeComputer), nowLocal, at => at.ToUniversalTime())
             ?.Local.ToUniversalTime() - lead;
     }
 
