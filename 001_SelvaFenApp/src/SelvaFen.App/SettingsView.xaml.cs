@@ -292,6 +292,7 @@ public partial class SettingsView : UserControl
             settings = _store.Load();
             Apply(settings, protect: true);
             _store.Save(settings);
+            DigestLog.For(_paths).Align(settings.Email, DateTime.UtcNow);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException)
         {
