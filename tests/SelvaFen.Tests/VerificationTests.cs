@@ -33,6 +33,7 @@ public class VerificationTests
     {
         using var s = new BackupSetup();
         foreach (var name in new[] { "a", "b", "c", "d" }) s.Write(name + ".txt", "content of " + name);
+        Assert.Equal(0L, (await s.RunAsync(verify: true)).FilesScanned); // no backup yet: nothing checked
         await s.RunAsync();
 
         s.Damage("a.txt");

@@ -1243,6 +1243,7 @@ public sealed class BackupEngine
         /// </summary>
         private void CheckBackup(Target target, ScanResult scan)
         {
+            target.Counters = new RunCounters { SourceBytes = target.Counters.SourceBytes };
             var catalog = target.Usable ? engine._database.GetCatalog(task.Id, target.Index) : [];
             // Out of reach, or holding no backup yet: there is nothing to check.
             if (!target.Usable || catalog.Count == 0 && !target.Io(() => Directory.Exists(target.CurrentRoot)))
@@ -1250,7 +1251,6 @@ public sealed class BackupEngine
                 target.Outcome = RunStatus.Skipped;
                 return;
             }
-            target.Counters = new RunCounters { SourceBytes = target.Counters.SourceBytes };
             var sources = SourcesOf(scan);
             long filesDone = 0, bytesDone = 0;
             var bytesTotal = catalog.Values.Sum(e => e.Size);
