@@ -48,7 +48,7 @@ internal static class SortGlyphFix
 
     private static void Show(DataGridColumnHeader header)
     {
-        if (header.Template?.FindName("SortArrow", header) is UIElement own)
+        if (header.Template?.FindName("SortIndicator", header) is UIElement own)
             own.Visibility = Visibility.Collapsed;
 
         var layer = AdornerLayer.GetAdornerLayer(header);
