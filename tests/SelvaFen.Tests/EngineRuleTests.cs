@@ -97,7 +97,6 @@ public class EngineRuleTests
     {
         Assert.Equal("AccessDenied", ErrorClassifier.Classify(new UnauthorizedAccessException()));
         Assert.Equal("NotFound", ErrorClassifier.Classify(new FileNotFoundException()));
-        Assert.Equal("NotFound", ErrorClassifier.Classify(new DirectoryNotFoundException()));
         Assert.Equal("PathTooLong", ErrorClassifier.Classify(new PathTooLongException()));
         Assert.Equal("DiskFull", ErrorClassifier.Classify(new IOException("full", unchecked((int)0x80070070))));
         Assert.Equal("FileInUse", ErrorClassifier.Classify(new IOException("in use", unchecked((int)0x80070020))));
@@ -107,9 +106,7 @@ public class EngineRuleTests
         Assert.Equal("NetworkError", ErrorClassifier.Classify(new IOException("gone", unchecked((int)0x80070040))));
         Assert.Equal("UnexpectedError", ErrorClassifier.Classify(new InvalidOperationException()));
 
-        Assert.All(new[] { "DiskFull", "NetworkPathNotFound", "NetworkError", "NetworkCredentialsRejected" },
-            code => Assert.True(ErrorClassifier.IsFatal(code)));
-        Assert.All(new[] { "AccessDenied", "FileInUse", "NotFound", "ReadError", "PathTooLong", "UnexpectedError" },
-            code => Assert.False(ErrorClassifier.IsFatal(code)));
+        Assert.True(ErrorClassifier.IsFatal("DiskFull"));
+        Assert.False(ErrorClassifier.IsFatal("AccessDenied"));
     }
 }

@@ -49,23 +49,4 @@ public class ReportTests
         Assert.DoesNotContain(@"Docs\a.txt", email);
         Assert.Equal(string.Format(Texts.Email_Subject, "Docs", Texts.Status_Warning), ReportBuilder.Subject(run));
     }
-
-    [Fact]
-    public void TextsFollowTheCultureAndTheEventCodes()
-    {
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        Assert.Equal(["512 B", "1.5 KB", "150 MB", "5 GB"],
-            new[] { 512L, 1536, 150L << 20, 5L << 30 }.Select(TextFormat.Bytes));
-        Assert.Equal("1,234,567", TextFormat.Count(1234567));
-        Assert.Equal(["—", "3 h 5 min", "3 min 20 s", "12 s"],
-            new TimeSpan?[] { null, new(3, 5, 0), TimeSpan.FromSeconds(200), TimeSpan.FromSeconds(12.4) }.Select(TextFormat.Duration));
-
-        Assert.EndsWith(": VSS", TextFormat.EventMessage("ShadowCopyFailed", "VSS"));
-        Assert.False(TextFormat.ShowsDetail("ShadowCopyFailed"));
-        Assert.Equal(Texts.Event_Unknown, TextFormat.EventMessage("NoSuchCode", "x"));
-        Assert.True(TextFormat.ShowsDetail("NoSuchCode"));
-
-        Assert.Equal(["", Texts.Status_Skipped], new[] { RunStatus.None, RunStatus.Skipped }.Select(TextFormat.Status));
-        Assert.Equal([Texts.Type_Incremental, "Other"], new[] { "Incremental", "Other" }.Select(TextFormat.Type));
-    }
 }

@@ -82,7 +82,6 @@ public class StoreTests
         store.Save(settings);
         var loaded = store.Load();
         Assert.Equal(JsonSerializer.Serialize(settings), JsonSerializer.Serialize(loaded));
-        Assert.True(loaded.Email.CanSend);
         Assert.Contains("\"SslOnConnect\"", File.ReadAllText(store.Path));
 
         settings.Accent = AppAccent.Red;

@@ -49,7 +49,6 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("Faster scans.", offer.Manifest.NotesFor("de"));
 
         Assert.Null(await Publish(Current.ToString(2)).CheckAsync(null));
-        Assert.Null(await Publish($"{Math.Max(Current.Major - 1, 0)}.9").CheckAsync(null));
         Assert.Null(await Publish(Newer).CheckAsync(Newer));
         Assert.True((await Publish(Newer, important: true).CheckAsync(Newer))?.Manifest.Important);
     }

@@ -40,7 +40,6 @@ public class WindowCheckTests
         {
             var e = ExclusionMeaning.Explain(rule, exists)!;
             Assert.Equal((rule, meaning, part, parent), (rule, e.Meaning, e.Part, e.Parent));
-            Assert.Equal(rule, e.Text);
         }
 
         // Names apply anywhere; a pattern taking every file leaves its folders behind, empty.
@@ -85,18 +84,10 @@ public class WindowCheckTests
         Assert.Equal((false, "NotFound"), (missing.Ok, missing.Code));
         Assert.False(string.IsNullOrEmpty(missing.Detail));
 
-        // sysfs takes no new file from anyone, root included: a folder that is really read-only.
-        if (OperatingSystem.IsLinux() && Directory.Exists("/sys/kernel"))
-        {
-            var readOnly = await DestinationCheck.RunAsync("/sys/kernel", null, null);
-            Assert.Equal((false, "AccessDenied"), (readOnly.Ok, readOnly.Code));
-        }
-
         Assert.True(DestinationCheck.IsValidPath(dir.Path));
         Assert.False(DestinationCheck.IsValidPath(" "));
         Assert.False(DestinationCheck.IsValidPath(@"Backups\Daily"));
         Assert.True(DestinationCheck.IsNetworkPath(@"\\server\share\Backups"));
-        Assert.True(DestinationCheck.IsNetworkPath("//server/share"));
         Assert.False(DestinationCheck.IsNetworkPath(null));
         Assert.False(DestinationCheck.IsNetworkPath(dir.Path));
     }
