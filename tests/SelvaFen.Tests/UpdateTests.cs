@@ -64,6 +64,7 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(UpdateProblem.Invalid, await ProblemOf(checker));
         Assert.Equal(UpdateProblem.Invalid, await ProblemOf(Publish(Newer, sha: "")));
         Assert.Equal(UpdateProblem.BadUrl, await ProblemOf(Publish(Newer, url: "file:///tmp/setup.exe")));
+        Assert.Equal(UpdateProblem.BadUrl, await ProblemOf(Publish(Newer, url: "http://example.com/setup.exe")));
         Assert.Equal(UpdateProblem.BadUrl, await ProblemOf(Channel("ftp://127.0.0.1/manifest.json")));
         Assert.Equal(UpdateProblem.Network, await ProblemOf(Channel($"http://127.0.0.1:{UpdateServer.FreePort()}/manifest.json")));
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using SelvaFen.Core.Engine;
 using SelvaFen.Core.Model;
 using SelvaFen.Core.Running;
@@ -26,6 +27,26 @@ public class VerificationTests
         var quick = await s.RunAsync();
         Assert.Equal((1L, 1L), (quick.FilesCopied, quick.FilesVerified));
         Assert.True(Assert.Single(s.History.GetFiles(quick.Id)).Verified);
+
+        // A copy that fails the check is copied again over itself: the version it replaced stays in the version folder.
+        s.Task.Verify = VerifyMode.Full;
+        s.Task.KeepVersions = true;
+        s.Task.ParallelFiles = 2;
+        s.Write("a.txt", "one, changed again", minutesAgo: 1);
+        var held = Path.Combine(s.Source, "held");
+        Process.Start("mkfifo", held).WaitForExit();
+        var running = s.RunAsync();
+        var clock = Stopwatch.StartNew();
+        while (!(File.Exists(s.Copy("a.txt")) && File.ReadAllText(s.Copy("a.txt")) == "one, changed again")
+               && clock.Elapsed < TimeSpan.FromSeconds(15))
+            await Task.Delay(20);
+        s.Damage("a.txt");
+        // An empty write end lets the held copy finish.
+        _ = Task.Run(() => new FileStream(held, FileMode.Open, FileAccess.Write).Dispose());
+        var recopied = await running;
+        Assert.Equal((1L, "one, changed again"), (recopied.FilesMismatch, File.ReadAllText(s.Copy("a.txt"))));
+        Assert.Equal("one, changed",
+            File.ReadAllText(Path.Combine(s.Dest, "SelvaFen-Versions", recopied.VersionFolder!, "Docs", "a.txt")));
     }
 
     [Fact]

@@ -713,7 +713,7 @@ public sealed class BackupEngine
             var full = Path.GetFullPath(path);
             if (full.StartsWith(@"\\")) return null;
             var existing = full;
-            while (!Directory.Exists(existing))
+            while (existing.Length > 0 && !Directory.Exists(existing))
                 existing = Path.GetDirectoryName(existing) ?? "";
             if (existing.Length == 0) return null;
             var drive = new DriveInfo(existing);
@@ -926,7 +926,8 @@ public sealed class BackupEngine
                 if (File.Exists(destination))
                 {
                     Restorer.ClearReadOnly(destination);
-                    if (task.KeepVersions) MoveToVersions(target, file.Relative, destination);
+                    // A second copy replaces only this run's own copy: the version it replaced is already aside.
+                    if (task.KeepVersions && !again) MoveToVersions(target, file.Relative, destination);
                 }
                 File.Move(temp, destination, overwrite: true);
                 placed = true;

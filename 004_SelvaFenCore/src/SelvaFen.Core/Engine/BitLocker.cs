@@ -91,7 +91,8 @@ public static class BitLocker
     {
         using var searcher = new ManagementObjectSearcher(Namespace,
             $"SELECT * FROM Win32_EncryptableVolume WHERE DriveLetter='{drive.TrimEnd('\\')}'");
-        return searcher.Get().Cast<ManagementObject>().FirstOrDefault();
+        using var results = searcher.Get();
+        return results.Cast<ManagementObject>().FirstOrDefault();
     }
 
     private static uint Call(ManagementObject volume, string method, string result)

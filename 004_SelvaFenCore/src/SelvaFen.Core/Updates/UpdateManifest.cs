@@ -20,7 +20,7 @@ public sealed class UpdateManifest
     /// <summary>The release notes, by two-letter language.</summary>
     public Dictionary<string, string> Notes { get; set; } = [];
 
-    /// <summary>The installer's address (http or https).</summary>
+    /// <summary>The installer's address (https, or http on this machine).</summary>
     public string Url { get; set; } = "";
 
     /// <summary>The installer's SHA-256, in hex.</summary>
@@ -47,11 +47,12 @@ public sealed class UpdateManifest
         ? new Version(version.Major, version.Minor, Math.Max(version.Build, 0), version.Revision)
         : new Version(version.Major, version.Minor, Math.Max(version.Build, 0));
 
-    /// <summary>The address as an http(s) URI; anything else throws <see cref="UpdateProblem.BadUrl"/>.</summary>
+    /// <summary>The address as an https URI, or an http one on this machine, where no one on the network can
+    /// change what it serves; anything else throws <see cref="UpdateProblem.BadUrl"/>.</summary>
     internal static Uri HttpUri(string? address)
-        => Uri.TryCreate(address, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+        => Uri.TryCreate(address, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
             ? uri
-            : throw new UpdateException(UpdateProblem.BadUrl, $"Not an http(s) address: {address}");
+            : throw new UpdateException(UpdateProblem.BadUrl, $"Not an https address: {address}");
 }
 
 /// <summary>A release newer than the running one, offered to the user.</summary>

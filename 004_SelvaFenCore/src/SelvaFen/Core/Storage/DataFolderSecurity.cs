@@ -33,7 +33,15 @@ public static class DataFolderSecurity
         // Every rule, granting or denying, must belong to Administrators or SYSTEM.
         var rules = acl.GetAccessRules(true, true, typeof(SecurityIdentifier))
             .Cast<FileSystemAccessRule>();
-        return rules.All(r => r.IdentityReference is SecurityIdentifier sid && (sid == Administrators || sid == LocalSystem));
+        return rules.All(r => r.IdentityReference is SecurityIdentifier sid && (sid == Administrators || sid == LocalSystem))
+            // and no entry below may keep rules of its own that Apply could not reset, so the next Apply tries again.
+            && new DirectoryInfo(folder).EnumerateFileSystemInfos("*", SearchOption.AllDirectories).All(IsReset);
+    }
+
+    private static bool IsReset(FileSystemInfo entry)
+    {
+        FileSystemSecurity acl = entry is DirectoryInfo directory ? directory.GetAccessControl() : ((FileInfo)entry).GetAccessControl();
+        return !acl.AreAccessRulesProtected && acl.GetAccessRules(true, false, typeof(SecurityIdentifier)).Count == 0;
     }
 
     public static void Apply(string folder)

@@ -399,7 +399,8 @@ public sealed class BackupRunner
 
                 return;
             }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            // The last failure goes to the caller, which keeps the grant to clear it again.
+            catch (Exception error) when ((error is IOException or UnauthorizedAccessException) && attempt < 4)
             {
                 Thread.Sleep(200);
             }

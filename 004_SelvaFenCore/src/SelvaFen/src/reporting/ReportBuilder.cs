@@ -77,7 +77,7 @@ public static class ReportBuilder
     {
         RunSummary run = data.Run;
         StringBuilder sb = new();
-        sb.AppendLine($"{Texts.Report_Title}{(run.Verification ? " · " + Texts.Report_Verification : "")}: {run.TaskName}");
+        sb.AppendLine($"{Texts.Report_Title}{(run.Simulated ? " · " + Texts.Report_Simulated : run.Verification ? " · " + Texts.Report_Verification : "")}: {run.TaskName}");
         sb.AppendLine($"{TextFormat.Status(run.Status)} · {TextFormat.LocalTime(run.StartedUtc)} · {TextFormat.Duration(run.Duration)}");
         sb.AppendLine();
         foreach ((string? heading, List<Fact> facts) in FactGroups(data))

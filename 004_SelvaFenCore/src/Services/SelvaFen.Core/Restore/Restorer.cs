@@ -176,6 +176,7 @@ public static class Restorer
     {
         var policy = request.Existing;
         bool exists = File.Exists(target);
+        string? alongside = null;
 
         // an identical copy ticks the box on its own: nothing moves, so Keep both never gives a second copy of a file already there
         if (exists)
@@ -192,9 +193,8 @@ public static class Restorer
             }
             if (policy == ExistingFilePolicy.KeepBoth)
             {
-                target = Alongside(target, request.KeepBothSuffix);
+                target = alongside = Alongside(target, request.KeepBothSuffix);
                 exists = false;
-                result.SavedAlongside.Add(target);
             }
         }
 
@@ -218,6 +218,7 @@ public static class Restorer
             TryDelete(temp);
             throw;
         }
+        if (alongside is not null) result.SavedAlongside.Add(alongside);
         result.Restored++;
         result.RestoredBytes += entry.Length;
     }
