@@ -127,9 +127,9 @@ public partial class BitLockerPanel : UserControl
         CheckButton.IsEnabled = false;
         ShowResult(Strings.BitLocker_Checking, RunStatus.None);
         var (text, status) = await Task.Run(() => Check(drive, typed, saved));
-        if (version != _checkVersion)
-            return; // another check started; its result is the one that counts
         CheckButton.IsEnabled = true;
+        if (version != _checkVersion)
+            return; // another check started, or the result was dropped: it no longer counts
         ShowResult(text, status);
     }
 
@@ -178,6 +178,7 @@ public partial class BitLockerPanel : UserControl
 
     void HideResult()
     {
+        _checkVersion++; // a check still running answers for what was hidden
         if (Result is not null)
             Result.Visibility = Visibility.Collapsed;
     }

@@ -75,7 +75,7 @@ internal static class AgentControl
                 return null;
             }
             AgentAutoStart.Set(AgentExe);
-            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + AgentExe + "\"") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + AgentExe + "\"") { UseShellExecute = true })?.Dispose();
             return null;
         }
         catch (Exception e) when (e is UnauthorizedAccessException or SecurityException

@@ -12,18 +12,25 @@ public static class PathTrim
 {
     public static readonly DependencyProperty PathProperty =
         DependencyProperty.RegisterAttached("Path", typeof(string), typeof(PathTrim),
-            new PropertyMetadata(null, (d, _) => Apply((TextBlock)d)));
+            new PropertyMetadata(null, (d, _) => Watch((TextBlock)d)));
 
     public static string? GetPath(TextBlock block) => (string?)block.GetValue(PathProperty);
 
-    public static void SetPath(TextBlock block, string? path)
+    public static void SetPath(TextBlock block, string? path) => block.SetValue(PathProperty, path ?? "");
+
+    // However the path is set (this setter, markup or a binding), the block is watched once: the handler is static,
+    // so only the block itself holds it and nothing keeps a closed window's blocks alive.
+    private static void Watch(TextBlock block)
     {
-        if (_watched.Add(block))
-            block.SizeChanged += (_, e) => { if (e.WidthChanged) Apply(block); };
-        block.SetValue(PathProperty, path ?? "");
+        block.SizeChanged -= WidthChanged;
+        block.SizeChanged += WidthChanged;
+        Apply(block);
     }
 
-    private static readonly HashSet<TextBlock> _watched = new();
+    private static void WidthChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (e.WidthChanged) Apply((TextBlock)sender);
+    }
 
     private static void Apply(TextBlock block)
     {

@@ -153,8 +153,10 @@ public partial class StatisticsView : UserControl
 
             ShowTiles(Statistics.Summarize(_runs), _forecasts);
         }
-        catch (SqliteException)
+        catch (SqliteException ex)
         {
+            // Nothing is redrawn, so the user is told the figures shown are not the ones asked for.
+            MessageDialog.Show(Window.GetWindow(this), ex.Message, "SelvaFen", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 

@@ -212,7 +212,8 @@ internal sealed class StatsChart : FrameworkElement
         {
             var text = Text(data.Labels[i], TickFontSize);
             // Clamped so the first and last labels stay inside the control.
-            var x = Math.Clamp(X(i) - text.Width / 2, _plotLeft, ActualWidth - text.Width);
+            // Where the control is too narrow for both, the plot's left edge wins.
+            var x = Math.Max(_plotLeft, Math.Min(X(i) - text.Width / 2, ActualWidth - text.Width));
             dc.DrawText(text, new Point(x, bottom + 5));
         }
 
@@ -228,10 +229,10 @@ internal sealed class StatsChart : FrameworkElement
         switch (data.Kind)
         {
             // Plain bars draw the first series only; grouped bars place all series side by side.
-            case ChartKind.HorizontalBars or ChartKind.Bars:
+            case ChartKind.GroupedBars or ChartKind.Bars:
             {
                 // Series without a positive value at a point take no room; the others share the slot.
-                var grouped = data.Kind == ChartKind.HorizontalBars ? 1 : data.Series.Count;
+                var grouped = data.Kind == ChartKind.Bars ? 1 : data.Series.Count;
                 for (var i = 0; i < Count; i++)
                 {
                     var measured = Enumerable.Range(0, grouped)

@@ -44,7 +44,6 @@ public partial class PowerPromptWindow : Window
             _                           => (Texts.PowerPrompt_NowShutdown,   Texts.PowerPrompt_KeepOn),
         };
 
-        Tick();
         _timer.Tick += (_, _) => Tick();
 
         Loaded += (_, _) =>
@@ -53,6 +52,9 @@ public partial class PowerPromptWindow : Window
 
             // Focus starts on the safe button.
             KeepButton.Focus();
+
+            // The first tick waits for the window to show: a deadline already past closes it at once.
+            Tick();
         };
         ContentRendered += (_, _) =>
         {

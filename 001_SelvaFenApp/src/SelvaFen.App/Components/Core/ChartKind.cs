@@ -11,6 +11,4 @@ internal enum ChartKind
     Line,
 
     Area,
-
-    HorizontalBars,
 }

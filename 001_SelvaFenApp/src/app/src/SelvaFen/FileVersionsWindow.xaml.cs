@@ -202,7 +202,8 @@ public partial class FileVersionsWindow
                 Point = RestorePoint.Latest,
                 Items = new[] { entry },
                 TargetFolder = targetFolder,
-                Existing = ExistingFilePolicy.KeepBoth
+                // Both callers had the user confirm the replace: the replace prompt, or the save dialog's own.
+                Existing = ExistingFilePolicy.Replace
             };
             result = await Restorer.RunAsync(_browser, request);
         }
