@@ -32,7 +32,7 @@ public sealed class NetworkCredentials
 
 /// <summary>One place a backup is copied to (a path or a share name), with its own optional
 /// BitLocker unlock, network credential and switches — each destination on its own:
-/// enabled, optional or not, and rotating disks (Setup.md §2.3, §19.2).</summary>
+/// enabled, optional or not, and rotating disks.</summary>
 public sealed class BackupDestination
 {
     /// <summary>Default number of days for an optional destination.</summary>
@@ -41,7 +41,7 @@ public sealed class BackupDestination
     public bool Optional { get; set; }
 
     /// <summary>When this destination became optional (UTC) — its days are counted from
-    /// there (Setup.md §19.2).</summary>
+    /// there.</summary>
     public DateTime? OptionalSinceUtc { get; set; }
 
     static public int ClampOptionalDays(int days) => Math.Clamp(days, 1, 365);
@@ -61,7 +61,7 @@ public sealed class BackupDestination
     static public int ClampRotationDays(int days) => Math.Clamp(days, 1, 365);
 
     /// <summary>When this destination became a rotating one (UTC) — its days are counted
-    /// from there, not from the job's creation (Setup.md §19.2).</summary>
+    /// from there, not from the job's creation.</summary>
     public DateTime? RotationSinceUtc { get; set; }
 
     /// <summary>The start of the rotation counter to store: the saved one when rotation was
@@ -74,7 +74,7 @@ public sealed class BackupDestination
             ? since
             : rotation ? nowUtc : null;
 
-    /// <summary>The disks registered for this rotating destination (Setup.md §19.2).</summary>
+    /// <summary>The disks registered for this rotating destination.</summary>
     public List<RotationDisk> Disks { get; set; } = new();
 
     public RotationDisk? DiskWithId(Guid id) => Disks.FirstOrDefault(d => d.Id == id);
@@ -86,11 +86,11 @@ public sealed class BackupDestination
     public BitLockerUnlock BitLocker { get; set; } = new();
     public NetworkCredentials Network { get; set; } = new();
 
-    /// <summary>Default number of days for a rotating destination (Setup.md §2.3).</summary>
+    /// <summary>Default number of days for a rotating destination.</summary>
     public const int DefaultRotationDays = 28;
 }
 
-/// <summary>The identity of a rotating disk (Setup.md §19.2): the volume's serial, an id
+/// <summary>The identity of a rotating disk: the volume's serial, an id
 /// written to the folder and the name <see cref="Name"/> it is labelled by.</summary>
 public sealed class RotationDisk
 {
@@ -116,7 +116,7 @@ public sealed class BackupTask
 
     public List<string> Sources { get; set; } = [];
 
-    /// <summary>Per-source settings (Setup.md §4).</summary>
+    /// <summary>Per-source settings.</summary>
     public List<SourceFolder> SourceFolders { get; set; } = [];
     public bool FullSourcePaths { get; set; }
     /// <summary>The folder the backed-up sources start from is dropped from their path —
@@ -142,14 +142,14 @@ public sealed class BackupTask
     }
 
     /// <summary>The BitLocker setup of the destination at this path (blank if there is
-    /// none) — the destination's own setup, not the job's (Setup.md §2.3).</summary>
+    /// none) — the destination's own setup, not the job's.</summary>
     public BitLockerUnlock BitLockerFor(string destination)
         => Destinations.FirstOrDefault(d => d.Path.Equals(destination, StringComparison.OrdinalIgnoreCase))
                ?.BitLocker
            ?? new BitLockerUnlock();
 
     /// <summary>The destinations that take part in the backup: the first one always,
-    /// the rest only once they are enabled and have a path (Setup.md §2.3).</summary>
+    /// the rest only once they are enabled and have a path.</summary>
     public List<BackupDestination> ActiveDestinations()
         => Destinations
             .Where((d, i) => i == 0 || (d.Enabled && !string.IsNullOrWhiteSpace(d.Path)))
@@ -193,14 +193,13 @@ public sealed class BackupTask
     public VerifyMode Verify { get; set; } = VerifyMode.None;
 
     /// <summary>Check rotating disks between runs by hashing part of the backed-up files
-    /// again (Setup.md §19.2).</summary>
+    /// again.</summary>
     public bool RotatingVerify { get; set; } = true;
 
     /// <summary>Default time limit, in minutes, for a rotating check.</summary>
     public const int DefaultRotatingVerifyMinutes = 15;
 
-    /// <summary>The longest allowed time limit for a rotating check — a whole day
-    /// (Setup.md §19.2).</summary>
+    /// <summary>The longest allowed time limit for a rotating check — a whole day.</summary>
     public const int MaxRotatingVerifyMinutes = 1440;
     public int RotatingVerifyMinutes { get; set; } = DefaultRotatingVerifyMinutes;
     static public int ClampRotatingVerifyMinutes(int minutes)
@@ -209,8 +208,7 @@ public sealed class BackupTask
     public bool KeepVersions { get; set; }
     public bool MirrorDeletions { get; set; } = true;
 
-    /// <summary>Whether deletions in the sources are applied to the destination at all
-    /// (Setup.md §19.2).</summary>
+    /// <summary>Whether deletions in the sources are applied to the destination at all.</summary>
     public bool AppliesDeletions() => MirrorDeletions || !KeepVersions;
 
     /// <summary>Stop (or ask, if interactive) when deletions would remove this much or
@@ -218,7 +216,7 @@ public sealed class BackupTask
     public bool MassDeletionGuard { get; set; } = true;
     public int MassDeletionPercent { get; set; } = 30;
 
-    /// <summary>Lets the next run pass the mass-deletion guard once. Setup.md §19.2.</summary>
+    /// <summary>Lets the next run pass the mass-deletion guard once.</summary>
     public bool AllowMassDeletionOnce { get; set; }
 
     public int KeepVersionsDays { get; set; } = 30;
@@ -230,7 +228,7 @@ public sealed class BackupTask
     /// <summary>Copy from a VSS snapshot so locked files (Outlook .ost, SQLite…) back up.</summary>
     public bool UseShadowCopy { get; set; }
 
-    /// <summary>When an email summary is sent after a run (Setup.md §17.6). Needs the
+    /// <summary>When an email summary is sent after a run. Needs the
     /// global notifications to be on.</summary>
     public EmailWhen EmailWhen { get; set; } = EmailWhen.Problems;
 
@@ -239,7 +237,7 @@ public sealed class BackupTask
     public const int DefaultOverdueDays = 7;
     public int OverdueDays { get; set; } = DefaultOverdueDays;
 
-    /// <summary>Upper limit for <see cref="OverdueDays"/> (Setup.md §17.8).</summary>
+    /// <summary>Upper limit for <see cref="OverdueDays"/>.</summary>
     public const int MaxOverdueDays = 365;
     public bool InDigests { get; set; } = true;
 
@@ -247,7 +245,7 @@ public sealed class BackupTask
     /// from there.</summary>
     public DateTime? OverdueSinceUtc { get; set; }
 
-    /// <summary>Switches the backup on from this instant (Setup.md §19.2): the schedule, the
+    /// <summary>Switches the backup on from this instant: the schedule, the
     /// overdue count and every optional or rotating destination start counting from it.</summary>
     public void SwitchedOn(DateTime nowUtc)
     {
@@ -260,7 +258,7 @@ public sealed class BackupTask
     }
 
     /// <summary>One row of the Statistics timeline per set destination, and for a rotating
-    /// destination one per disk as 'Destination · Disk' (Setup.md §19.6).</summary>
+    /// destination one per disk as 'Destination · Disk'.</summary>
     public IEnumerable<string> StatisticsDestinations()
         => Destinations.Where(d => !string.IsNullOrWhiteSpace(d.Path))
                        .SelectMany(d => d.Rotation
@@ -281,7 +279,7 @@ public sealed class BackupTask
     /// down", "start that process", a raw command).</summary>
     public List<TaskAction> ActionsAfter { get; set; } = [];
 
-    /// <summary>The power step to carry out once the task's work is done (Setup.md §12), else
+    /// <summary>The power step to carry out once the task's work is done, else
     /// null.</summary>
     public TaskAction? PowerAction()
         => ActionsAfter.FirstOrDefault(a => a.IsPower);

@@ -20,7 +20,7 @@ public enum VerifyMode { None, Quick, Full }
 /// are there to back up.</summary>
 public enum CloudFilePolicy { Skip, Include }
 
-/// <summary>When a run's summary is e-mailed (Setup.md §17.6).</summary>
+/// <summary>When a run's summary is e-mailed.</summary>
 public enum EmailWhen { Never, Always, Problems, Failures }
 
 public enum ScheduleKind { Manual, Weekly, Monthly, Interval }

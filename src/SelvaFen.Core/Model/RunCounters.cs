@@ -8,7 +8,7 @@ public sealed class RunCounters
                  _filesDeleted, _filesVerified, _filesRecopied, _filesMismatch, _bytesCopied,
                  _rotationChecked, _rotationBytes;
 
-    /// <summary>Files and bytes confirmed by the rotating-disk check (Setup.md §19.4).</summary>
+    /// <summary>Files and bytes confirmed by the rotating-disk check.</summary>
     public long RotationChecked => Interlocked.Read(ref _rotationChecked);
     public long RotationBytes => Interlocked.Read(ref _rotationBytes);
     internal void AddRotationChecked(long bytes)
@@ -25,7 +25,7 @@ public sealed class RunCounters
     public long FilesMismatch => Interlocked.Read(ref _filesMismatch);
     public long BytesCopied => Interlocked.Read(ref _bytesCopied);
 
-    /// <summary>The bytes of the backed-up file set (Setup.md §19.3), or null when not
+    /// <summary>The bytes of the backed-up file set, or null when not
     /// known.</summary>
     public long? SourceBytes { get; internal set; }
 

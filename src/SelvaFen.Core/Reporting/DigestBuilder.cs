@@ -301,12 +301,12 @@ public static class DigestBuilder
             sb.Append("<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" style=\"font-size:14px;\">");
             foreach (OptionalDestinationState o in data.OptionalDestinations)
             {
-                string mute = o.Late ? $"color:{TextFormat.StatusColor(RunStatus.Warning)};font-weight:600;" : "";
+                string lateStyle = o.Late ? $"color:{TextFormat.StatusColor(RunStatus.Warning)};font-weight:600;" : "";
                 sb.Append("<tr><td style=\"padding:6px 0;vertical-align:top;border-bottom:1px solid #e5e7eb;\">")
                   .Append("<div style=\"font-weight:600;\">").Append(ReportBuilder.E(OptionalName(o))).Append("</div>")
                   .Append("<div style=\"font-family:Consolas,'Courier New',monospace;font-size:13px;word-break:break-all;color:#6b7280;\">")
                   .Append(ReportBuilder.E(o.Destination.Path)).Append("</div>")
-                  .Append($"<div style=\"margin-top:2px;{mute}\">").Append(ReportBuilder.E(OptionalLine(o))).Append("</div></td></tr>");
+                  .Append($"<div style=\"margin-top:2px;{lateStyle}\">").Append(ReportBuilder.E(OptionalLine(o))).Append("</div></td></tr>");
             }
             sb.Append("</table>");
         }
@@ -318,12 +318,12 @@ public static class DigestBuilder
             sb.Append("<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" style=\"font-size:14px;\">");
             foreach (RotationDiskState d in data.RotationDisks)
             {
-                string mute = d.Late ? $"color:{TextFormat.StatusColor(RunStatus.Warning)};font-weight:600;" : "";
+                string lateStyle = d.Late ? $"color:{TextFormat.StatusColor(RunStatus.Warning)};font-weight:600;" : "";
                 sb.Append("<tr><td style=\"padding:6px 0;vertical-align:top;border-bottom:1px solid #e5e7eb;\">")
                   .Append("<div style=\"font-weight:600;\">").Append(ReportBuilder.E(RotationName(d))).Append("</div>")
                   .Append("<div style=\"font-family:Consolas,'Courier New',monospace;font-size:13px;word-break:break-all;color:#6b7280;\">")
                   .Append(ReportBuilder.E(d.Destination.Path)).Append("</div>")
-                  .Append($"<div style=\"margin-top:2px;{mute}\">").Append(ReportBuilder.E(RotationLine(d))).Append("</div></td></tr>");
+                  .Append($"<div style=\"margin-top:2px;{lateStyle}\">").Append(ReportBuilder.E(RotationLine(d))).Append("</div></td></tr>");
             }
             sb.Append("</table>");
         }

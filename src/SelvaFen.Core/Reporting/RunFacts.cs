@@ -6,7 +6,7 @@ namespace SelvaFen.Core.Reporting;
 /// <summary>
 /// The statistics of one run, ordered by importance, with a plain-language
 /// explanation where a figure needs one — shared by the result and the detail
-/// of a run (docs/kaiobackup_propuesta.md, Iteración 15).
+/// of a run.
 /// </summary>
 public static class RunFacts
 {
@@ -20,7 +20,7 @@ public static class RunFacts
                 new(Texts.Stat_DataToCopy, TextFormat.Bytes(run.BytesCopied)),
                 new(Texts.Stat_ToDelete, TextFormat.Count(run.FilesDeleted)),
                 new(Texts.Stat_Scanned, TextFormat.Count(run.FilesScanned)),
-                new(Texts.Stat_SourceSize, run.SourceBytes is { } db ? TextFormat.Bytes(db) : "—"),
+                new(Texts.Stat_SourceSize, run.SourceBytes is { } bytes ? TextFormat.Bytes(bytes) : "—"),
                 new(Texts.Stat_Unchanged, TextFormat.Count(run.FilesUnchanged), Texts.Tip_StatUnchanged),
             };
             if (run.FilesSkipped > 0)
@@ -28,7 +28,7 @@ public static class RunFacts
             return dry;
         }
 
-        // Verification (Iteración 46) — informs, it does not modify anything. The
+        // Verification — informs, it does not modify anything. The
         // row that matters is "Dañados": a file on the destination that hashes
         // differently from the source.
         if (run.Verification)
@@ -42,7 +42,7 @@ public static class RunFacts
                 new(Texts.Stat_Repaired, TextFormat.Count(run.FilesCopied), Texts.Tip_StatRepaired),
                 new(Texts.Stat_NotRepaired, TextFormat.Count(run.FilesFailed), Texts.Tip_StatNotRepaired),
             };
-            // Skipped by "older than" (Iteración 29): they were not compared,
+            // Skipped by "older than": they were not compared,
             // so they must not be counted as intact — and why, in plain words.
             if (run.FilesSkipped > 0)
                 v.Insert(2, new Fact(Texts.Stat_OutOfDate, TextFormat.Count(run.FilesSkipped),

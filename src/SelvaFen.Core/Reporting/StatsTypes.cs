@@ -3,12 +3,11 @@ using SelvaFen.Core.Storage;
 namespace SelvaFen.Core.Reporting;
 
 /// <summary>
-/// A span of calendar time and the runs that fall in it
-/// (docs/kaiobackup_propuesta.md, Iteración 58).
+/// A span of calendar time and the runs that fall in it.
 /// </summary>
 public sealed record StatsBucket(DateTime Start, DateTime End, IReadOnlyList<RunStat> Runs);
 
-/// <summary>Totals for a set of runs (Iteración 58).</summary>
+/// <summary>Totals for a set of runs.</summary>
 public sealed record StatsSummary(
     int Runs,
     int Succeeded,
@@ -24,8 +23,7 @@ public sealed record StatsSummary(
 }
 
 /// <summary>
-/// How full a destination is, extrapolated from history (docs/kaiobackup_propuesta.md,
-/// Iteración 58).
+/// How full a destination is, extrapolated from history.
 /// </summary>
 public sealed record DiskForecast(
     string Destination,

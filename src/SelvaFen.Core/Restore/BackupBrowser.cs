@@ -80,7 +80,7 @@ public sealed class BackupBrowser : IDisposable
 
     private static List<BackupEntry> ListCore(string relativeDir, RestorePoint point, List<(string Root, string? Name)> layers)
     {
-    var now = MomentUtc(point);
+    var moment = MomentUtc(point);
     var seen = new Dictionary<string, BackupEntry>(StringComparer.OrdinalIgnoreCase);
 
     foreach (var (root, versionName) in layers)
@@ -93,7 +93,7 @@ public sealed class BackupBrowser : IDisposable
             var isDir = info is DirectoryInfo;
             if (seen.ContainsKey(info.Name)) continue;
             // Anything it has grown since, is not part of it.
-            if (!isDir && now is { } t && info.CreationTimeUtc > t) continue;
+            if (!isDir && moment is { } t && info.CreationTimeUtc > t) continue;
 
             var rel = relativeDir.Length == 0 ? info.Name : relativeDir + "\\" + info.Name;
             seen[info.Name] = new BackupEntry(
@@ -147,8 +147,7 @@ public sealed class BackupBrowser : IDisposable
             result.Add(new FileVersion(null, current.FullName,
                 current.Length, current.LastWriteTimeUtc, current.CreationTimeUtc));
 
-        var all = VersionFolders();
-        foreach (var (folder, stamp) in all.AsEnumerable().Reverse())
+        foreach (var (folder, stamp) in VersionFolders().AsEnumerable().Reverse())
         {
             var file = new FileInfo(Path.Join(VersionsRoot, folder, relativeFile));
             if (file.Exists)

@@ -192,8 +192,7 @@ public sealed partial class ServiceHost : IAsyncDisposable
             _clock.Tick(nowUtc);
             if (!_runner.IsBusy && _runner.StartDue(_clock.WatchedSinceUtc, nowUtc) == Running.StartResult.Started)
             {
-                var status = _runner.GetStatus();
-                if (status.Current is { } run)
+                if (_runner.GetStatus().Current is { } run)
                 {
                     Log($"Scheduled run started: {run.TaskName}");
                 }

@@ -1,6 +1,5 @@
 using System;
-using ME = SelvaFen.Core.Model.EventLevel;
-using MS = SelvaFen.Core.Model.RunStatus;
+using SelvaFen.Core.Model;
 
 namespace SelvaFen.Core.Storage;
 
@@ -9,7 +8,7 @@ namespace SelvaFen.Core.Storage;
 /// <see cref="Shown"/> is the name under which the destination appears. Within a rotation that
 /// is the label of its disk; otherwise it is the destination itself.
 /// </summary>
-public sealed record RunTarget(int Index, string Destination, MS Status, string? VersionFolder,
+public sealed record RunTarget(int Index, string Destination, RunStatus Status, string? VersionFolder,
     long FilesScanned, long FilesCopied, long FilesUnchanged, long FilesSkipped, long FilesFailed,
     long FilesDeleted, long FilesVerified, long FilesRecopied, long FilesMismatch, long BytesCopied,
     long RotationChecked = 0, long RotationBytes = 0, double? CopySeconds = null,
@@ -41,5 +40,5 @@ public sealed record SourceSize(DateTime MeasuredUtc, long Files, long Bytes);
 /// One event of a run. <see cref="Target"/> is the index of the destination it concerns, and is
 /// empty for an event that concerns no single destination.
 /// </summary>
-public sealed record RunEvent(long Id, DateTime TimeUtc, ME Level, string Code,
+public sealed record RunEvent(long Id, DateTime TimeUtc, EventLevel Level, string Code,
     string? Path, string? Detail, int? Target = null);

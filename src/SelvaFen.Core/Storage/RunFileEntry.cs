@@ -4,7 +4,7 @@ using SelvaFen.Core.Model;
 namespace SelvaFen.Core.Storage;
 
 /// <summary>One row of a run's <c>payload.json</c>. The action is serialized as its <see cref="FileActionExtensions.ToWire"/> name (<c>upload</c>,
-/// <c>verify-upload</c>, …) so manifests hand-exchanged during the 4b→4c transition still parse cleanly. <see cref="Size"/>, <see cref="Hash"/> and
+/// <c>verify-upload</c>, …) so manifests hand-exchanged still parse cleanly. <see cref="Size"/>, <see cref="Hash"/> and
 /// <see cref="Verified"/> are optional on the wire.</summary>
 public sealed record RunFileEntry(
     FileAction Action,

@@ -262,12 +262,12 @@ public sealed class RunRecorder : IDisposable
                 """;
             command.ExecuteNonQuery();
 
-            if (_sourceMeasure is { } estimate)
+            if (_sourceMeasure is { } measure)
             {
                 command.CommandText =
                     "UPDATE run_stats SET source_files = $files, source_bytes = $bytes WHERE run_id = $id";
-                command.Parameters.AddWithValue("$files", estimate.Files);
-                command.Parameters.AddWithValue("$bytes", estimate.Bytes);
+                command.Parameters.AddWithValue("$files", measure.Files);
+                command.Parameters.AddWithValue("$bytes", measure.Bytes);
                 command.ExecuteNonQuery();
             }
 

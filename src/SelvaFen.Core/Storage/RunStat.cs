@@ -74,9 +74,9 @@ public sealed record RunStat(
     {
         get
         {
-            var con = Destinations.Where(t => t.BytesCopied > 0 && t.CopySeconds > 0).ToList();
-            if (con.Count > 0)
-                return (con.Sum(t => t.BytesCopied), con.Sum(t => t.CopySeconds!.Value));
+            var copying = Destinations.Where(t => t.BytesCopied > 0 && t.CopySeconds > 0).ToList();
+            if (copying.Count > 0)
+                return (copying.Sum(t => t.BytesCopied), copying.Sum(t => t.CopySeconds!.Value));
             // run de destino único sin por-destino: usar el agregado
             if (BytesCopied <= 0 || SpeedSeconds is not { } s) return null;
             return (BytesCopied, s);

@@ -550,10 +550,10 @@ public sealed class SelvaFenDatabase
                     CASE WHEN source_bytes IS NULL THEN NULL ELSE files_scanned END, source_bytes
                 FROM runs WHERE simulated = 0 AND verification = 0 AND id = $id
                 """;
-            var when = record.Parameters.Add("$id", SqliteType.Integer);
+            var runId = record.Parameters.Add("$id", SqliteType.Integer);
             foreach (var id in ids)
             {
-                when.Value = id;
+                runId.Value = id;
                 record.ExecuteNonQuery();
             }
         }
@@ -699,18 +699,18 @@ public sealed class SelvaFenDatabase
             using var reader = read.ExecuteReader();
             while (reader.Read()) owners[reader.GetInt32(0)] = reader.GetString(1);
         }
-        var vacated = new HashSet<int>();
+        var occupied = new HashSet<int>();
         using (var used = connection.CreateCommand())
         {
             used.Transaction = transaction;
             used.CommandText = "SELECT DISTINCT target FROM catalog WHERE task = (SELECT id FROM catalog_tasks WHERE task_id = $task)";
             used.Parameters.AddWithValue("$task", task);
             using var reader = used.ExecuteReader();
-            while (reader.Read()) vacated.Add(reader.GetInt32(0));
+            while (reader.Read()) occupied.Add(reader.GetInt32(0));
         }
-        var any = false;
+        var deleted = false;
         var wanted = destinations.Select(Key).ToList();
-        var priorPositions = new HashSet<int>();
+        var newFolderPositions = new HashSet<int>();
 
         void Execute(string sql, params (string Name, object Value)[] values)
         {
@@ -742,39 +742,39 @@ public sealed class SelvaFenDatabase
                 owners[i] = wanted[i];
                 continue;
             }
-            priorPositions.Add(i);
+            newFolderPositions.Add(i);
             if (owners.TryGetValue(i, out var self))
             {
-                var parked = owners.Keys.Concat(vacated).Append(wanted.Count - 1).Max() + 1;
+                var parked = owners.Keys.Concat(occupied).Append(wanted.Count - 1).Max() + 1;
                 Move(i, parked);
                 owners[parked] = self;
-                vacated.Add(parked);
+                occupied.Add(parked);
             }
             else
             {
                 Execute(
                     "DELETE FROM catalog WHERE task = (SELECT id FROM catalog_tasks WHERE task_id = $task) AND target = $target",
                     ("$target", i));
-                any = true;
+                deleted = true;
             }
             owners[i] = wanted[i];
         }
         // A new folder may start from the catalog of the folder named for it, its copies unverified.
         if (inheritFrom is not null)
-            foreach (var position in priorPositions)
+            foreach (var position in newFolderPositions)
             {
                 if (position >= inheritFrom.Count || inheritFrom[position] is not { } by) continue;
                 var from = Key(by);
-                if (owners.Where(o => o.Value == from).Select(o => (int?)o.Key).FirstOrDefault() is not { } folder || folder == position) continue;
+                if (owners.Where(o => o.Value == from).Select(o => (int?)o.Key).FirstOrDefault() is not { } source || source == position) continue;
                 Execute(
                     """
                     INSERT INTO catalog(path_id, target, task, size, mtime, hash, copied_run_id, verified)
                     SELECT path_id, $to, task, size, mtime, hash, copied_run_id, NULL FROM catalog
                     WHERE task = (SELECT id FROM catalog_tasks WHERE task_id = $task) AND target = $from
                     """,
-                    ("$from", folder), ("$to", position));
+                    ("$from", source), ("$to", position));
             }
-        if (any) Execute(DeleteUnusedPaths);
+        if (deleted) Execute(DeleteUnusedPaths);
         Execute("DELETE FROM catalog_owners WHERE task_id = $task");
         foreach (var (target, destination) in owners)
             Execute("INSERT INTO catalog_owners(task_id, target, destination) VALUES ($task, $target, $destination)",
