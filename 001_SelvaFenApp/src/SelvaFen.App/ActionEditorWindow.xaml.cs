@@ -182,8 +182,8 @@ public partial class ActionEditorWindow : Window
         if (error is null && !TaskAction.IsPowerKind(kind)
             && (!int.TryParse(TimeoutBox.Text.Trim(), System.Globalization.NumberStyles.Integer,
                     System.Globalization.CultureInfo.CurrentCulture, out minutes)
-                || minutes is < 1 or > 1440))
-            error = string.Format(Strings.ActionEditor_ErrTimeout, 1440);
+                || minutes is < 1 or > TaskAction.MaxMinutes))
+            error = string.Format(Strings.ActionEditor_ErrTimeout, TaskAction.MaxMinutes);
         if (error is not null)
         {
             ErrorText.Text = error;

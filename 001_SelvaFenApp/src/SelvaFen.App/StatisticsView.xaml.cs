@@ -461,7 +461,7 @@ public partial class StatisticsView : UserControl
                 r.Destinations.Where(t => Math.Max(0, seriesOf(t)) == s).Sum(t => t.BytesCopied))).ToArray())
             .ToArray();
 
-        var totals = _buckets.Select(b => (long)b.Runs.Sum(r => r.TotalBytesCopied)).ToArray();
+        var totals = _buckets.Select(b => b.Runs.Sum(r => r.TotalBytesCopied)).ToArray();
 
         var (divisor, unit) = ByteUnit(totals.DefaultIfEmpty(0).Max());
 

@@ -108,18 +108,15 @@ internal static class AccentPalette
                 // which no longer compare as the same object as the Windows brush;
                 // resources holding the raw colour (the glyph converters') do.
                 // Either way the alpha and opacity are carried over, not matched.
-                int shade;
                 if (merged[key] is SolidColorBrush brush && Match(brush.Color, system) is { } brushShade)
                 {
-                    shade = brushShade;
-                    var recoloured = new SolidColorBrush(WithAlpha(custom[shade], brush.Color.A)) { Opacity = brush.Opacity };
+                    var recoloured = new SolidColorBrush(WithAlpha(custom[brushShade], brush.Color.A)) { Opacity = brush.Opacity };
                     recoloured.Freeze();
                     replacements[key] = recoloured;
                 }
                 else if (merged[key] is Color color && Match(color, system) is { } colorShade)
                 {
-                    shade = colorShade;
-                    replacements[key] = WithAlpha(custom[shade], color.A);
+                    replacements[key] = WithAlpha(custom[colorShade], color.A);
                 }
             }
 

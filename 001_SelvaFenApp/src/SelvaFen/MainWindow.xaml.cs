@@ -415,10 +415,10 @@ public partial class MainWindow : Window
         if (_simulationAsked is { } asked)
         {
             _simulationAsked = null;
-            var again = _askedKind == RunKind.Verification;
+            var verification = _askedKind == RunKind.Verification;
             Dispatcher.BeginInvoke(() =>
             {
-                if (again) ShowVerificationEnded(asked);
+                if (verification) ShowVerificationEnded(asked);
                 else ShowSimulationEnded(asked);
             });
         }
@@ -942,22 +942,22 @@ public partial class MainWindow : Window
         TaskGrid.SelectedItem = row;
         gridRow.Focus();
 
-        var busy = !IsBusy;
+        var idle = !IsBusy;
         TaskMenuCancel.Visibility = _status.Current?.TaskId == row.Task.Id ? Visibility.Visible : Visibility.Collapsed;
         Tips.Enable(TaskMenuCancel, CancelRunButton.IsEnabled, CancelRunButton.ToolTip as string);
-        var busyTip = busy ? null : Strings.Tip_Busy;
+        var busyTip = idle ? null : Strings.Tip_Busy;
         var runTip = row.Task.Enabled ? busyTip : Strings.Tasks_DisabledHint;
-        Tips.Enable(TaskMenuRun, busy && row.Task.Enabled, runTip);
-        Tips.Enable(TaskMenuRunFull, busy && row.Task.Enabled, runTip, Strings.Tip_RunFull);
+        Tips.Enable(TaskMenuRun, idle && row.Task.Enabled, runTip);
+        Tips.Enable(TaskMenuRunFull, idle && row.Task.Enabled, runTip, Strings.Tip_RunFull);
         TaskMenuRunFull.Visibility = row.Task.Type == BackupType.Full ? Visibility.Collapsed : Visibility.Visible;
-        Tips.Enable(TaskMenuSimulate, busy, busyTip, Strings.Tip_Simulate);
-        Tips.Enable(TaskMenuVerify, busy, busyTip, Strings.Tip_Verify);
-        Tips.Enable(TaskMenuEdit, busy, busyTip);
-        Tips.Enable(TaskMenuDuplicate, busy, busyTip);
-        Tips.Enable(TaskMenuToggle, busy, busyTip);
+        Tips.Enable(TaskMenuSimulate, idle, busyTip, Strings.Tip_Simulate);
+        Tips.Enable(TaskMenuVerify, idle, busyTip, Strings.Tip_Verify);
+        Tips.Enable(TaskMenuEdit, idle, busyTip);
+        Tips.Enable(TaskMenuDuplicate, idle, busyTip);
+        Tips.Enable(TaskMenuToggle, idle, busyTip);
         TaskMenuToggle.Header = row.Task.Enabled ? Strings.Menu_Disable : Strings.Menu_Enable;
         AppIcon.SetGlyph(TaskMenuToggle, row.Task.Enabled ? "\uE769" : "\uE73E");
-        Tips.Enable(TaskMenuDelete, busy, busyTip);
+        Tips.Enable(TaskMenuDelete, idle, busyTip);
 
         Tips.Enable(TaskMenuOpenDestination, CanOfferFolder(row.Task.Destination), Strings.Tip_DestinationUnreachable);
         foreach (var (item, i) in new[] { (TaskMenuOpenDestination2, 1), (TaskMenuOpenDestination3, 2) })
@@ -1274,15 +1274,15 @@ public partial class MainWindow : Window
                 // FilesTotal and the seconds allowed in BytesTotal: the bar
                 // shows the share of the time used.
                 var done = p.FilesTotal;
-                var covered = p.BytesTotal;
+                var allowed = p.BytesTotal;
                 RunProgress.IsIndeterminate = false;
-                RunProgress.Value = covered > 0 ? Math.Min(1, (double)done / covered) : 0;
+                RunProgress.Value = allowed > 0 ? Math.Min(1, (double)done / allowed) : 0;
                 RunPhase.Text = where + string.Format(
                     Strings.Phase_RotatingVerify,
                     p.FilesDone.ToString("N0"),
                     Format.Bytes(p.BytesDone),
                     Format.Bytes(done > 0 ? p.BytesDone / done : 0),
-                    Format.Duration(TimeSpan.FromSeconds(Math.Max(0, covered - done))));
+                    Format.Duration(TimeSpan.FromSeconds(Math.Max(0, allowed - done))));
                 PathTrim.SetPath(RunFile, p.CurrentFile);
                 break;
 
@@ -1420,17 +1420,17 @@ public partial class MainWindow : Window
 
         var single = RunGrid.SelectedItems.Count == 1;
         var task = single ? _tasks.FirstOrDefault(t => t.Id == row.Run.TaskId) : null;
-        var busy = !IsBusy;
+        var idle = !IsBusy;
 
         RunMenuOpenReport.IsEnabled = single;
         RunMenuSaveReport.IsEnabled = single;
         Tips.Enable(RunMenuOpenDestination,
             single && ShownDestination() is { } destination && CanOfferFolder(destination),
             single && ShownDestination() is not null ? Strings.Tip_DestinationUnreachable : null);
-        var busyTip = busy ? null : Strings.Tip_Busy;
+        var busyTip = idle ? null : Strings.Tip_Busy;
         var editTip = single && task is null ? Strings.Tip_TaskDeleted : busyTip;
-        Tips.Enable(RunMenuEditTask, task is not null && busy, editTip);
-        Tips.Enable(RunMenuDelete, busy, busyTip);
+        Tips.Enable(RunMenuEditTask, task is not null && idle, editTip);
+        Tips.Enable(RunMenuDelete, idle, busyTip);
 
         // Running again is offered for a run that failed or was cancelled;
         // for a disabled task only a simulation or a verification is run
@@ -1438,7 +1438,7 @@ public partial class MainWindow : Window
         RunMenuRunAgain.Visibility = single && row.Run.Status is RunStatus.Failed or RunStatus.Cancelled
             ? Visibility.Visible : Visibility.Collapsed;
         var canRunAgain = task is not null && (task.Enabled || !row.Run.IsBackup);
-        Tips.Enable(RunMenuRunAgain, task is not null && busy && canRunAgain,
+        Tips.Enable(RunMenuRunAgain, task is not null && idle && canRunAgain,
             task is null ? Strings.Tip_TaskDeleted
             : !canRunAgain ? Strings.Tasks_DisabledHint
             : busyTip);
@@ -1674,7 +1674,7 @@ public partial class MainWindow : Window
     private void CopyEvents_Click(object sender, RoutedEventArgs e)
     {
         // The selected events, in list order.
-        var lines = ((System.Collections.IEnumerable)EventList.Items).OfType<EventRow>()
+        var lines = EventList.Items.OfType<EventRow>()
             .Where(EventList.SelectedItems.Contains)
             .Select(r => r.ToString()).ToList();
 
@@ -1812,9 +1812,9 @@ public partial class MainWindow : Window
         FileMenuShow.IsEnabled = FileGrid.SelectedItems.Count == 1 && DestinationOf(row.Target) is not null;
 
         // The versions need the task, which may have been deleted since.
-        var task = _tasks.Any(t => t.Id == _shownRun?.TaskId);
-        Tips.Enable(FileMenuVersions, FileMenuShow.IsEnabled && task,
-            FileMenuShow.IsEnabled && !task ? Strings.Tip_TaskDeleted : null);
+        var taskExists = _tasks.Any(t => t.Id == _shownRun?.TaskId);
+        Tips.Enable(FileMenuVersions, FileMenuShow.IsEnabled && taskExists,
+            FileMenuShow.IsEnabled && !taskExists ? Strings.Tip_TaskDeleted : null);
     }
 
     // The stored copies of the file chosen in the run's list. The backup is opened and searched off the

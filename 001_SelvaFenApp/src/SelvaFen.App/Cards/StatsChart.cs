@@ -207,8 +207,8 @@ internal sealed class StatsChart : FrameworkElement
         // Category labels, thinned to what fits beside each other; the tooltip carries the
         // rest.
         var longest = Text(data.Labels.MaxBy(l => l.Length) ?? "", TickFontSize).Width + 12;
-        var step2 = Math.Max(1, (int)Math.Ceiling(longest / _slotWidth));
-        for (var i = 0; i < Count; i += step2)
+        var labelStep = Math.Max(1, (int)Math.Ceiling(longest / _slotWidth));
+        for (var i = 0; i < Count; i += labelStep)
         {
             var text = Text(data.Labels[i], TickFontSize);
             // Clamped so the first and last labels stay inside the control.

@@ -7,7 +7,7 @@ using SelvaFen.App.Resources;
 using SelvaFen.Core.Engine;
 using SelvaFen.Core.Model;
 using Microsoft.Data.Sqlite;
-using OpenFileDialog = Microsoft.Win32.OpenFolderDialog;
+using OpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
 
 namespace SelvaFen.App;
 
@@ -568,7 +568,7 @@ public partial class DestinationEditor : UserControl
 
     private void Browse_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new OpenFileDialog();
+        var dialog = new OpenFolderDialog();
         if (PathProbe.DirectoryExists(PathText))
             dialog.InitialDirectory = PathText;
         if (dialog.ShowDialog(Window.GetWindow(this)) == true)

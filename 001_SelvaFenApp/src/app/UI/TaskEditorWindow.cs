@@ -366,7 +366,7 @@ public partial class TaskEditorWindow : Window
         var windowStart = WindowStartPicker.Value;
         var windowEnd = WindowEndPicker.Value;
         var minutes = hasInterval ? (long)amount * ((Choice<int>)IntervalUnitBox.SelectedItem).Value : 0;
-        hasInterval &= minutes >= 5 && minutes <= 1440;
+        hasInterval &= minutes >= BackupSchedule.MinIntervalMinutes && minutes <= 1440;
         schedule.IntervalMinutes = hasInterval ? (int)minutes : old.IntervalMinutes;
         schedule.WindowStart = hasInterval ? windowStart : old.WindowStart;
         schedule.WindowEnd = hasInterval ? windowEnd : old.WindowEnd;
@@ -467,7 +467,7 @@ public partial class TaskEditorWindow : Window
 
     private void AddDestination_Click(object sender, RoutedEventArgs e)
     {
-        if (_destinations.Count >= 3) return;
+        if (_destinations.Count >= BackupTask.MaxDestinations) return;
         AddDestinationRow(new());
         Destination_Changed();
         var row = _destinations.Last();
@@ -492,9 +492,9 @@ public partial class TaskEditorWindow : Window
 
     private void UpdateDestinationRows()
     {
-        var max = _destinations.Count >= 3;
+        var max = _destinations.Count >= BackupTask.MaxDestinations;
         AddDestinationButton.IsEnabled = !max;
-        MaxDestinationsText.Text = string.Format(Editor_MaxDestinations, 3);
+        MaxDestinationsText.Text = string.Format(Editor_MaxDestinations, BackupTask.MaxDestinations);
         MaxDestinationsText.Visibility = max ? Visibility.Visible : Visibility.Collapsed;
         MoreDestinationsHint.Visibility = _destinations.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -667,9 +667,9 @@ public partial class TaskEditorWindow : Window
         var picked = PathProbe.FileExists(current) ? PickFile(current) : PickFolder(current);
         if (picked == null || picked.Equals(current, StringComparison.OrdinalIgnoreCase)) return;
 
-        var exists = SourceList.Items.Cast<string>().FirstOrDefault(s => s.Equals(picked, StringComparison.OrdinalIgnoreCase));
-        if (exists != null)
-            SourceList.SelectedItem = exists; // Already listed; select that one.
+        var listed = SourceList.Items.Cast<string>().FirstOrDefault(s => s.Equals(picked, StringComparison.OrdinalIgnoreCase));
+        if (listed != null)
+            SourceList.SelectedItem = listed; // Already listed; select that one.
         else
         {
             SourceList.Items[index] = picked;
@@ -920,9 +920,9 @@ public partial class TaskEditorWindow : Window
     /// click turns the alphabet round.</summary>
     private void SortExclusions_Click(object sender, RoutedEventArgs e)
     {
-        var files = _exclusions.OrderBy(x => x.IsTyped ? 0 : 1).ThenBy(x => x.Text, StringComparer.CurrentCultureIgnoreCase).ToList();
+        var ascending = _exclusions.OrderBy(x => x.IsTyped ? 0 : 1).ThenBy(x => x.Text, StringComparer.CurrentCultureIgnoreCase).ToList();
         // Already in its order, so this click turns the alphabet round.
-        var sorted = files.SequenceEqual(_exclusions) ? _exclusions.OrderBy(x => x.IsTyped ? 0 : 1).ThenByDescending(x => x.Text, StringComparer.CurrentCultureIgnoreCase).ToList() : files;
+        var sorted = ascending.SequenceEqual(_exclusions) ? _exclusions.OrderBy(x => x.IsTyped ? 0 : 1).ThenByDescending(x => x.Text, StringComparer.CurrentCultureIgnoreCase).ToList() : ascending;
         for (var i = 0; i < sorted.Count; i++)
         {
             var old = _exclusions.IndexOf(sorted[i]);
@@ -1337,33 +1337,33 @@ public partial class TaskEditorWindow : Window
             item.EffectWarning = outside || nothing;
         }
         ExclusionList.Items.Refresh();
-        var perRules = result.PerRule.Sum(x => x.Files) + result.LargeFiles.Files;
-        var perBytes = result.PerRule.Sum(x => x.Bytes) + result.LargeFiles.Bytes;
-        var perFolders = result.PerRule.Sum(x => x.Folders);
-        var blockBefore = new List<string>
+        var excludedFiles = result.PerRule.Sum(x => x.Files) + result.LargeFiles.Files;
+        var excludedBytes = result.PerRule.Sum(x => x.Bytes) + result.LargeFiles.Bytes;
+        var excludedFolders = result.PerRule.Sum(x => x.Folders);
+        var fullBlock = new List<string>
         {
-            string.Format(Preview_Excluded, Format.Folders(perFolders), Format.Count(perRules), Format.Bytes(perBytes))
+            string.Format(Preview_Excluded, Format.Folders(excludedFolders), Format.Count(excludedFiles), Format.Bytes(excludedBytes))
         };
         // Named only when a limit is set.
         if (task.MaxFileSizeMB > 0)
-            blockBefore.Add(string.Format(Preview_Large, Format.Count(result.LargeFiles.Files), Format.Bytes(result.LargeFiles.Bytes)));
+            fullBlock.Add(string.Format(Preview_Large, Format.Count(result.LargeFiles.Files), Format.Bytes(result.LargeFiles.Bytes)));
         var included = string.Format(Preview_Included, Format.Folders(result.Included.Folders), Format.Count(result.Included.Files), Format.Bytes(result.Included.Bytes));
-        blockBefore.Add(included);
-        var blockAfter = new List<string> { included };
+        fullBlock.Add(included);
+        var shortBlock = new List<string> { included };
         var needsAttention = result.MissingSources.Count > 0;
-        if (needsAttention) blockBefore.Add(string.Format(Preview_MissingSources, string.Join(", ", result.MissingSources)));
+        if (needsAttention) fullBlock.Add(string.Format(Preview_MissingSources, string.Join(", ", result.MissingSources)));
         if (result.UnreadableFolders > 0)
         {
             var skipped = string.Format(Preview_Unreadable, Format.Count(result.UnreadableFolders));
-            blockBefore.Add(skipped);
-            blockAfter.Add(skipped);
+            fullBlock.Add(skipped);
+            shortBlock.Add(skipped);
             needsAttention = true;
         }
 
         var status = needsAttention ? RunStatus.Warning : RunStatus.Success;
         // The two places show different blocks, so each gets its own.
-        ShowPreview(!fromSources, string.Join(Environment.NewLine, fromSources ? blockBefore : blockAfter), status, false);
-        ShowPreview(fromSources, string.Join(Environment.NewLine, fromSources ? blockAfter : blockBefore), status);
+        ShowPreview(!fromSources, string.Join(Environment.NewLine, fromSources ? fullBlock : shortBlock), status, false);
+        ShowPreview(fromSources, string.Join(Environment.NewLine, fromSources ? shortBlock : fullBlock), status);
     }
 
     /// <summary>Where the count stands; shown near the control that asked for it.</summary>
@@ -1414,7 +1414,7 @@ public partial class TaskEditorWindow : Window
         Task.Type = TypeFull.IsChecked == true ? BackupType.Full : BackupType.Incremental;
         Task.Verify = ((Choice<VerifyMode>)VerifyBox.SelectedItem).Value;
         Task.RotatingVerify = RotatingVerifyBox.IsChecked == true;
-        Task.RotatingVerifyMinutes = Number(RotatingMinutesBox, 1, 1440, BackupTask.ClampRotatingVerifyMinutes(Task.RotatingVerifyMinutes));
+        Task.RotatingVerifyMinutes = Number(RotatingMinutesBox, 1, BackupTask.MaxRotatingVerifyMinutes, BackupTask.ClampRotatingVerifyMinutes(Task.RotatingVerifyMinutes));
         Task.CloudFiles = ((Choice<CloudFilePolicy>)CloudBox.SelectedItem).Value;
         Task.UseShadowCopy = ShadowCopyBox.IsChecked == true;
         Task.EmailWhen = ((Choice<EmailWhen>)EmailBox.SelectedItem).Value;
@@ -1423,7 +1423,7 @@ public partial class TaskEditorWindow : Window
         if (overdue && (_isNew || !Task.OverdueAlert || Task.OverdueSinceUtc == null))
             Task.OverdueSinceUtc = DateTime.UtcNow;
         Task.OverdueAlert = overdue;
-        Task.OverdueDays = Number(OverdueDaysBox, 1, 365, Overdue.ClampDays(Task.OverdueDays));
+        Task.OverdueDays = Number(OverdueDaysBox, 1, BackupTask.MaxOverdueDays, Overdue.ClampDays(Task.OverdueDays));
         Task.MirrorDeletions = MirrorDeletionsBox.IsChecked == true;
         Task.MassDeletionGuard = GuardBox.IsChecked == true;
         Task.MassDeletionPercent = Number(GuardPercentBox, 1, 100, Task.MassDeletionPercent);
@@ -1476,7 +1476,7 @@ public partial class TaskEditorWindow : Window
         AfterList.ItemsSource = _after.Select(a => Item(a, true)).ToList();
         if (select == null) return;
         var target = _before.Contains(select) ? BeforeList : AfterList;
-        target.SelectedItem = ((ItemsControl)target).Items.Cast<ActionItem>().FirstOrDefault(i => i.Action == select);
+        target.SelectedItem = target.Items.Cast<ActionItem>().FirstOrDefault(i => i.Action == select);
         target.Focus();
     }
 
@@ -1653,10 +1653,10 @@ public partial class TaskEditorWindow : Window
             return string.Format(Editor_ErrKeepDays, 0, MaxKeepDays);
         if (KeepCountBox.IsEnabled && !TryNumber(KeepCountBox, 0, MaxKeepCount, out _))
             return string.Format(Editor_ErrKeepCount, 0, MaxKeepCount);
-        if (OverdueDaysBox.IsEnabled && !TryNumber(OverdueDaysBox, 1, 365, out _))
-            return string.Format(Editor_ErrOverdueDays, 1, 365);
-        if (RotatingMinutesBox.IsEnabled && !TryNumber(RotatingMinutesBox, 1, 1440, out _))
-            return string.Format(Editor_ErrRotatingVerifyMinutes, 1, 1440);
+        if (OverdueDaysBox.IsEnabled && !TryNumber(OverdueDaysBox, 1, BackupTask.MaxOverdueDays, out _))
+            return string.Format(Editor_ErrOverdueDays, 1, BackupTask.MaxOverdueDays);
+        if (RotatingMinutesBox.IsEnabled && !TryNumber(RotatingMinutesBox, 1, BackupTask.MaxRotatingVerifyMinutes, out _))
+            return string.Format(Editor_ErrRotatingVerifyMinutes, 1, BackupTask.MaxRotatingVerifyMinutes);
         return null;
     }
 
